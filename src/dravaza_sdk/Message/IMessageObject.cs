@@ -1,0 +1,8 @@
+namespace dravaza.sdk.win.Message
+{
+    public interface IMessageObject
+    {
+        void exec();
+        void exec(string actioncode);
+    }
+}

@@ -1,0 +1,4 @@
+namespace dravaza.sdk.win.util
+{
+    public delegate PackageData ProcFuncHandle(object sender, PackageData data);
+}
