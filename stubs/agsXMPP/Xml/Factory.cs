@@ -8,6 +8,7 @@ using agsXMPP.protocol.extensions.msgreceipts;
 using agsXMPP.protocol.extensions.nickname;
 using agsXMPP.protocol.extensions.sendtime;
 using agsXMPP.protocol.iq.group;
+using agsXMPP.protocol.iq.roster;
 using agsXMPP.protocol.x;
 
 namespace agsXMPP.Xml
@@ -36,6 +37,8 @@ namespace agsXMPP.Xml
             Add(() => new Received());
             Add(() => new Delay());
             Add(() => new GroupChat());
+            Add(() => new Roster());
+            Add(() => new RosterItem());
         }
 
         // a new element of the class registered for tag and xmlns; a plain Element otherwise
