@@ -68,8 +68,3 @@ namespace agsXMPP.net
         }
     }
 }
-
-namespace agsXMPP.Net
-{
-    internal class Placeholder { }
-}

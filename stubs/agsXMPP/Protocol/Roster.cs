@@ -47,3 +47,86 @@ namespace agsXMPP.protocol.iq.roster
         }
     }
 }
+
+namespace agsXMPP.protocol.iq.roster
+{
+    // friend requests: <iq type='set'><add|agree|reject|delete xmlns='.../friend' jid='friend' [groupname authdesc]/></iq>
+    public class FriendAddQuery : Element
+    {
+        internal FriendAddQuery() : base("add", Ns.Private + "friend") { }
+        public string GroupName { get { return GetAttribute("groupname"); } set { SetAttribute("groupname", value); } }
+        public string Authdesc { get { return GetAttribute("authdesc"); } set { SetAttribute("authdesc", value); } }
+    }
+
+    public class FriendAgreeQuery : Element
+    {
+        internal FriendAgreeQuery() : base("agree", Ns.Private + "friend") { }
+        public string groupname { get { return GetAttribute("groupname"); } set { SetAttribute("groupname", value); } }
+    }
+
+    public class FriendAddIQ : IQ
+    {
+        public FriendAddIQ(IqType type, Jid to) : base(type) { AddChild(new FriendAddQuery()); FirstChild.SetAttribute("jid", to.Bare); }
+        public new FriendAddQuery Query { get { return Child<FriendAddQuery>(); } }
+    }
+
+    public class FriendAgreeIQ : IQ
+    {
+        public FriendAgreeIQ(IqType type, Jid to) : base(type) { AddChild(new FriendAgreeQuery()); FirstChild.SetAttribute("jid", to.Bare); }
+        public new FriendAgreeQuery Query { get { return Child<FriendAgreeQuery>(); } }
+    }
+
+    public class FriendRejectIQ : IQ
+    {
+        public FriendRejectIQ(IqType type, Jid to) : base(type) { AddChild(new Element("reject", Ns.Private + "friend")); FirstChild.SetAttribute("jid", to.Bare); }
+    }
+
+    public class FriendDeleteIQ : IQ
+    {
+        public FriendDeleteIQ(IqType type, Jid to) : base(type) { AddChild(new Element("delete", Ns.Private + "friend")); FirstChild.SetAttribute("jid", to.Bare); }
+    }
+
+    // friend groups: <addgroup groupname/>, <delgroup groupname/>, <renamegroup oldgroupname groupname/> in .../friend
+    public class FriendGroupQuery : Element
+    {
+        internal FriendGroupQuery(string tag) : base(tag, Ns.Private + "friend") { }
+        public string GroupName { get { return GetAttribute("groupname"); } set { SetAttribute("groupname", value); } }
+        public string OldGroupName { get { return GetAttribute("oldgroupname"); } set { SetAttribute("oldgroupname", value); } }
+    }
+
+    public class AddFriendGroupIQ : IQ
+    {
+        public AddFriendGroupIQ(IqType type) : base(type) { AddChild(new FriendGroupQuery("addgroup")); }
+        public new FriendGroupQuery Query { get { return Child<FriendGroupQuery>(); } }
+    }
+
+    public class DelFriendGroupIQ : IQ
+    {
+        public DelFriendGroupIQ(IqType type) : base(type) { AddChild(new FriendGroupQuery("delgroup")); }
+        public new FriendGroupQuery Query { get { return Child<FriendGroupQuery>(); } }
+    }
+
+    public class RenameFriendGroupIQ : IQ
+    {
+        public RenameFriendGroupIQ(IqType type) : base(type) { AddChild(new FriendGroupQuery("renamegroup")); }
+        public new FriendGroupQuery Query { get { return Child<FriendGroupQuery>(); } }
+    }
+
+    // <iq type='get'><querygroup xmlns='.../friend'/></iq>; the result holds <querygroup><item groupname/>...</querygroup>
+    public class QueryFriendGroup : Element
+    {
+        public QueryFriendGroup() : base("querygroup", Ns.Private + "friend") { }
+        public FriendGroupItem[] GetFriendGroup() { return Children<FriendGroupItem>(); }
+    }
+
+    public class FriendGroupItem : Element
+    {
+        public FriendGroupItem() : base("item", Ns.Private + "friend") { }
+        public string GroupName { get { return GetAttribute("groupname"); } }
+    }
+
+    public class QueryFriendGroupIQ : IQ
+    {
+        public QueryFriendGroupIQ(IqType type) : base(type) { AddChild(new QueryFriendGroup()); }
+    }
+}

@@ -10,6 +10,13 @@ using agsXMPP.protocol.extensions.sendtime;
 using agsXMPP.protocol.iq.group;
 using agsXMPP.protocol.iq.roster;
 using agsXMPP.protocol.x;
+using agsXMPP.protocol.iq.org;
+using agsXMPP.protocol.iq.state;
+using agsXMPP.protocol.extensions.si;
+using agsXMPP.protocol.extensions.filetransfer;
+using agsXMPP.protocol.extensions.featureneg;
+using agsXMPP.protocol.extensions.bytestreams;
+using agsXMPP.protocol.x.data;
 
 namespace agsXMPP.Xml
 {
@@ -39,6 +46,42 @@ namespace agsXMPP.Xml
             Add(() => new GroupChat());
             Add(() => new Roster());
             Add(() => new RosterItem());
+            Add(() => new FriendAddQuery());
+            Add(() => new FriendAgreeQuery());
+            Add(() => new FriendGroupQuery("addgroup"));
+            Add(() => new FriendGroupQuery("delgroup"));
+            Add(() => new FriendGroupQuery("renamegroup"));
+            Add(() => new QueryFriendGroup());
+            Add(() => new FriendGroupItem());
+            Add(() => new OrgQuery());
+            Add(() => new OrgItem());
+            Add(() => new EmployeeQuery());
+            Add(() => new EmployeeItem());
+            Add(() => new Subscribe());
+            Add(() => new SubItem());
+            Add(() => new GroupItem());
+            Add(() => new GroupItems());
+            Add(() => new GroupMember());
+            Add(() => new GroupCreate());
+            Add(() => new GroupUpdate());
+            Add(() => new GroupDelete());
+            Add(() => new SetGroupMemberInfo());
+            Add(() => new RemoveGroupMember());
+            Add(() => new InviteGroupMember());
+            Add(() => new FeedBackInvite());
+            Add(() => new QueryGroupMember());
+            Add(() => new GroupQuery());
+            Add(() => new SI());
+            Add(() => new File());
+            Add(() => new Range());
+            Add(() => new FeatureNeg());
+            Add(() => new Data());
+            Add(() => new Field());
+            Add(() => new Option());
+            Add(() => new ByteStream());
+            Add(() => new StreamHost());
+            Add(() => new StreamHostUsed());
+            Add(() => new Activate());
         }
 
         // a new element of the class registered for tag and xmlns; a plain Element otherwise

@@ -1,0 +1,20 @@
+// Stand-in for agsXMPP namespaces the SDK imports but takes nothing from.
+namespace agsXMPP.Net { internal class Placeholder { } }
+namespace agsXMPP.util { internal class Placeholder { } }
+namespace agsXMPP.Exceptions { internal class Placeholder { } }
+namespace agsXMPP.protocol.Base { internal class Placeholder { } }
+namespace agsXMPP.protocol.x.stream { internal class Placeholder { } }
+namespace agsXMPP.protocol.x.muc { internal class Placeholder { } }
+namespace agsXMPP.protocol.x.muc.iq.admin { internal class Placeholder { } }
+namespace agsXMPP.protocol.x.muc.iq.owner { internal class Placeholder { } }
+namespace agsXMPP.protocol.extensions.chatstates { internal class Placeholder { } }
+namespace agsXMPP.protocol.extensions.lastactivity { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.register { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.agent { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.vcard { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.disco { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.version { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.last { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.conference { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.avatar { internal class Placeholder { } }
+namespace agsXMPP.protocol.iq.privacy { internal class Placeholder { } }
