@@ -19,17 +19,21 @@ namespace agsXMPP.Xml
     internal class StreamParser
     {
         internal const string StreamNs = "http://etherx.jabber.org/streams";
-        readonly XmlReader r;
+        readonly Stream s;
+        XmlReader reader;
 
-        internal StreamParser(Stream s)
+        internal StreamParser(Stream s) { this.s = s; }
+
+        // created on the first read: XmlReader reads from the stream as soon as it exists
+        XmlReader r
         {
-            r = XmlReader.Create(s, new XmlReaderSettings
+            get { return reader = reader ?? XmlReader.Create(s, new XmlReaderSettings
             {
                 CloseInput = false,
                 DtdProcessing = DtdProcessing.Prohibit,
                 IgnoreComments = true,
                 IgnoreProcessingInstructions = true,
-            });
+            }); }
         }
 
         internal static string StreamHeader(string to, string from, string id)
