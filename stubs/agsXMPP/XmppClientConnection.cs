@@ -259,8 +259,8 @@ namespace agsXMPP
             {
                 if (e is IQ iq)
                 {
-                    IqGrabber.Handle(iq);
-                    OnIq?.Invoke(this, iq);
+                    // a reply awaited by IqGrabber goes to its callback only
+                    if (!IqGrabber.Handle(iq)) OnIq?.Invoke(this, iq);
                 }
                 else if (e is Message m) OnMessage?.Invoke(this, m);
                 else if (e is Presence pr) OnPresence?.Invoke(this, pr);
@@ -294,16 +294,17 @@ namespace agsXMPP
             conn.Send(iq);
         }
 
-        internal void Handle(IQ iq)
+        internal bool Handle(IQ iq)
         {
-            if (iq.Id == null || (iq.Type != IqType.result && iq.Type != IqType.error)) return;
+            if (iq.Id == null || (iq.Type != IqType.result && iq.Type != IqType.error)) return false;
             KeyValuePair<IqCB, object> w;
             lock (pending)
             {
-                if (!pending.TryGetValue(iq.Id, out w)) return;
+                if (!pending.TryGetValue(iq.Id, out w)) return false;
                 pending.Remove(iq.Id);
             }
             w.Key(conn, iq, w.Value);
+            return true;
         }
     }
 }

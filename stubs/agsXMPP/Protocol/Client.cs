@@ -115,11 +115,7 @@ namespace agsXMPP.protocol.client
         }
         public ErrorCode Code { get { return (ErrorCode)GetAttributeInt("code"); } set { SetAttribute("code", (int)value); } }
         public ErrorType Type { get { return GetEnum<ErrorType>(GetAttribute("type")); } set { SetAttribute("type", value.ToString()); } }
-        // the error text: <text xmlns='urn:ietf:params:xml:ns:xmpp-stanzas'>
-        public string Message
-        {
-            get { return GetTag("text"); }
-            set { RemoveChildren(c => c.tag == "text"); if (value != null) AddChild(new Element("text", Ns.Stanzas) { Value = value }); }
-        }
+        // the error text is the text of <error> itself (also read as Value)
+        public string Message { get { return text; } set { text = value; } }
     }
 }
