@@ -19,18 +19,16 @@ namespace agsXMPP.Xml.Dom
         internal readonly List<Element> children = new List<Element>();
         internal string text;
 
-        public Element() { }
-        public Element(string tagName) { tag = tagName; }
-        public Element(string tagName, string xmlns) { tag = tagName; ns = xmlns; }
+        internal Element(string tagName) { tag = tagName; }
+        internal Element(string tagName, string xmlns) { tag = tagName; ns = xmlns; }
 
-        public string TagName { get { return tag; } set { tag = value; } }
+        public string TagName { get { return tag; } }
         // the element's xmlns; an element without its own inherits its parent's
         public string Namespace
         {
             get { return ns ?? parent?.Namespace; }
-            set { ns = value; }
         }
-        public string Value { get { return text ?? ""; } set { text = value; } }
+        public string Value { get { return text ?? ""; } internal set { text = value; } }
         public string InnerXml
         {
             get
