@@ -41,7 +41,7 @@ namespace ImServer
         const string DataAccess = "/api/http/exec_dataaccess";
         HttpListener http;
         readonly Dictionary<string, Func<Req, object>> routes = new Dictionary<string, Func<Req, object>>();
-        readonly Dictionary<string, User> sessions = new Dictionary<string, User>();
+        readonly Dictionary<string, User> webSessions = new Dictionary<string, User>();
 
         void StartHttp()
         {
@@ -80,7 +80,7 @@ namespace ImServer
                 if (qi >= 0) ParseForm(raw.Substring(qi + 1), r.Args);
                 if (!(q.ContentType ?? "").StartsWith("multipart/")) ParseForm(r.Body, r.Args);
                 var sid = q.Cookies["sid"];
-                if (sid != null) lock (sessions) sessions.TryGetValue(sid.Value, out r.User);
+                if (sid != null) lock (webSessions) webSessions.TryGetValue(sid.Value, out r.User);
                 var handler = FindRoute(r.Path == DataAccess ? r["module"] + "." + r["action"] : r.Path);
                 if (handler == null)
                 {
@@ -139,7 +139,7 @@ namespace ImServer
         void StartSession(Req r, User u)
         {
             string sid = Guid.NewGuid().ToString("N");
-            lock (sessions) sessions[sid] = u;
+            lock (webSessions) webSessions[sid] = u;
             r.Ctx.Response.AppendHeader("Set-Cookie", "sid=" + sid + "; path=/");
         }
 

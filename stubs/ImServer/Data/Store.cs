@@ -75,8 +75,8 @@ namespace ImServer.Data
 
         public bool IsFriend(User u, string jid) { lock (Lock) return u.Friends.Any(f => f.Jid == jid); }
 
-        // "both" when each lists the other, "to" when only u lists f
-        public string Subscription(User u, User f) { return IsFriend(f, u.Jid) ? "both" : "to"; }
+        // "both" when each lists the other; "none" while only u lists f (a request not yet agreed)
+        public string Subscription(User u, User f) { return IsFriend(f, u.Jid) ? "both" : "none"; }
 
         // the users whose presence u sees and who see u's: both-way friends
         public List<User> BothFriends(User u)

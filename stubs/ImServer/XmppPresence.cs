@@ -1,0 +1,48 @@
+// Part of the stand-in for the company's IM server: presence between both-way friends, offline messages, business pushes.
+using System.Linq;
+using agsXMPP.protocol.client;
+using agsXMPP.Xml.Dom;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ImServer
+{
+    public partial class Server
+    {
+        public const string BusinessNs = "http://im.private-en.com/namespace/business";
+
+        void HandlePresence(Client c, Presence p)
+        {
+            p.SetAttribute("from", c.Jid.ToString());
+            if (p.GetAttribute("to") != null) { Push(p.GetAttribute("to"), p); return; }   // directed
+            string type = p.GetAttribute("type");
+            if (type != null && type != "unavailable") return;
+            bool initial = c.Presence == null;
+            c.Presence = type == null ? p : null;
+            var friends = Store.BothFriends(c.User);
+            foreach (var f in friends) Push(f.Jid, p);
+            if (type != null || !initial) return;
+            // the new user gets the friends' presences, then what was stored while offline
+            foreach (var f in friends)
+                foreach (var fc in Online(f.Jid))
+                {
+                    var fp = fc.Presence;
+                    if (fp != null) lock (fp) { fp.SetAttribute("to", c.Jid.ToString()); c.Send(fp); }
+                }
+            foreach (var m in Store.TakeOffline(c.Jid.Bare)) Push(c.Jid.ToString(), m);
+        }
+
+        // A business push: <message from to id><business xmlns=.../business>{"code","data","noticeinfo"?,"id"}</business></message>
+        // from is the sending user's jid or null (the server domain). Stored when the user is offline.
+        public bool PushBusiness(string to, string from, string code, JToken data, JToken noticeinfo = null, string id = null)
+        {
+            var m = new Message();
+            m.GenerateId();
+            m.SetAttribute("from", from ?? Store.Domain);
+            var content = new JObject { ["code"] = code, ["data"] = data, ["id"] = id ?? m.Id };
+            if (noticeinfo != null) content["noticeinfo"] = noticeinfo;
+            m.AddChild(new Element("business", BusinessNs) { Value = content.ToString(Formatting.None) });
+            return Push(to, m);
+        }
+    }
+}
