@@ -20,7 +20,7 @@ namespace dravaza.sdk.win.Manager
 
         public void RegisterAction()
         { 
-            Message.BusinessAction.Register(new string[] { "broadcast" }, "Broadcast");
+            dravaza.sdk.win.Message.BusinessAction.Register(new string[] { "broadcast" }, "Broadcast");
         }
 
         public void Action(string actioncode, Bean.MessageBean msgdata)

@@ -21,7 +21,6 @@ using dravaza.sdk.win.net;
 using dravaza.sdk.win.util;
 using dravaza.sdk.win.Bean;
 using System.Collections;
-using dravaza.sdk.win.Dbcache;
 
 using agsXMPP.protocol.iq.agent;
 using dravaza.sdk.win.Log;
@@ -65,7 +64,7 @@ namespace dravaza.sdk.win.Manager
 
         public void RegisterAction()
         {
-            Message.BusinessAction.Register(new string[] { "limit_filesize" , "newdisk", "removedisk", "modifydisk", "newfile", "removefile", "modifyfile", "clouddisk-file-shared" }, "CloudDisk");
+            dravaza.sdk.win.Message.BusinessAction.Register(new string[] { "limit_filesize" , "newdisk", "removedisk", "modifydisk", "newfile", "removefile", "modifyfile", "clouddisk-file-shared" }, "CloudDisk");
         }
         public void Action(string actioncode, Bean.MessageBean msgdata)
         {
@@ -385,7 +384,7 @@ namespace dravaza.sdk.win.Manager
             Hashtable parms = new Hashtable();
             parms.Add("opts", optslist);
             parms.Add("fileid", fileid);
-            string oHttpRetVal = oHttpweb.GetHttpResults(Util.GetFullUrl() + dravaza.sdk.win.util.ServiceInterface.setCloudDiskFileOpts, System.Text.Encoding.UTF8, true, "params=" + Newtonsoft.Json.JsonConvert.SerializeObject(parms));
+            string oHttpRetVal = oHttpweb.GetHttpResults(Util.GetFullUrl() + dravaza.sdk.win.ServiceInterface.setCloudDiskFileOpts, System.Text.Encoding.UTF8, true, "params=" + Newtonsoft.Json.JsonConvert.SerializeObject(parms));
 
             Hashtable data = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(oHttpRetVal, typeof(Hashtable));
             return data;
@@ -403,7 +402,7 @@ namespace dravaza.sdk.win.Manager
             Hashtable parms = new Hashtable();
             parms.Add("fileid", fileid);
             parms.Add("publishfileid", publishfileid);
-            string oHttpRetVal = oHttpweb.GetHttpResults(Util.GetFullUrl() + dravaza.sdk.win.util.ServiceInterface.setCloudDiskFilePublish, System.Text.Encoding.UTF8, true, "params=" + Newtonsoft.Json.JsonConvert.SerializeObject(parms));
+            string oHttpRetVal = oHttpweb.GetHttpResults(Util.GetFullUrl() + dravaza.sdk.win.ServiceInterface.setCloudDiskFilePublish, System.Text.Encoding.UTF8, true, "params=" + Newtonsoft.Json.JsonConvert.SerializeObject(parms));
             Hashtable data = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(oHttpRetVal, typeof(Hashtable));
             return data;
         }

@@ -38,7 +38,7 @@ namespace dravaza.sdk.win.Manager
 
         public void RegisterAction()
         {
-            Message.BusinessAction.Register(new string[] { "createDept", "removeDept", "editDept","dept_friend" }, "Dept");
+            dravaza.sdk.win.Message.BusinessAction.Register(new string[] { "createDept", "removeDept", "editDept","dept_friend" }, "Dept");
         }
 
         public void Action(string actioncode, Bean.MessageBean msgdata)

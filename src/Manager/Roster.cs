@@ -17,8 +17,6 @@ using dravaza.sdk.win.Message;
 using System.Text;
 
 using Newtonsoft.Json.Linq;
-using dravaza.sdk.win.Cache;
-using dravaza.sdk.win.Data.Model;
 using IMSession = dravaza.sdk.win.Client.IMSession;
 
 namespace dravaza.sdk.win.Manager

@@ -7,7 +7,7 @@ using dravaza.sdk.win.Client;
 using dravaza.sdk.win.Message;
 using agsXMPP.protocol.client;
 using System.Data;
-using dravaza.sdk.win.Client.IMConst;
+using static dravaza.sdk.win.Client.IMConst;
 using dravaza.sdk.win.util;
 using dravaza.sdk.win.net;
 using agsXMPP.protocol.iq.disco;

@@ -127,7 +127,7 @@ namespace dravaza.sdk.win.Push
                                { "filename", fileName },
                                 { "openid", User.Current_User_ID }
                     }; ;
-                String uri = App.Server + ServiceInterface.picUpload_MicroApp;
+                String uri = App.Server + ServiceInterface.picUpload;
                 byte[] responseData = new Web().UploadFiles(uri, files, nvc);
                 string response = Encoding.Default.GetString(responseData);
                 
@@ -197,7 +197,7 @@ namespace dravaza.sdk.win.Push
                                { "filename", fileName },
                                 { "staff", staffid }
                     }; ;
-                String uri = App.Server + ServiceInterface.UpdateUserPhoto;
+                String uri = App.Server + ServiceInterface.staff_photoChange;
                 byte[] responseData = new Web().UploadFiles(uri, files, nvc);
                 string response = Encoding.Default.GetString(responseData);
                 Hashtable result = (Hashtable)JsonConvert.DeserializeObject(response, typeof(Hashtable));
@@ -214,7 +214,7 @@ namespace dravaza.sdk.win.Push
             }
             else
             {
-                string url = App.Server + ServiceInterface.UpdateUserPhoto;
+                string url = App.Server + ServiceInterface.staff_photoChange;
                 string Result = new Web().GetHttpResult(url, Encoding.UTF8, true, "staff=" + staffid + "&url=" + _path);
                  Hashtable result = (Hashtable)JsonConvert.DeserializeObject(Result, typeof(Hashtable));
                 //账号过期或方法token为null

@@ -6,7 +6,6 @@ using System.Data.SqlTypes;
 using System.Data; 
 using System.Collections;
 using dravaza.sdk.win.Bean;
-using dravaza.sdk.win.cache;
 using dravaza.sdk.win.Client;
 using dravaza.sdk.win.Log;
 using dravaza.sdk.win.util;

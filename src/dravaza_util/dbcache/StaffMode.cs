@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Data.SqlTypes;  
 using System.Data; 
-using dravaza.sdk.win.cache;
 using dravaza.sdk.win.Log;
 
 namespace dravaza.sdk.win.dbcache

@@ -16,9 +16,7 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 using dravaza.sdk.win.Push;
 using agsXMPP;
-using dravaza.sdk.win.Db;
 using System.Drawing;
-using dravaza.sdk.win.Upload;
 using System.Threading;
 
 namespace dravaza.sdk.win.Manager

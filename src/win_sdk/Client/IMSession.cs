@@ -106,7 +106,7 @@ namespace dravaza.sdk.win.Client {
 
                 String msg = msgbean.GetContent().Replace("\t", "").Replace("\n", "");
 
-                Message m = new Message();
+                agsXMPP.protocol.client.Message m = new agsXMPP.protocol.client.Message();
                 m.Type = MessageType.chat;
                 m.To = to;
                 m.Body = msg;
@@ -211,7 +211,7 @@ namespace dravaza.sdk.win.Client {
 
             Hashtable msg = msgbean.GetBean();
 
-            Message m = new Message();
+            agsXMPP.protocol.client.Message m = new agsXMPP.protocol.client.Message();
             m.Type = MessageType.groupchat;
             m.From = XmppConn.MyJID;
             m.To = new Jid(msg["to"].ToString());

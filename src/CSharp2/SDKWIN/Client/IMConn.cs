@@ -302,28 +302,28 @@ namespace dravaza.sdk.win.Client
                     else if (ns != null && ns.Equals("http://im.private-en.com/namespace/employee"))
                     {
                         //员工信息修改
-                        IMessageObject m = new Staff(msg);
+                        IMessageObject m = new dravaza.sdk.win.Message.Staff(msg);
                         m.exec();
                         return;
                     }
                     else if (ns != null && ns.Equals("http://im.private-en.com/namespace/dept"))
                     {
                         //部门信息修改
-                        IMessageObject m = new Dept(msg);
+                        IMessageObject m = new dravaza.sdk.win.Message.Dept(msg);
                         m.exec();
                         return;
                     }
                     else if (ns != null && ns.Equals("http://im.private-en.com/namespace/group"))
                     {
                         //群组信息修改
-                        IMessageObject m = new Group(msg);
+                        IMessageObject m = new dravaza.sdk.win.Message.Group(msg);
                         m.exec();
                         return;
                     }
                     else if (ns != null && ns.Equals("http://im.private-en.com/namespace/serviceaccount"))
                     {
                         //服务账户发送的消息
-                        IMessageObject m = new ServiceAccount(msg);
+                        IMessageObject m = new dravaza.sdk.win.Message.ServiceAccount(msg);
                         m.exec();
                         return;
                     }
@@ -374,28 +374,28 @@ namespace dravaza.sdk.win.Client
                 else if (ns != null && ns.Equals("http://im.private-en.com/namespace/employee"))
                 {
                     //员工信息修改
-                    IMessageObject m = new Staff(pres);
+                    IMessageObject m = new dravaza.sdk.win.Message.Staff(pres);
                     m.exec();
                     return;
                 }
                 else if (ns != null && ns.Equals("http://im.private-en.com/namespace/dept"))
                 {
                     //部门信息修改
-                    IMessageObject m = new Dept(pres);
+                    IMessageObject m = new dravaza.sdk.win.Message.Dept(pres);
                     m.exec();
                     return;
                 }
                 else if (ns != null && ns.Equals("http://im.private-en.com/namespace/group"))
                 {
                     //群组信息修改
-                    IMessageObject m = new Group(pres);
+                    IMessageObject m = new dravaza.sdk.win.Message.Group(pres);
                     m.exec();
                     return;
                 }
                 else if (ns != null && ns.Equals("http://im.private-en.com/namespace/serviceaccount"))
                 {
                     //服务账户发送的消息
-                    IMessageObject m = new ServiceAccount(pres);
+                    IMessageObject m = new dravaza.sdk.win.Message.ServiceAccount(pres);
                     m.exec();
                     return;
                 }

@@ -17,7 +17,7 @@ namespace dravaza.sdk.win.Bean
         private Hashtable bean = new Hashtable();
 
         #region 初始化
-        public MessageBean(Message msg)
+        public MessageBean(agsXMPP.protocol.client.Message msg)
         {
             if (msg.Type == MessageType.chat)
             {

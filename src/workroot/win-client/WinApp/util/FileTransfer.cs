@@ -5,6 +5,7 @@ using System.Net;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using File = System.IO.File;
 
 using agsXMPP;
 using agsXMPP.protocol.client;

@@ -1,0 +1,152 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using agsXMPP;
+using agsXMPP.Xml.Dom;
+using dravaza.sdk.win.Bean;
+using dravaza.sdk.win.Client;
+using dravaza.sdk.win.dbcache;
+using dravaza.sdk.win.DBCache;
+using dravaza.sdk.win.Log;
+using Xunit;
+
+namespace dravaza.sdk.win.Tests
+{
+    // Tests that use the SDK's singletons (IMApplication, IMSession, DbManager) share this collection so they never run at the same time.
+    [Collection("SDK")]
+    public class LocalCacheTests
+    {
+        const string Me = "me@d";
+        static readonly string BaseDir = Path.Combine(Path.GetTempPath(), "dravaza-tests");
+        readonly IMApplication app = IMApplication.Instance();
+
+        // what IMConn.login_pushserver does after a successful HTTP login
+        public LocalCacheTests()
+        {
+            Directory.CreateDirectory(BaseDir);
+            app.Register("appid", "appkey", BaseDir);
+            IMSession s = IMSession.Instance();
+            s.IMUser = Me;
+            s.UserInfo = new Hashtable { { "nick_name", "Me" } };
+            DbManager.getInstance(Me);
+            app.MDM = new MessageMode();
+            app.Cache = new ConfigMode();
+        }
+
+        static bool Wait(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(50);
+            return done();
+        }
+
+        DataTable Chat(string from)
+        {
+            return app.MDM.getMsg(new MessageBean("", from, Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, ""), 1, 50);
+        }
+
+        [Fact]
+        public void ConfigKeepsValuesInTheDatabase()
+        {
+            app.Cache.update("k", "it's");
+            app.Cache.update("k", "it's 2");
+            Assert.Equal("it's 2", app.Cache.get("k"));
+            Assert.Equal(1, DbManager.getInstance().Get_Num_By_SQL("select count(*) from locationconfig where ckey='k' and cvalue='it''s 2'"));
+            app.Cache.remove("k");
+            Assert.Equal("", app.Cache.get("k"));
+
+            new MediaCache(MediaCache.IMAGE_PHOTO).set("a@d", "http://x/p.jpg");
+            Assert.Equal("http://x/p.jpg", app.Cache.get("face.a@d.jpg"));
+        }
+
+        [Fact]
+        public void StaffRowIsInsertedThenUpdated()
+        {
+            StaffMode sm = new StaffMode();
+            StaffBean b = new StaffBean { Jid = "s1@d", Name = "Ann", DeptId = "d1" };
+            sm.update(b);
+            b.Name = "Anna";
+            sm.update(b);
+            DataTable t = sm.query(b);
+            Assert.Equal(1, t.Rows.Count);
+            Assert.Equal("Anna", t.Rows[0]["nickname"]);
+            Assert.True(t.Columns.Contains("duty"));
+            Assert.Equal(1, sm.queryDeptChild(b).Rows.Count);
+        }
+
+        [Fact]
+        public void WrittenMessageIsReadBackWithItsSession()
+        {
+            app.MDM.writeMsg(new MessageBean("m-read-back", "p1@d", Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, "hello"));
+            Assert.True(Wait(() => Chat("p1@d").Rows.Count == 1));
+            DataRow row = Chat("p1@d").Rows[0];
+            Assert.Equal("hello", row["content"]);
+            Assert.IsType<DateTime>(row["senderTime"]);
+            DataRow session = app.MDM.getRosterChatList().Select("sessionid='p1@d'")[0];
+            Assert.Equal(1, Convert.ToInt32(session["unreadcount"]));
+        }
+
+        [Fact]
+        public void SaveRecordOffStopsHistory()
+        {
+            app.Cache.update("config_saverecord", "0");
+            app.MDM.writeMsg(new MessageBean("m-not-saved", "p2@d", Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, "x"));
+            Thread.Sleep(300);
+            app.Cache.update("config_saverecord", "1");
+            Assert.Equal(0, Chat("p2@d").Rows.Count);
+        }
+
+        [Fact]
+        public void LogWriteAppendsTheXmlEntryUnderBaseDir()
+        {
+            new LogWrite("Debug", "info", "hello log");
+            DateTime now = DateTime.Now;
+            string file = BaseDir + "\\Logs\\Debug\\" + now.ToString("yyyyMM") + "\\" + now.ToString("yyyyMMdd") + ".log";
+            Assert.True(Wait(() => File.Exists(file) && File.ReadAllText(file).Contains("hello log")));
+            Assert.Contains("<LogInfo>", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void LoginInfoIsWrittenThenRead()
+        {
+            LoginInfo li = new LoginInfo();
+            li.WriteInfo(new List<string> { "u1", "remember" });
+            Assert.Equal("u1" + Environment.NewLine + "remember" + Environment.NewLine, li.ReadInfo());
+            File.Delete(BaseDir + "\\loginInfo.txt");
+            Assert.Equal("", new LoginInfo().ReadInfo());
+        }
+
+        static agsXMPP.protocol.client.Message Push(string json)
+        {
+            agsXMPP.protocol.client.Message m = new agsXMPP.protocol.client.Message();
+            m.From = new Jid("admin@d");
+            m.To = new Jid(Me);
+            m.Id = Guid.NewGuid().ToString("N");
+            // Element's constructor and Value setter are internal in stubs/agsXMPP
+            Element e = (Element)Activator.CreateInstance(typeof(Element), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { "business", "http://im.private-en.com/namespace/business" }, null);
+            typeof(Element).GetProperty("Value").SetValue(e, json);
+            m.AddChild(e);
+            return m;
+        }
+
+        [Fact]
+        public void KeywordRemovePushUpdatesTheCachedKeywords()
+        {
+            app.Cache.update("keywords", "foo,bar,baz");
+            new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"filterkey-remove\",\"data\":{\"words\":\"bar\"},\"id\":\"b1\"}")).exec();
+            Assert.Equal("foo,baz", app.Cache.get("keywords"));
+        }
+
+        [Fact]
+        public void MsgReadPushMarksTheMessageRead()
+        {
+            app.MDM.writeMsg(new MessageBean("m-to-read", Me, "p3@d", "", "", IMConst.IM_MESSAGE_TYPE.chat, "hi"));
+            Assert.True(Wait(() => Chat("p3@d").Rows.Count == 1));
+            new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"msg_read\",\"data\":{\"data\":[{\"msgId\":\"m-to-read\"}]},\"id\":\"b2\"}")).exec();
+            Assert.Equal(1, DbManager.getInstance().Get_Num_By_SQL("select isread from msg where msgid='m-to-read'"));
+        }
+    }
+}
