@@ -21,7 +21,7 @@ namespace dravaza.sdk.win.Tests
     public class LocalCacheTests
     {
         const string Me = "me@d";
-        static readonly string BaseDir = Path.Combine(Path.GetTempPath(), "dravaza-tests");
+        static readonly string BaseDir = Path.Combine(Path.GetTempPath(), "dravaza-tests-" + Guid.NewGuid().ToString("N"));
         readonly IMApplication app = IMApplication.Instance();
 
         // what IMConn.login_pushserver does after a successful HTTP login
@@ -148,5 +148,41 @@ namespace dravaza.sdk.win.Tests
             new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"msg_read\",\"data\":{\"data\":[{\"msgId\":\"m-to-read\"}]},\"id\":\"b2\"}")).exec();
             Assert.Equal(1, DbManager.getInstance().Get_Num_By_SQL("select isread from msg where msgid='m-to-read'"));
         }
+
+        [Fact]
+        public void ChatMessageIsStoredAndRaised()
+        {
+            agsXMPP.protocol.client.Message m = new agsXMPP.protocol.client.Message();
+            m.Type = agsXMPP.protocol.client.MessageType.chat;
+            m.From = new Jid("p4@d/Win");
+            m.To = new Jid(Me);
+            m.GenerateId();
+            m.Body = "hi there";
+            m.SendTime = new agsXMPP.protocol.extensions.sendtime.Sendtime("2026-01-02 03:04:05");
+            MessageBean got = null;
+            EventHandler h = (sender, e) => got = (MessageBean)((IMEventArgs)e).EventData;
+            app.IMMessageEvent += h;
+            try { new dravaza.sdk.win.Message.Chat(m).exec(); }
+            finally { app.IMMessageEvent -= h; }
+            Assert.Equal("hi there", got.GetContent());
+            Assert.Equal("2026-01-02 03:04:05", got.GetBean()["sendtime"]);
+            Assert.True(Wait(() => DbManager.getInstance().Get_Num_By_SQL("select count(*) from msg where msgid='" + m.Id + "'") == 1));
+        }
+
+        [Fact]
+        public void PushReachesAManagerOfTheMainAssembly()
+        {
+            app.LoadMainAssembly(typeof(PluginManager).Assembly);
+            new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"plugin-code\",\"data\":{\"a\":\"b\"},\"id\":\"b3\"}")).exec();
+            Hashtable content = (Hashtable)PluginManager.Got.GetBean()["content"];
+            Assert.Equal("b", ((Hashtable)content["data"])["a"]);
+        }
+    }
+
+    public class PluginManager : dravaza.sdk.win.Manager.IObjectManager
+    {
+        public static MessageBean Got;
+        public void Action(string actioncode, MessageBean msgdata) { Got = msgdata; }
+        public void RegisterAction() { dravaza.sdk.win.Message.BusinessAction.Register(new[] { "plugin-code" }, "PluginManager"); }
     }
 }
