@@ -44,7 +44,14 @@ namespace dravaza.sdk.win.Message
                 System.Reflection.Assembly main = IMApplication.Instance().MainAssembly;
                 if (t == null && main != null)
                     t = main.GetTypes().FirstOrDefault(c => c.Name == name && typeof(IObjectManager).IsAssignableFrom(c));
-                if (t != null) ((IObjectManager)Activator.CreateInstance(t)).Action(code, bean);
+                try
+                {
+                    if (t != null) ((IObjectManager)Activator.CreateInstance(t)).Action(code, bean);
+                }
+                catch (Exception e)
+                {
+                    new dravaza.sdk.win.Log.LogWrite(e);
+                }
             }
         }
 
