@@ -48,6 +48,7 @@ namespace ImServer
         const string SaslNs = "urn:ietf:params:xml:ns:xmpp-sasl", StanzaNs = "urn:ietf:params:xml:ns:xmpp-stanzas";
         TcpListener xmpp;
         readonly List<Client> clients = new List<Client>();   // bound connections
+        readonly List<Client> conns = new List<Client>();     // all open connections
         readonly Dictionary<string, Action<Client, IQ>> iqHandlers = new Dictionary<string, Action<Client, IQ>>();
 
         void StartXmpp()
@@ -63,7 +64,9 @@ namespace ImServer
                 {
                     TcpClient t;
                     try { t = xmpp.AcceptTcpClient(); } catch { return; }
-                    new Thread(() => Run(new Client(t))) { IsBackground = true, Name = "ImServer xmpp" }.Start();
+                    var c = new Client(t);
+                    lock (conns) conns.Add(c);
+                    new Thread(() => Run(c)) { IsBackground = true, Name = "ImServer xmpp" }.Start();
                 }
             }) { IsBackground = true, Name = "ImServer xmpp accept" }.Start();
         }
@@ -71,7 +74,7 @@ namespace ImServer
         void StopXmpp()
         {
             try { xmpp?.Stop(); } catch { }
-            foreach (var c in Online(null)) c.Tcp.Close();
+            lock (conns) foreach (var c in conns) c.Tcp.Close();
         }
 
         // the bound connections of a bare or full jid (all of them for null)
@@ -139,6 +142,7 @@ namespace ImServer
         void Drop(Client c)
         {
             bool bound;
+            lock (conns) conns.Remove(c);
             lock (clients) bound = clients.Remove(c);
             if (bound && c.Presence != null)
             {
