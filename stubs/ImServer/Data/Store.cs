@@ -42,7 +42,7 @@ namespace ImServer.Data
         [JsonProperty("friends")] public List<Friend> Friends = new List<Friend>();
     }
 
-    public class Store
+    public partial class Store
     {
         public readonly object Lock = new object();
         [JsonProperty("domain")] public string Domain;
