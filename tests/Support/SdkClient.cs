@@ -37,7 +37,7 @@ namespace dravaza.sdk.win.Tests
             Login = new Login();
             Watch(Login);
             Login.On(server, account, password);
-            return WaitFor("LoginOnEvent", null, 15000) ?? WaitFor("IMErrorEvent", null, 1);
+            return WaitFor("IMErrorEvent", null, 0) ?? WaitFor("LoginOnEvent", null, 15000);
         }
 
         public void SignOut() { Login.Out(); }
@@ -69,6 +69,9 @@ namespace dravaza.sdk.win.Tests
             catch (Exception ex) { json = ex.GetType().Name; }
             lock (events) { events.Add(name + " " + json); Monitor.PulseAll(events); }
         }
+
+        /// <summary>Forgets the events recorded so far.</summary>
+        public void Clear() { lock (events) events.Clear(); }
 
         /// <summary>The first recorded event of that name whose text contains the given part; null when none comes in time.</summary>
         public string WaitFor(string eventName, string contains = null, int timeoutMs = 10000)

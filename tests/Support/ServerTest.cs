@@ -20,7 +20,7 @@ namespace dravaza.sdk.win.Tests
             Http = "127.0.0.1:" + Server.HttpPort;
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
