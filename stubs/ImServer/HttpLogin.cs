@@ -14,7 +14,7 @@ namespace ImServer
             return new JObject
             {
                 ["returncode"] = "0000", ["msg"] = "", ["imserver"] = "127.0.0.1:" + XmppPort, ["jid"] = u.Jid, ["des"] = u.Des,
-                ["imupdateserver"] = "", ["info"] = Store.StaffCard(u)
+                ["imupdateserver"] = r.BaseUrl + "/update/check", ["info"] = Store.StaffCard(u)
             };
         }
 

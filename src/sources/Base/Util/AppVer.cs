@@ -15,7 +15,7 @@ namespace dravaza.sdk.win.util
     {
         public static Hashtable check_version(string parameter)
         { 
-            string url = IMSession.Instance().Server +ServiceInterface.check_version ;
+            string url = Util.GetFullUrl() +ServiceInterface.check_version ;
           
             Web web = new Web();
             string html = web.GetHttpResult(url, System.Text.Encoding.UTF8, true, parameter); 

@@ -1,0 +1,123 @@
+using System.Collections;
+using dravaza.sdk.win.Client;
+using dravaza.sdk.win.Manager;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace dravaza.sdk.win.Tests
+{
+    public class BusinessPushTests : ServerTest
+    {
+        public BusinessPushTests(ImServerFixture im) : base(im) { }
+
+        [Fact]
+        public void ServiceAccountMessagePushRaisesTheTextMessageEvent()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            Im.Server.PushBusiness("alice@im.dravaza.local", "news@im.dravaza.local", "mm-textmsg", new JObject { ["msgid"] = "9", ["content"] = "Canteen opens at 11" });
+            Assert.NotNull(alice.WaitFor("IMSAReceiveTextMsg", "\"From\":\"news@im.dravaza.local\""));
+        }
+
+        [Fact]
+        public void ServiceAccountsAreQueriedAndCached()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            var r = (Hashtable)alice.Run(a =>
+            {
+                var sa = new ServiceAccount();
+                var got = new Hashtable();
+                sa.Query(h => got["list"] = JsonConvert.SerializeObject(h["list"]));
+                got["hr"] = sa.GetInfo("hr@im.dravaza.local")["name"];
+                sa.QueryLastMessage("5", h => got["last"] = JsonConvert.SerializeObject(h["data"]));
+                got["maxid"] = IMApplication.Instance().Cache.get("serviceaccount_maxid");
+                got["app"] = IMApplication.Instance().AppInfo["appname"];
+                return got;
+            });
+            Assert.Contains("news@im.dravaza.local", (string)r["list"]);
+            Assert.Equal("HR Service", r["hr"]);
+            Assert.Contains("Holiday plan", (string)r["last"]);
+            Assert.Equal("2", r["maxid"]);
+            Assert.Equal("Test App", r["app"]);
+        }
+
+        [Fact]
+        public void BroadcastIsRaisedThenListed()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            Im.Server.Broadcast("bob@im.dravaza.local", "Office closed on Friday");
+            Assert.NotNull(alice.WaitFor("IMMessageEvent", "\"From\":\"bob@im.dravaza.local\""));
+            string list = null;
+            for (int i = 0; i < 50 && (list == null || !list.Contains("Friday")); i++)
+                list = (string)alice.Run(a =>
+                {
+                    string got = null;
+                    System.Threading.Thread.Sleep(100);
+                    new ServiceAccount().QuereyBroadcastMessage("1", h => got = JsonConvert.SerializeObject(h));
+                    return got;
+                });
+            Assert.Contains("Office closed on Friday", list);
+            Assert.Contains("Bob Li", list);
+        }
+
+        [Fact]
+        public void NoticeReplyIsListed()
+        {
+            SdkClient bob = SignIn("bob", "bob123");
+            string replies = (string)bob.Run(a =>
+            {
+                string got = null;
+                var n = new Notice();
+                n.Reply("1", "I will be there", null, h => { });
+                n.ReplyList("1", 0, h => got = JsonConvert.SerializeObject(h));
+                return got;
+            });
+            Assert.Contains("I will be there", replies);
+            Assert.Contains("bob@im.dravaza.local", replies);
+        }
+
+        // Nobody can subscribe to OnReceiveNotice of the Notice instance the push creates.
+        [Fact]
+        public void NoticeReceivedPushWithoutItsEventIsAnError()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            SdkClient carol = SignIn("carol", "carol123");
+            string receivers = (string)carol.Run(a =>
+            {
+                string got = null;
+                var n = new Notice();
+                n.Receivered("1", h => { });
+                n.ReceiveredList("1", h => got = JsonConvert.SerializeObject(h));
+                return got;
+            });
+            Assert.Contains("\"state\":\"1\"", receivers);   // carol
+            Assert.Contains("\"state\":\"0\"", receivers);   // bob
+            Assert.NotNull(alice.WaitFor("IMErrorEvent", "push-notice-receive的消息，但未实现OnReceiveNotice事件"));
+        }
+
+        [Fact]
+        public void KeywordsRefreshThenRemovePush()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            Assert.Equal("gamble,fraud,leak", alice.Run(a => new Keyword().Refresh()));
+            Im.Server.RemoveKeyword("fraud");
+            Assert.NotNull(alice.WaitFor("IMKeywordsChangeEvent", "\"gamble,leak\""));
+        }
+
+        [Fact]
+        public void ClientVersionIsChecked()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            var r = (Hashtable)alice.Run(a => new Hashtable
+            {
+                { "old", JsonConvert.SerializeObject(IMSession.Instance().CheckClientVersion("1.0.0")) },
+                { "new", JsonConvert.SerializeObject(IMSession.Instance().CheckClientVersion("2.1.0")) },
+                { "api", JsonConvert.SerializeObject(util.AppVer.check_version("ver=2.0")) }
+            });
+            Assert.Contains("\"version\":\"2.1.0\"", (string)r["old"]);
+            Assert.Contains("/client/elionpc-2.1.0.exe", (string)r["old"]);
+            Assert.Contains("\"data\":\"\"", (string)r["new"]);
+            Assert.Contains("\"version\":\"2.1.0\"", (string)r["api"]);
+        }
+    }
+}
