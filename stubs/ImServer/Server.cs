@@ -15,12 +15,16 @@ namespace ImServer
             HttpPort = httpPort; XmppPort = xmppPort; ProxyPort = proxyPort; UdpPort = udpPort;
             StartHttp();
             StartXmpp();
+            (proxy = new FileProxy()).Start(proxyPort);
+            (udp = new UdpFileServer()).Start(udpPort);
         }
 
         public void Stop()
         {
             StopHttp();
             StopXmpp();
+            proxy.Stop();
+            udp.Stop();
         }
     }
 }

@@ -390,10 +390,10 @@ namespace dravaza.sdk.win.util
 			ud.PkgData.IPRemote = new IPEndPoint(((ip==null || ip.Length==0)?System.Net.IPAddress.Parse("127.0.0.1"):ip[0]), Port);
 			stunTransactionId = transactionId;
 			externalQueryServer = ud.PkgData.IPRemote;
-			Send(ud);
-
 			ExternalPort = ListenPort;
 			ExternalIP = NetHelper.GetIP(Dns.GetHostName(), false)[0];			
+			Send(ud);
+
 
 			mreSTUN.WaitOne(10000, false);
 			InvaildPackge -= new ProcFuncHandle(UdpClient_InvaildPackge_STUN);
@@ -436,6 +436,8 @@ namespace dravaza.sdk.win.util
 			mreSTUN.Reset();
 			externalQueryServer = null;
 			AddProcFunc("21", OnProcFunc_21);
+			ExternalPort = ListenPort;
+			ExternalIP = NetHelper.GetIP(Dns.GetHostName(), false)[0];			
 			try
 			{
 				UDPData ud = new UDPData();
@@ -452,8 +454,6 @@ namespace dravaza.sdk.win.util
 				LogWrite lw = new LogWrite("Debug", "AppErr", e.Message, e.StackTrace);
 			}
 			
-			ExternalPort = ListenPort;
-			ExternalIP = NetHelper.GetIP(Dns.GetHostName(), false)[0];			
 
 			mreSTUN.WaitOne(10000, false);
 			DelProcFunc("21", OnProcFunc_21);

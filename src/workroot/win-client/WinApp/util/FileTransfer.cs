@@ -779,7 +779,7 @@ namespace dravaza.sdk.win.util
                 string server = Util.GetServerAddrAndPort(iqs);
                 if (!string.IsNullOrEmpty(server))
                 {
-                    UdpClient.RefreshExternalIPAndPort(server.Split(';')[0], Convert.ToInt16(server.Split(';')[1]));
+                    UdpClient.RefreshExternalIPAndPort(server.Split(';')[0], Convert.ToInt32(server.Split(';')[1]));
                 }
                 else
                 {
