@@ -34,14 +34,15 @@ namespace ImServer
 
         // A business push: <message from to id><business xmlns=.../business>{"code","data","noticeinfo"?,"id"}</business></message>
         // from is the sending user's jid or null (the server domain). Stored when the user is offline.
-        public bool PushBusiness(string to, string from, string code, JToken data, JToken noticeinfo = null, string id = null)
+        // ns: another push namespace (.../employee, .../dept, ...) names the element after its last part.
+        public bool PushBusiness(string to, string from, string code, JToken data, JToken noticeinfo = null, string id = null, string ns = BusinessNs)
         {
             var m = new Message();
             m.GenerateId();
             m.SetAttribute("from", from ?? Store.Domain);
             var content = new JObject { ["code"] = code, ["data"] = data, ["id"] = id ?? m.Id };
             if (noticeinfo != null) content["noticeinfo"] = noticeinfo;
-            m.AddChild(new Element("business", BusinessNs) { Value = content.ToString(Formatting.None) });
+            m.AddChild(new Element(ns.Substring(ns.LastIndexOf('/') + 1), ns) { Value = content.ToString(Formatting.None) });
             return Push(to, m);
         }
     }

@@ -91,5 +91,15 @@ namespace dravaza.sdk.win.Tests
 
         /// <summary>Runs SDK code in this client's AppDomain; the function must capture nothing and return something serializable.</summary>
         public object Run(Func<object[], object> f, params object[] args) { return f(args); }
+
+        /// <summary>Starts an SDK call that answers through a ResultCallback and returns the JSON of its result (null after 10 s).</summary>
+        public static string Call(Action<Manager.ResultCallback> call)
+        {
+            var done = new ManualResetEvent(false);
+            System.Collections.Hashtable result = null;
+            call(r => { result = r; done.Set(); });
+            done.WaitOne(10000);
+            return JsonConvert.SerializeObject(result);
+        }
     }
 }

@@ -301,6 +301,7 @@ namespace dravaza.sdk.win.Manager
 
         private void OnGetEmployee(object sender, agsXMPP.protocol.client.IQ iq, object func)
         {
+            imapp = IMApplication.Instance();
             try
             {
                 if (iq.Type == agsXMPP.protocol.client.IqType.result)
