@@ -81,7 +81,7 @@ namespace dravaza.sdk.win.Tests
         public void WrittenMessageIsReadBackWithItsSession()
         {
             app.MDM.writeMsg(new MessageBean("m-read-back", "p1@d", Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, "hello"));
-            Assert.True(Wait(() => Chat("p1@d").Rows.Count == 1));
+            Assert.True(Wait(() => app.MDM.getRosterChatList().Select("sessionid='p1@d'").Length == 1));
             DataRow row = Chat("p1@d").Rows[0];
             Assert.Equal("hello", row["content"]);
             Assert.IsType<DateTime>(row["senderTime"]);
