@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Threading;
 using dravaza.sdk.win.Bean;
 using dravaza.sdk.win.Client;
 using dravaza.sdk.win.Manager;
@@ -22,6 +24,16 @@ namespace dravaza.sdk.win.Tests
             }, groupid, text);
         }
 
+        // inside a client: starts op with a callback and returns the Hashtable it gets, as JSON
+        static string Await(Action<ResultCallback> op)
+        {
+            var done = new ManualResetEvent(false);
+            string res = null;
+            op(h => { res = JsonConvert.SerializeObject(h); done.Set(); });
+            done.WaitOne(10000);
+            return res;
+        }
+
         [Fact]
         public void GroupChatReachesTheOtherMembersAndIsKeptForOfflineOnes()
         {
@@ -29,9 +41,45 @@ namespace dravaza.sdk.win.Tests
             string id = SendToGroup(alice, "1001", "hello Project X");
             Assert.NotEmpty(id);
             Assert.Contains("\"From\":\"alice@im.dravaza.local\",\"To\":\"1001\"", bob.WaitFor("IMMessageEvent", id));
-            Assert.Contains("hello Project X", (string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().GetGroupMessageList("1001"))));
             SdkClient carol = SignIn("carol", "carol123");
             Assert.NotNull(carol.WaitFor("IMMessageEvent", id));
+            string history = "";
+            for (int i = 0; i < 50 && !history.Contains("hello Project X"); i++, Thread.Sleep(100))   // the SDK stores messages on a thread of its own
+                history = (string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().GetGroupMessageList("1001")));
+            Assert.Contains("\"from\":\"alice@im.dravaza.local\"", history);
+        }
+    
+        [Fact]
+        public void NewGroupReachesItsMemberWhoSeesItInQuery()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            Assert.Contains("\"returncode\":\"0000\"", (string)alice.Run(a => Await(cb => new Group().New("Launch", new[] { "bob@im.dravaza.local" }, cb))));
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_Join", "\"GroupName\":\"Launch\""));
+            Assert.Contains("\"GroupName\":\"Launch\",\"GroupPost\":\"\",\"GroupRole\":\"member\"", (string)bob.Run(a => Await(cb => new Group().Query(cb))));
+        }
+
+        [Fact]
+        public void UpdateAndMemberChangesReachTheOtherMember()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            alice.Run(a => Await(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Project Y" }, cb)));
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_Update"));
+            Assert.Equal("Project Y", bob.Run(a => ((GroupBean)new Group().GetInfo("1001")["data"]).GroupName));
+            alice.Run(a => Await(cb => new Group().Invite("1001", "dave@im.dravaza.local", cb)));
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_Member_Join", "\"EmployeeId\":\"dave@im.dravaza.local\""));
+            alice.Run(a => Await(cb => new Group().removeMemeber("1001", "dave@im.dravaza.local", cb)));
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_Member_Exit", "\"EmployeeId\":\"dave@im.dravaza.local\""));
+            SdkClient dave = SignIn("dave", "dave123");
+            Assert.NotNull(dave.WaitFor("IMGroupEvent_ForceExit", "\"GroupId\":\"1001\""));
+        }
+
+        [Fact]
+        public void OnlyTheCreatorMayUpdateTheGroup()
+        {
+            SdkClient bob = SignIn("bob", "bob123");
+            var r = JsonConvert.DeserializeObject<Hashtable>((string)bob.Run(a => Await(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Bob's" }, cb))));
+            Assert.Equal("9999", r["returncode"]);
+            Assert.Equal("Forbidden", r["msg"]);
         }
     }
 }
