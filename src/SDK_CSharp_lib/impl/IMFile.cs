@@ -352,7 +352,7 @@ namespace dravaza.sdk.win
                 img.Dispose();
             }
             string foldername = Path.GetExtension(path).Equals("") ? Path.GetFileName(path) : FileHelper.Instance.GetZipFolderName(path);
-            string zippath = Path.GetDirectoryName(path) + "\\" + foldername;
+            string zippath = Path.Combine(Path.GetDirectoryName(path), foldername);
             Hashtable HsMessage = new Hashtable();
             HsMessage.Add("datatype", "file");
             HsMessage.Add("summary", "文件夹:" + foldername);
