@@ -1,8 +1,6 @@
-// Part of the stand-in for the company's IM server: the cloud disk's HTTP API and its file downloads (http.md 4.6, 5).
-using System.Collections.Generic;
+// Part of the stand-in for the company's IM server: the cloud disk's HTTP API (http.md 4.6) and checkfilechunk.
 using System.IO;
 using System.Linq;
-using System.Text;
 using ImServer.Data;
 using Newtonsoft.Json.Linq;
 
@@ -24,78 +22,90 @@ namespace ImServer
         {
             var d = Store.FindCloudDir((string)r.Params["dir"]);
             if (d == null || !CanSee(d, r.User)) return Err("no such dir");
-            lock (Store.Lock) return Ok(new JArray(LiveFiles(d.Id).Select(FileJson)));
+            return Ok(new JArray(Store.CloudFiles(d.Id).Select(f => new JObject
+            {
+                ["file_id"] = f.Id, ["file_name"] = f.Name, ["file_ext"] = Path.GetExtension(f.Name).TrimStart('.'), ["up_by_staff"] = f.Owner?.Account ?? "",
+                ["ownername"] = f.Owner?.NickName ?? "", ["dir"] = f.To, ["filesize"] = f.Bytes.Length, ["up_date"] = f.Date.ToString("yyyy-MM-dd HH:mm:ss")
+            })));
         }
 
         [Http("CloudDisk.getFileOpts")]
         object CloudFileOpts(Req r)
         {
-            var f = SeenFile(r, out var err);
-            if (f == null) return err;
+            var f = SeenCloudFile(r, (string)r.Params["fileid"]);
+            if (f == null) return Err("no such file");
             var who = string.IsNullOrEmpty((string)r.Params["staff"]) ? r.User : Store.FindUser((string)r.Params["staff"]);
-            lock (Store.Lock) return Ok(new JArray(f.Opts.Where(o => Store.FindUser((string)o["staff"]) == who)));
+            lock (Store.Lock) return Ok(new JArray(Store.CloudInfo(f.Id).Opts.Where(o => Store.FindUser((string)o["staff"]) == who)));
         }
 
         [Http("CloudDisk.setFileOpts")]
         object CloudSetFileOpts(Req r)
         {
-            var f = SeenFile(r, out var err);
-            if (f == null) return err;
-            lock (Store.Lock) f.Opts = ((JArray)r.Params["opts"] ?? new JArray()).Cast<JObject>().ToList();
+            var f = SeenCloudFile(r, (string)r.Params["fileid"]);
+            if (f == null) return Err("no such file");
+            lock (Store.Lock) Store.CloudInfo(f.Id).Opts = ((JArray)r.Params["opts"] ?? new JArray()).Cast<JObject>().ToList();
             return Ok();
         }
 
         [Http("CloudDisk.getLastFileIdByHistroyId")]
         object CloudLastFileId(Req r)
         {
-            var f = SeenFile(r, out var err);
-            if (f == null) return err;
-            lock (Store.Lock) while (f.Next != null) f = Store.FindCloudFile(f.Next);
-            return Ok(f.Id);
+            var f = SeenCloudFile(r, (string)r.Params["fileid"]);
+            if (f == null) return Err("no such file");
+            string id = f.Id;
+            while (Store.CloudInfo(id).Next != null) id = Store.CloudInfo(id).Next;
+            return Ok(id);
         }
 
         [Http("CloudDisk.publishFile")]
         object CloudPublishFile(Req r)
         {
-            var f = SeenFile(r, out var err);
-            if (f == null) return err;
-            f.Publish = (string)r.Params["publishfileid"];
-            return Ok(new JObject { ["fileid"] = f.Id, ["publishfileid"] = f.Publish });
+            var f = SeenCloudFile(r, (string)r.Params["fileid"]);
+            if (f == null) return Err("no such file");
+            Store.CloudInfo(f.Id).Publish = (string)r.Params["publishfileid"];
+            return Ok(new JObject { ["fileid"] = f.Id, ["publishfileid"] = Store.CloudInfo(f.Id).Publish });
         }
 
-        // /upload/clouddisk/<owner>/<dir>/<fileid>
-        [Http("/upload/clouddisk/")]
-        object CloudDownload(Req r)
+        // /api/send/file with type clouddisk: a new file in dir `to`, or with `fileid` a new version of that file (in its dir)
+        object CloudUpload(Req r, StoredFile f)
         {
-            var p = r.Path.Split('/');
-            var f = Store.FindCloudFile(p[p.Length - 1]);
-            var d = f == null ? null : Store.FindCloudDir(f.Dir);
-            if (d == null || d.Id != p[p.Length - 2] || !CanSee(d, r.User)) return Err("no such file");
-            return CloudBytes(f);
+            var old = SeenCloudFile(r, r["fileid"]);
+            if (old != null)
+            {
+                f.Form["to"] = old.To;
+                Store.CloudInfo(old.Id).Next = f.Id;
+            }
+            var d = Store.FindCloudDir(f.To);
+            return d == null || !CanSee(d, r.User) ? Err("no such dir") : null;
         }
 
-        CloudFile SeenFile(Req r, out object err)
+        // Api.checkfilechunk: how many chunks of the named file the server holds (the caller's last upload of it)
+        [Http("Api.checkfilechunk")]
+        object CheckFileChunk(Req r)
         {
-            var f = Store.FindCloudFile((string)r.Params["fileid"]);
-            var d = f == null ? null : Store.FindCloudDir(f.Dir);
-            err = d == null || !CanSee(d, r.User) ? Err("no such file") : null;
-            return err == null ? f : null;
+            const int Chunk = 1 << 20;
+            string name = r["filename"] ?? "";
+            var f = Store.LastUpload(r.User, name.Substring(name.LastIndexOfAny(new[] { '/', '\\' }) + 1));
+            return f == null ? Err("no such file") : Ok((f.Bytes.Length + Chunk - 1) / Chunk);
+        }
+
+        StoredFile SeenCloudFile(Req r, string id)
+        {
+            var f = Store.FindCloudFile(id);
+            var d = f == null ? null : Store.FindCloudDir(f.To);
+            return d != null && CanSee(d, r.User) ? f : null;
         }
 
         static bool CanSee(CloudDir d, User u) { return u != null && (d.DirType != "private" || d.Owner == u.Account); }
 
-        IEnumerable<CloudFile> LiveFiles(string dir) { return Store.CloudFiles.Where(f => f.Dir == dir && f.Next == null); }
-
-        byte[] CloudBytes(CloudFile f) { return Encoding.UTF8.GetBytes(f.Text ?? ""); }
-
         JObject DirJson(CloudDir d)
         {
-            var files = LiveFiles(d.Id).ToList();
+            var files = Store.CloudFiles(d.Id);
             return new JObject
             {
                 ["id"] = d.Id, ["name"] = d.Name, ["parentid"] = d.ParentId, ["owner"] = d.Owner ?? "",
                 ["ownername"] = Store.FindUser(d.Owner)?.NickName ?? "", ["dirtype"] = d.DirType, ["fullpath"] = FullPath(d),
-                ["usedsize"] = files.Sum(f => (long)CloudBytes(f).Length), ["createdate"] = d.CreateDate ?? "", ["remark"] = d.Remark ?? "",
+                ["usedsize"] = files.Sum(f => (long)f.Bytes.Length), ["createdate"] = d.CreateDate ?? "", ["remark"] = d.Remark ?? "",
                 ["childCount"] = Store.CloudDirs.Count(c => c.ParentId == d.Id) + files.Count
             };
         }
@@ -104,15 +114,6 @@ namespace ImServer
         {
             var parent = Store.FindCloudDir(d.ParentId);
             return (parent == null ? "" : FullPath(parent)) + "/" + d.Name;
-        }
-
-        JObject FileJson(CloudFile f)
-        {
-            return new JObject
-            {
-                ["file_id"] = f.Id, ["file_name"] = f.Name, ["file_ext"] = Path.GetExtension(f.Name).TrimStart('.'), ["up_by_staff"] = f.Owner,
-                ["ownername"] = Store.FindUser(f.Owner)?.NickName ?? "", ["dir"] = f.Dir, ["filesize"] = CloudBytes(f).Length, ["up_date"] = f.Date ?? ""
-            };
         }
     }
 }
