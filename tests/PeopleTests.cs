@@ -68,6 +68,20 @@ namespace dravaza.sdk.win.Tests
         }
 
         [Fact]
+        public void SetPhotoGivesTheNextCardADownloadablePhoto()
+        {
+            SdkClient dave = SignIn("dave", "dave123"), alice = SignIn("alice", "alice123");
+            string path = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllBytes(path, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
+            Assert.Equal("0000", (string)dave.Run(a => new Staff().SetPhoto((string)a[0])["returncode"], path));
+            Assert.NotNull(dave.WaitFor("IMStaffEvent_ModifyStaff"));
+            string url = (string)alice.Run(a => new Staff().GetUserPhotoUrl("dave@im.dravaza.local"));
+            Assert.NotNull(alice.WaitFor("IMMediaChangeEvent", url));
+            Assert.Contains(url, (string)dave.Run(a => JsonConvert.SerializeObject(new Staff().GetInfo("dave@im.dravaza.local"))));
+            Assert.Equal(System.IO.File.ReadAllBytes(path), new System.Net.WebClient().DownloadData(url));
+        }
+
+        [Fact]
         public void ModifyWithNothingIsRefused()
         {
             SdkClient alice = SignIn("alice", "alice123");
@@ -77,12 +91,12 @@ namespace dravaza.sdk.win.Tests
         [Fact]
         public void ModifyPasswordNeedsTheOldOneThenSignsInWithTheNewOne()
         {
-            SdkClient dave = SignIn("dave", "dave123");
-            Assert.Equal("9999", (string)dave.Run(a => new Staff().ModifyPassword("wrong", "dave456")["returncode"]));
-            Assert.Equal("0000", (string)dave.Run(a => new Staff().ModifyPassword("dave123", "dave456")["returncode"]));
-            Assert.NotNull(dave.WaitFor("IMStaffEvent_ChangePassword"));
-            Assert.StartsWith("IMErrorEvent", NewClient("dave-old").SignIn(Im.Http, "dave", "dave123"));
-            SignIn("dave", "dave456");
+            SdkClient carol = SignIn("carol", "carol123");
+            Assert.Equal("9999", (string)carol.Run(a => new Staff().ModifyPassword("wrong", "carol456")["returncode"]));
+            Assert.Equal("0000", (string)carol.Run(a => new Staff().ModifyPassword("carol123", "carol456")["returncode"]));
+            Assert.NotNull(carol.WaitFor("IMStaffEvent_ChangePassword"));
+            Assert.StartsWith("IMErrorEvent", NewClient("carol-old").SignIn(Im.Http, "carol", "carol123"));
+            SignIn("carol", "carol456");
         }
     }
 

@@ -48,13 +48,13 @@ namespace ImServer
             return u == null ? Err("No such staff") : Ok(Store.DeptPath(u.DeptId));
         }
 
-        // type=STAFF&id=<jid>: the staff's photo URL ("" when none)
+        // type=STAFF&id=<jid>: the staff's photo URL (absolute; "" when none)
         [Http("Api.getLogo")]
         object GetLogo(Req r)
         {
             var u = r["type"] == "STAFF" ? Store.FindUser(r["id"]) : null;
             if (u == null) return Err("No such staff");
-            return Ok(string.IsNullOrEmpty(u.Photo) ? "" : r.BaseUrl + u.Photo);
+            return Ok(u.Photo ?? "");
         }
 
         // &staff=<own jid>, attr=<json of staff card attributes>; the user's friends and own connections get staff-changeinfo
@@ -70,6 +70,19 @@ namespace ImServer
             attr["jid"] = u.Jid;
             StaffChanged(u, attr);
             return Ok(Store.StaffCard(u));
+        }
+
+        // multipart: photofile and staff=<login_account>; the photo gets a /getfile/ URL, told as staff-changeinfo
+        [Http("ApiHR.staff_photoChange")]
+        object StaffPhotoChange(Req r)
+        {
+            var f = SaveUpload(r);
+            var u = Store.FindUser(r["staff"]);
+            if (u == null || u != r.User) return Err("Not signed in as " + r["staff"]);
+            if (f == null || f.Bytes.Length == 0) return Err("No photo");
+            lock (Store.Lock) u.Photo = r.BaseUrl + "/getfile/" + f.Id;
+            StaffChanged(u, new JObject { ["jid"] = u.Jid, ["photo_path"] = u.Photo });
+            return Ok(new JObject { ["photo_path"] = u.Photo });
         }
 
         void StaffChanged(User u, JObject data)
