@@ -48,15 +48,6 @@ namespace ImServer
             return u == null ? Err("No such staff") : Ok(Store.DeptPath(u.DeptId));
         }
 
-        // type=STAFF&id=<jid>: the staff's photo URL (absolute; "" when none)
-        [Http("Api.getLogo")]
-        object GetLogo(Req r)
-        {
-            var u = r["type"] == "STAFF" ? Store.FindUser(r["id"]) : null;
-            if (u == null) return Err("No such staff");
-            return Ok(u.Photo ?? "");
-        }
-
         // &staff=<own jid>, attr=<json of staff card attributes>; the user's friends and own connections get staff-changeinfo
         [Http("ApiHR.staff_modify")]
         object StaffModify(Req r)
