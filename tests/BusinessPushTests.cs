@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 using dravaza.sdk.win.Client;
 using dravaza.sdk.win.Manager;
 using Newtonsoft.Json;
@@ -15,8 +16,29 @@ namespace dravaza.sdk.win.Tests
         public void ServiceAccountMessagePushRaisesTheTextMessageEvent()
         {
             SdkClient alice = SignIn("alice", "alice123");
-            Im.Server.PushBusiness("alice@im.dravaza.local", "news@im.dravaza.local", "mm-textmsg", new JObject { ["msgid"] = "9", ["content"] = "Canteen opens at 11" });
+            Im.Server.PostServiceMessage("news@im.dravaza.local", "textmsg", new JObject { ["content"] = "Canteen opens at 11" });
             Assert.NotNull(alice.WaitFor("IMSAReceiveTextMsg", "\"From\":\"news@im.dravaza.local\""));
+        }
+
+        static int StoredFrom(SdkClient c, string jid)
+        {
+            return (int)c.Run(a => dbcache.DbManager.getInstance().Get_Num_By_SQL("select count(*) from msg where msgtype='serviceaccount' and account='" + a[0] + "'"), jid);
+        }
+
+        // microaccount_delete removes that account's messages only
+        [Fact]
+        public void ServiceAccountDeletePushRemovesItsMessagesOnly()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            alice.Run(a => { new ServiceAccount().Query(h => { }); return null; });
+            Im.Server.PostServiceMessage("news@im.dravaza.local", "textmsg", new JObject { ["content"] = "News" });
+            Im.Server.PostServiceMessage("hr@im.dravaza.local", "picturemsg", new JObject { ["picurl"] = "" });
+            Assert.NotNull(alice.WaitFor("IMSAReceivePictureMsg"));
+            for (int i = 0; i < 50 && StoredFrom(alice, "hr@im.dravaza.local") == 0; i++) System.Threading.Thread.Sleep(100);
+            Im.Server.PushBusiness("alice@im.dravaza.local", null, "microaccount_delete", new JObject { ["microaccount"] = "hr@im.dravaza.local" });
+            Assert.NotNull(alice.WaitFor("IMSADeleteMessage"));
+            Assert.Equal(0, StoredFrom(alice, "hr@im.dravaza.local"));
+            Assert.Equal(1, StoredFrom(alice, "news@im.dravaza.local"));
         }
 
         [Fact]
@@ -29,7 +51,7 @@ namespace dravaza.sdk.win.Tests
                 var got = new Hashtable();
                 sa.Query(h => got["list"] = JsonConvert.SerializeObject(h["list"]));
                 got["hr"] = sa.GetInfo("hr@im.dravaza.local")["name"];
-                sa.QueryLastMessage("5", h => got["last"] = JsonConvert.SerializeObject(h["data"]));
+                sa.QueryLastMessage("10", h => got["last"] = JsonConvert.SerializeObject(h["data"]));
                 got["maxid"] = IMApplication.Instance().Cache.get("serviceaccount_maxid");
                 got["app"] = IMApplication.Instance().AppInfo["appname"];
                 return got;
@@ -37,7 +59,7 @@ namespace dravaza.sdk.win.Tests
             Assert.Contains("news@im.dravaza.local", (string)r["list"]);
             Assert.Equal("HR Service", r["hr"]);
             Assert.Contains("Holiday plan", (string)r["last"]);
-            Assert.Equal("2", r["maxid"]);
+            Assert.Equal(Im.Server.Store.SaMessages.Max(m => (int)m["msgid"]).ToString(), r["maxid"]);
             Assert.Equal("Test App", r["app"]);
         }
 

@@ -564,7 +564,7 @@ namespace dravaza.sdk.win.Manager
                     //内存中删除
                     _imapp.Cache.remove("serviceaccount_" + jid);
                     //历史消息中删除
-                    MessageBean msgbean = new MessageBean("", jid, "", "", "", IM_MESSAGE_TYPE.serviceaccount, "");
+                    MessageBean msgbean = new MessageBean("", "", jid, "", "", IM_MESSAGE_TYPE.serviceaccount, "");
                     _imapp.MDM.delete(msgbean);
                 }
                 else

@@ -29,6 +29,22 @@ namespace ImServer
             lock (Store.Lock) return Store.SaMessages.Where(m => jids.Contains((string)m["microaccount"])).OrderByDescending(m => (int)m["msgid"]).ToList();
         }
 
+        // A service account posts a message (type textmsg, picturemsg or textpicturemsg; item: title, content, picurl…):
+        // kept as {msgid, microaccount, type, data:{headitem:item}}, and pushed to its followers as mm-<type>.
+        public void PostServiceMessage(string microaccount, string type, JObject item)
+        {
+            JObject m, sa;
+            lock (Store.Lock)
+            {
+                sa = Store.ServiceAccounts.First(s => (string)s["jid"] == microaccount);
+                int id = Store.SaMessages.Max(x => (int)x["msgid"]) + 1;
+                item["msgid"] = id.ToString();
+                m = new JObject { ["msgid"] = id, ["microaccount"] = microaccount, ["type"] = type, ["data"] = new JObject { ["headitem"] = item } };
+                Store.SaMessages.Add(m);
+            }
+            foreach (var f in sa["followers"]) PushBusiness((string)f, microaccount, "mm-" + type, m, null, null, "http://im.private-en.com/namespace/serviceaccount");
+        }
+
         [Http("ApiServiceAcc.getattenmicroaccount")]
         object AttendedServiceAccounts(Req r)
         {
