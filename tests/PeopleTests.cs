@@ -35,6 +35,25 @@ namespace dravaza.sdk.win.Tests
         }
 
         [Fact]
+        public void SubscribingToADeptShowsItsOnlineStaff()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            SignIn("dave", "dave123");
+            Assert.Null(alice.WaitFor("IMStatusChangeEvent", "dave@", 500));
+            alice.Run(a => { new Dept().SubscribeState("102"); return null; });
+            Assert.NotNull(alice.WaitFor("IMStatusChangeEvent", "dave@"));
+        }
+
+        [Fact]
+        public void NewStaffPushFetchesTheirCard()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            Im.Server.PushBusiness("alice@im.dravaza.local", null, "newstaff", new JArray(new JObject { ["account"] = "dave" }), ns: ImServer.Server.EmployeeNs);
+            Assert.NotNull(alice.WaitFor("IMStaffEvent_NewStaff"));
+            Assert.NotNull(alice.Run(a => { for (int i = 0; i < 100 && IMApplication.Instance().Cache.get("staff_dave") == null; i++) System.Threading.Thread.Sleep(50); return IMApplication.Instance().Cache.get("staff_dave"); }));
+        }
+
+        [Fact]
         public void StaffOfADeptSearchPageAndCardWithTheMobileMasked()
         {
             SdkClient alice = SignIn("alice", "alice123");
@@ -114,6 +133,8 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(alice.WaitFor("IMRosterEvent_Agree", "dave@im.dravaza.local"));
             Assert.NotNull(dave.WaitFor("IMRosterEvent", "alice@im.dravaza.local"));
             Assert.Contains("dave@im.dravaza.local", (string)alice.Run(a => SdkClient.Call(cb => new Roster().Refresh(cb))));
+            Assert.Contains("0000", (string)alice.Run(a => SdkClient.Call(cb => new Roster().FriendDelete(new agsXMPP.Jid("dave@im.dravaza.local"), cb))));
+            Assert.NotNull(dave.WaitFor("IMRosterEvent_Remove", "alice@im.dravaza.local"));
         }
 
         [Fact]
