@@ -1,10 +1,13 @@
 using System;
+using System.Linq;
 using System.Collections;
+using System.IO;
 using System.Threading;
 using dravaza.sdk.win.Bean;
 using dravaza.sdk.win.Client;
 using dravaza.sdk.win.Manager;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace dravaza.sdk.win.Tests
@@ -80,6 +83,34 @@ namespace dravaza.sdk.win.Tests
             var r = JsonConvert.DeserializeObject<Hashtable>((string)bob.Run(a => Await(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Bob's" }, cb))));
             Assert.Equal("9999", r["returncode"]);
             Assert.Equal("Forbidden", r["msg"]);
+        }
+    
+        [Fact]
+        public void FileSentToTheGroupIsSharedDownloadedAndDeletedByItsSender()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            string path = Path.Combine(Path.GetTempPath(), "notes-" + Guid.NewGuid().ToString("N") + ".txt"), dest = path + ".down";
+            File.WriteAllText(path, "shared notes");
+            string id = SendToGroup(alice, "1001", "{file://" + path + "}");
+            Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
+            var list = JObject.Parse((string)bob.Run(a => Await(cb => new Group().GetShareFileList("1001", 0, cb))));
+            var file = (JObject)list["data"].Single(f => (string)f["filename"] == Path.GetFileName(path));
+            Assert.Equal("alice@im.dravaza.local", (string)file["addstaff"]);
+            Assert.Equal("0", (string)file["selfsend"]);
+
+            bob.Run(a =>
+            {
+                var g = new Group();
+                SdkClient.Current.Watch(g);
+                g.DownloadShareFile((string)a[0], "notes.txt", (string)a[1]);
+                return null;
+            }, (string)file["fileid"], dest);
+            Assert.NotNull(bob.WaitFor("OnShareFileDownloadCompleted"));
+            Assert.Equal("shared notes", File.ReadAllText(dest));
+
+            Assert.Contains("\"9999\"", (string)bob.Run(a => Await(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
+            Assert.Contains("\"0000\"", (string)alice.Run(a => Await(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
+            Assert.DoesNotContain(Path.GetFileName(path), (string)bob.Run(a => Await(cb => new Group().GetShareFileList("1001", 0, cb))));
         }
     }
 }
