@@ -112,5 +112,14 @@ namespace dravaza.sdk.win.Tests
             Assert.Contains("\"0000\"", (string)alice.Run(a => Await(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
             Assert.DoesNotContain(Path.GetFileName(path), (string)bob.Run(a => Await(cb => new Group().GetShareFileList("1001", 0, cb))));
         }
+    
+        [Fact]
+        public void SubscribingToAGroupShowsItsMembersStates()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), dave = SignIn("dave", "dave123");
+            Assert.Null(dave.WaitFor("IMStatusChangeEvent", "alice@", 500));
+            dave.Run(a => { new Group().SubscribeState("1001"); return null; });
+            Assert.NotNull(dave.WaitFor("IMStatusChangeEvent", "alice@"));
+        }
     }
 }

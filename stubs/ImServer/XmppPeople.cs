@@ -52,7 +52,7 @@ namespace ImServer
             Reply(c, iq, r);
         }
 
-        // <subscribe xmlns=.../state><item rid rtype=0 (dept) | 2 (staff) action/></subscribe>: the presences of the online ones
+        // <subscribe xmlns=.../state><item rid rtype=0 (dept) | 1 (group) | 2 (staff) action/></subscribe>: the presences of the online ones
         [Iq("subscribe", Private + "state")]
         void SubscribeState(Client c, IQ iq)
         {
@@ -60,7 +60,8 @@ namespace ImServer
             foreach (Element item in iq.FirstChild.SelectElements("item"))
             {
                 string rid = item.GetAttribute("rid"), rtype = item.GetAttribute("rtype");
-                var users = rtype == "0" ? Store.DeptUsers(rid) : rtype == "2" ? new List<User> { Store.FindUser(rid) } : new List<User>();
+                var users = rtype == "0" ? Store.DeptUsers(rid) : rtype == "1" ? Store.GroupMembers(rid).Select(Store.FindUser).ToList()
+                    : rtype == "2" ? new List<User> { Store.FindUser(rid) } : new List<User>();
                 ShowPresences(c, users.Where(u => u != null && u != c.User));
             }
         }
