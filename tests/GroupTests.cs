@@ -121,5 +121,23 @@ namespace dravaza.sdk.win.Tests
             dave.Run(a => { new Group().SubscribeState("1001"); return null; });
             Assert.NotNull(dave.WaitFor("IMStatusChangeEvent", "alice@"));
         }
+    
+        [Fact]
+        public void MemberQuitsThenTheCreatorDissolvesTheGroup()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            alice.Run(a => Await(cb => new Group().New("Short-lived", "bob@im.dravaza.local", cb)));
+            string gid = System.Text.RegularExpressions.Regex.Match(bob.WaitFor("IMGroupEvent_Join", "Short-lived"), "\"GroupId\":\"(\\d+)\"").Groups[1].Value;
+            string members = (string)bob.Run(a => Await(cb => new Group().GetMembers((string)a[0], cb)), gid);
+            Assert.Contains("\"EmployeeId\":\"alice@im.dravaza.local\"", members);
+            Assert.Contains("\"EmployeeId\":\"bob@im.dravaza.local\"", members);
+
+            bob.Run(a => Await(cb => new Group().Quit((string)a[0], cb)), gid);
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_Exit", "\"State\":\"exitgroup\""));
+            Assert.NotNull(alice.WaitFor("IMGroupEvent_Member_Exit", "\"EmployeeId\":\"bob@im.dravaza.local\""));
+            alice.Run(a => Await(cb => new Group().Remove((string)a[0], cb)), gid);
+            Assert.NotNull(alice.WaitFor("IMGroupEvent_Exit", "\"State\":\"deletegroup\""));
+            Assert.DoesNotContain("Short-lived", (string)alice.Run(a => Await(cb => new Group().Refresh(cb))));
+        }
     }
 }
