@@ -237,6 +237,7 @@ namespace ImServer
             var to = m.To;
             if (to == null || Store.FindUser(to.Bare) == null) return;
             m.From = c.Jid;
+            OnChat(c, m);
             Push(to.ToString(), m);
         }
 

@@ -254,7 +254,7 @@ namespace dravaza.sdk.win.dbcache
             else
             {
                 sql = "update chat_session set account='" + parseSQL(from) + "',chatto='" + parseSQL(to) + "',content='" + content + "',sendedate='"
-                    + sendedate + "',sendertime='" + sendertime + "',msgid='" + parseSQL(beaninfo["id"].ToString()) + "',unreadcount=" + iu + ",isatme=isatme+" + at + " where sessionid='" + parseSQL(id2) + "'";
+                    + sendedate + "',sendertime='" + sendertime + "',msgid='" + parseSQL(beaninfo["id"].ToString()) + "',unreadcount=" + (iu == 0 ? "0" : "unreadcount+1") + ",isatme=isatme+" + at + " where sessionid='" + parseSQL(id2) + "'";
 
             }
             msgDB.ExecSQL(sql);
@@ -482,7 +482,7 @@ namespace dravaza.sdk.win.dbcache
                 if (!cont.Equals(""))
                 {
                     if (cont.IndexOf("%") > -1)
-                        sql += " and charindex('" + parseSQL(cont) + "',purenews)>0";
+                        sql += " and instr(purenews,'" + parseSQL(cont) + "')>0";
                     else
                         sql += " and content like '%" + parseSQL(cont) + "%'";
                 }
@@ -551,7 +551,7 @@ namespace dravaza.sdk.win.dbcache
             string id = Util.ObjectToString(condition.Id);
             string sql = "select id from msg where msgid='" + parseSQL(id) + "'";
             int initPageno = msgDB.Get_Num_By_SQL(sql);
-            if (initPageno == -1) return null;
+            if (initPageno <= 0) return null;
 
             string condition2 = " 1=1 ";
             string type = condition.GetMessageType();
@@ -740,7 +740,7 @@ namespace dravaza.sdk.win.dbcache
             if (!cont.Equals(""))
             {
                 if (cont.IndexOf("%") > -1)
-                    sql += " and charindex('" + parseSQL(cont) + "',purenews)>0";
+                    sql += " and instr(purenews,'" + parseSQL(cont) + "')>0";
                 else
                     sql += " and content like '%" + parseSQL(cont) + "%'";
             }

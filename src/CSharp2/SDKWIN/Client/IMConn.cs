@@ -275,7 +275,7 @@ namespace dravaza.sdk.win.Client
             {
                 string t = msg.GetAttribute("type");
                 if (msg.FirstChild.TagName.Equals("groupchat")
-                    || msg.FirstChild.TagName.Equals("send_message_sync")
+                    || msg.FirstChild.TagName.Equals("message_send_sync")
                     || (t != null && t.Equals("chat")))
                 {
                     try

@@ -1,0 +1,173 @@
+using System.Collections;
+using System.IO;
+using System.Linq;
+using agsXMPP;
+using dravaza.sdk.win.Bean;
+using dravaza.sdk.win.Client;
+using dravaza.sdk.win.dbcache;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace dravaza.sdk.win.Tests
+{
+    public class ChatTests : ServerTest
+    {
+        const string Alice = "alice@im.dravaza.local", Bob = "bob@im.dravaza.local";
+
+        public ChatTests(ImServerFixture im) : base(im) { }
+
+        // IMSession.SendMessage from the client's own jid; returns the message id
+        static string Send(SdkClient c, string to, string text)
+        {
+            return (string)c.Run(a =>
+            {
+                IMSession s = IMSession.Instance();
+                return s.SendMessage(s.XmppConn.MyJID, new Jid((string)a[0]), new MessageBean("", s.IMUser, (string)a[0], "", "", IMConst.IM_MESSAGE_TYPE.chat, (string)a[1]), null);
+            }, to, text);
+        }
+
+        static int Num(SdkClient c, string sql)
+        {
+            return (int)c.Run(a => DbManager.getInstance().Get_Num_By_SQL((string)a[0]), sql);
+        }
+
+        // the first column of the first row once the query has one (received messages are written by a thread of their own)
+        static string Val(SdkClient c, string sql)
+        {
+            return (string)c.Run(a =>
+            {
+                string v = null;
+                for (int i = 0; i < 100 && (v = DbManager.getInstance().Get_Val_By_SQL((string)a[0])) == null; i++) System.Threading.Thread.Sleep(50);
+                return v;
+            }, sql);
+        }
+
+        [Fact]
+        public void MessageIsDeliveredAndTheReceiptComesBack()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            string id = Send(alice, Bob, "hello bob");
+            Assert.NotEmpty(id);
+            Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
+            Assert.NotNull(alice.WaitFor("IMReceiptMessageEvent", id));
+            Assert.Equal(1, Num(alice, "select receipt from msg_ids where msgid='" + id + "'"));
+            Assert.Equal("hello bob", Val(bob, "select content from msg where msgid='" + id + "' and account='" + Alice + "'"));
+        }
+
+        [Fact]
+        public void MessagesKeptWhileOfflineMakeTheHistoryAndTheRecentList()
+        {
+            SdkClient alice = SignIn("alice", "alice123");
+            string one = Send(alice, Bob, "one"), two = Send(alice, Bob, "two is 100%"), three = Send(alice, Bob, "three");
+            SdkClient bob = SignIn("bob", "bob123");
+            Assert.NotNull(bob.WaitFor("IMMessageEvent", three));
+            Assert.Equal("3", Val(bob, "select count(*) from msg having count(*)=3"));
+            string last = Val(bob, "select msgid from msg order by id desc limit 1");
+            var r = JObject.Parse((string)bob.Run(a =>
+            {
+                var m = new Manager.Message();
+                string alice1 = (string)a[0];
+                var res = new Hashtable
+                {
+                    ["all"] = m.GetChatMessageList(alice1), ["search"] = m.Search("chat", alice1, "100%"),
+                    ["before"] = m.GetBeforeChatMessageList("chat", alice1, (string)a[1]), ["unknown"] = m.GetBeforeChatMessageList("chat", alice1, "no-such-id"),
+                    ["recent"] = new Manager.Roster().GetLocalChatList(), ["byid"] = m.GetMessageListByID((string)a[2])
+                };
+                m.UpdateMessageContent((string)a[2], "one, edited");
+                res["edited"] = m.GetMessageContentByID((string)a[2]);
+                m.DeleteLocalMessage(new MessageBean((string)a[3], "", "", "", "", IMConst.IM_MESSAGE_TYPE.chat, ""));
+                res["left"] = m.GetChatMessageList(alice1).Count;
+                return JsonConvert.SerializeObject(res);
+            }, Alice, last, one, two));
+            Assert.Equal(3, r["all"].Count());
+            Assert.All(r["all"], row => Assert.Equal("0", (string)row["selfsend"]));
+            Assert.Equal(two, (string)r["search"].Single()["id"]);
+            Assert.Equal(2, r["before"].Count());
+            Assert.Equal(JTokenType.Null, r["unknown"].Type);
+            Assert.Equal("one", (string)r["byid"].Single()["content"]);
+            var chat = r["recent"].Single(c => (string)c["from"] == Alice);
+            Assert.Equal("Alice Wang", (string)chat["name"]);
+            Assert.Equal(3, (int)chat["unreadcount"]);
+            Assert.Equal("one, edited", (string)r["edited"]);
+            Assert.Equal(2, (int)r["left"]);
+        }
+
+        [Fact]
+        public void FileMessageIsUploadedThenDownloadedByTheReceiver()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            string path = Path.Combine(Path.GetTempPath(), "report-" + System.Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(path, "quarterly numbers");
+            string id = Send(alice, Bob, "{file://" + path + "}");
+            Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
+            string content = Val(bob, "select content from msg where msgid='" + id + "'");
+            Assert.Equal("[" + Path.GetFileName(path) + "]", (string)JObject.Parse(content)["summary"]);
+            bob.Run(a =>
+            {
+                SdkClient.Current.Watch(IMSession.Instance().FileMananger);
+                UserFileMgr.AddReceive(JObject.Parse((string)a[0]));
+                UserFileMgr.ReceiveFile();
+                return null;
+            }, content);
+            Assert.NotNull(bob.WaitFor("IMReceiveFinishEvent"));
+            Assert.Equal("quarterly numbers", (string)bob.Run(a => File.ReadAllText(IMSession.Instance().FileDir + "\\" + a[0]), Path.GetFileName(path)));
+            var files = JArray.Parse((string)alice.Run(a => JsonConvert.SerializeObject(new Manager.Message().QueryChatFileList((string)a[0], "", "")), Bob));
+            Assert.Equal(Path.GetFileName(path), (string)files.Single()["FileName"]);
+        }
+
+        [Fact]
+        public void ReadMarkReachesTheSender()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            string id = Send(alice, Bob, "please read");
+            Assert.Equal("0", Val(bob, "select isread from msg where msgid='" + id + "'"));
+            Assert.Equal("0", Val(alice, "select isread from msg where msgid='" + id + "'"));
+            bob.Run(a => { new Manager.Message().ReplyRead("chat", (string)a[0]); return null; }, Alice);
+            Assert.NotNull(alice.WaitFor("IMMessageReadEvent", Bob));
+            Assert.Equal(1, Num(alice, "select isread from msg where msgid='" + id + "'"));
+        }
+
+        [Fact]
+        public void RevokedMessageIsRemovedOnBothSidesAndOnlyBySender()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            string id = Send(alice, Bob, "oops");
+            Assert.Equal("oops", Val(bob, "select content from msg where msgid='" + id + "'"));
+            System.Func<object[], object> revoke = a =>
+            {
+                string res = null;
+                new Manager.Message().RevokeMessage("chat", (string)a[0], (string)a[1], h => res = JsonConvert.SerializeObject(h));
+                return res;
+            };
+            Assert.Contains("9999", (string)bob.Run(revoke, Alice, id));
+            Assert.Equal(1, Num(bob, "select count(*) from msg where msgid='" + id + "'"));
+            Assert.Contains("0000", (string)alice.Run(revoke, Bob, id));
+            Assert.Equal(0, Num(alice, "select count(*) from msg where msgid='" + id + "'"));
+            Assert.NotNull(bob.WaitFor("IMSARevokeMessage", Alice));
+            Assert.Equal(0, Num(bob, "select count(*) from msg where msgid='" + id + "'"));
+        }
+
+        [Fact]
+        public void BurnAfterReadingDeletesTheReadCopy()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            Assert.True((bool)alice.Run(a => SnapChat.instance().OnOff((string)a[0]), Bob));
+            string id = Send(alice, Bob, "secret");
+            Assert.Equal("1", Val(bob, "select b.snap from msg a join msg_ids b on a.msgid=b.msgid where a.msgid='" + id + "'"));
+            bob.Run(a => { SnapChat.DisposeTimeLong = 1; SnapChat.instance().SetDispose((string)a[0]); return null; }, id);
+            Assert.NotNull(bob.WaitFor("IMDisposeMessageEvent", id));
+            Assert.Equal(0, Num(bob, "select count(*) from msg where msgid='" + id + "'"));
+        }
+
+        [Fact]
+        public void SendingAfterBeingSignedOutElsewhereIsAnError()
+        {
+            SdkClient first = SignIn("alice", "alice123");
+            SignIn("alice", "alice123");   // the same resource again: the server ends the first session
+            Assert.NotNull(first.WaitFor("IMErrorEvent", "REPLACED"));
+            Assert.Equal("", Send(first, Bob, "too late"));
+            Assert.NotNull(first.WaitFor("IMErrorEvent", "您已离线或网络已断开"));
+        }
+    }
+}
