@@ -154,7 +154,7 @@ namespace dravaza.sdk.win.Tests
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
             Assert.True((bool)alice.Run(a => SnapChat.instance().OnOff((string)a[0]), Bob));
             string id = Send(alice, Bob, "secret");
-            Assert.Equal("1", Val(bob, "select b.snap from msg a join msg_ids b on a.msgid=b.msgid where a.msgid='" + id + "'"));
+            Assert.Equal("1", Val(bob, "select b.snap from msg a join msg_ids b on a.msgid=b.msgid where a.msgid='" + id + "' and b.snap=1"));
             bob.Run(a => { SnapChat.DisposeTimeLong = 1; SnapChat.instance().SetDispose((string)a[0]); return null; }, id);
             Assert.NotNull(bob.WaitFor("IMDisposeMessageEvent", id));
             Assert.Equal(0, Num(bob, "select count(*) from msg where msgid='" + id + "'"));

@@ -247,6 +247,7 @@ namespace dravaza.sdk.win.dbcache
                     if (content.IndexOf("@" + nick + " ") > -1) at = 1;
                 }
             }
+            lock (lockWriteDescKey) {
             if (msgDB.Get_Num_By_SQL("select 1 from chat_session where sessionid='" + parseSQL(id2) + "'") == 0)
             {
                 sql = "insert into chat_session(sessionid,account,chatto,msgtype,content,sendedate,sendertime,msgid,unreadcount,isatme)values('" + parseSQL(id2) + "','" + parseSQL(from) + "','" + parseSQL(to) + "','" + parseSQL(type) + "','" + content + "','" + sendedate + "','" + sendertime + "','" + parseSQL(beaninfo["id"].ToString()) + "'," + iu + "," + at + ")";
@@ -258,6 +259,7 @@ namespace dravaza.sdk.win.dbcache
 
             }
             msgDB.ExecSQL(sql);
+            }
         }
 
 
