@@ -19,6 +19,7 @@ namespace ImServer
         }
 
         [Http("/api/baseinfo/getstaffcard")]
+        [Http("Api.getstaffcard")]   // Push.ServiceInterface.getStaff
         object StaffCard(Req r)
         {
             var u = Store.FindUser(r["staff"]);

@@ -1,7 +1,9 @@
 // Part of the stand-in for the company's IM server: the Push API's ApiMessage (http.md 4.11), delivered as XMPP business pushes.
 using System.Collections.Generic;
 using System.Linq;
+using agsXMPP.protocol.client;
 using ImServer.Data;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ImServer
@@ -17,20 +19,57 @@ namespace ImServer
             if (to == null) return Err("未知的接收类型 " + r["receivetype"]);
             JToken data = Json(r["data"]), notice = string.IsNullOrEmpty(r["noticeinfo"]) ? null : Json(r["noticeinfo"]);
             string from = Store.FindUser(r["from"])?.Jid ?? r["from"], bid = string.IsNullOrEmpty(r["bid"]) ? null : r["bid"];
-            int sent = 0;
-            foreach (var u in to)
-                if (r["onlyonline"] != "1" || Online(u.Jid).Count > 0) { PushBusiness(u.Jid, from, r["code"], data, notice, bid); sent++; }
-            return Ok(new JObject { ["count"] = sent });
+            foreach (var u in to) PushBusiness(u.Jid, from, r["code"], data, notice, bid);
+            return Ok(new JObject { ["count"] = to.Count });
         }
 
-        // the recipients by receivetype (staff: the `to` accounts or jids); null for a receivetype not handled
+        // from, to, receivetype, message, [onlyonline=1]: a chat message from the sender to each recipient
+        [Http("ApiMessage.sendChatMessage")]
+        object SendChatMessage(Req r) { return SendChat(r, r["message"]); }
+
+        // from, to, receivetype, title, summary, image, source, link, sendername: a chat message whose body is the card's fields (JSON)
+        [Http("ApiMessage.sendShareMessage")]
+        object SendShareMessage(Req r)
+        {
+            var card = new JObject();
+            foreach (var k in new[] { "title", "summary", "image", "source", "link", "sendername" }) card[k] = r[k] ?? "";
+            return SendChat(r, card.ToString(Formatting.None));
+        }
+
+        object SendChat(Req r, string text)
+        {
+            var from = Store.FindUser(r["from"]);
+            if (from == null) return Err("消息发送者帐号无效");
+            var to = Recipients(r);
+            if (to == null) return Err("未知的接收类型 " + r["receivetype"]);
+            foreach (var u in to)
+            {
+                var m = new Message { Type = MessageType.chat, Body = text };
+                m.GenerateId();
+                m.SetAttribute("from", from.Jid);
+                m.SetAttribute("sendtime", Now());
+                Push(u.Jid, m);
+            }
+            return Ok(new JObject { ["count"] = to.Count });
+        }
+
+        // the recipients by receivetype: staff (the `to` accounts or jids), dept (its staff and below), group (its members),
+        // roster (the sender's friends), all (everyone but the sender); only the online ones for onlyonline=1; null for a
+        // receivetype not handled (tag: the server keeps no user tags)
         List<User> Recipients(Req r)
         {
+            var from = Store.FindUser(r["from"]);
+            IEnumerable<User> to;
             switch (r["receivetype"])
             {
-                case "staff": return (r["to"] ?? "").Split(',').Select(Store.FindUser).Where(u => u != null).Distinct().ToList();
+                case "staff": to = (r["to"] ?? "").Split(',').Select(Store.FindUser); break;
+                case "dept": to = Store.FindDept(r["to"]) == null ? new List<User>() : Store.DeptUsers(r["to"]); break;
+                case "group": to = Store.GroupMembers(r["to"]).Select(Store.FindUser); break;
+                case "roster": to = from == null ? new List<User>() : Store.BothFriends(from); break;
+                case "all": to = Store.DeptUsers(null).Where(u => u != from); break;
                 default: return null;
             }
+            return to.Where(u => u != null && (r["onlyonline"] != "1" || Online(u.Jid).Count > 0)).Distinct().ToList();
         }
 
         static JToken Json(string s)

@@ -82,6 +82,18 @@ namespace dravaza.sdk.win.Push
 
     }
 
+    /// <summary>
+    /// 推送服务的员工查询（getstaffcard，返回含staff_full的结果）
+    /// </summary>
+    class Staff
+    {
+        public Hashtable GetInfo(String staffid)
+        {
+            String json = new Web().GetHttpResult(App.Server + ServiceInterface.getStaff, Encoding.UTF8, true, "staff=" + staffid);
+            return (Hashtable)JsonConvert.DeserializeObject(json, typeof(Hashtable));
+        }
+    }
+
     class FileMgr
     {
 
