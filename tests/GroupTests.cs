@@ -74,6 +74,8 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Member_Exit", "\"EmployeeId\":\"dave@im.dravaza.local\""));
             SdkClient dave = SignIn("dave", "dave123");
             Assert.NotNull(dave.WaitFor("IMGroupEvent_ForceExit", "\"GroupId\":\"1001\""));
+            bob.Run(a => Await(cb => new Group().UpdateMemeberNote(new StaffBean { Jid = "bob@im.dravaza.local", Name = "Bob" }, "1001", "on leave", cb)));
+            Assert.NotNull(alice.WaitFor("IMGroupEvent_Member_Modify", "\"EmployeeNote\":\"on leave\""));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 // Part of the stand-in for the company's IM server: group info, logos and the group's shared files over HTTP (http.md 4.5).
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -28,6 +29,18 @@ namespace ImServer
         static string LogoUrl(Req r, string logo)
         {
             return string.IsNullOrEmpty(logo) || logo.StartsWith("http") ? logo ?? "" : r.BaseUrl + "/getfile/" + logo.TrimStart('/');
+        }
+
+        // revokeMsg with msgid, groupid: the sender's own group message; the other members get business message_revoke {msgid, groupid}
+        object RevokeGroupMsg(Req r)
+        {
+            KeyValuePair<string, string> m;
+            lock (groupChats) groupChats.TryGetValue(r["msgid"] ?? "", out m);
+            if (r.User == null || m.Key != r.User.Jid || m.Value != r["groupid"]) return Err("消息不存在");
+            lock (groupChats) groupChats.Remove(r["msgid"]);
+            foreach (var jid in Store.GroupMembers(m.Value).Where(j => j != m.Key))
+                PushBusiness(jid, m.Key, "message_revoke", new JObject { ["msgid"] = r["msgid"], ["groupid"] = m.Value });
+            return Ok();
         }
 
         // params={"groupid","lastid","pagesize"}: the group's files uploaded after number lastid, for its members

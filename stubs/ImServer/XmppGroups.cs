@@ -12,6 +12,7 @@ namespace ImServer
     public partial class Server
     {
         public const string GroupNs = "http://im.private-en.com/namespace/group";
+        readonly Dictionary<string, KeyValuePair<string, string>> groupChats = new Dictionary<string, KeyValuePair<string, string>>();   // msgid -> (sender, groupid)
 
         // <groupchat groupid>text</groupchat> from a member: a <message type=groupchat> to every other member (stored if offline)
         [Iq("groupchat", GroupNs)]
@@ -20,6 +21,7 @@ namespace ImServer
             var src = iq.FirstChild;
             var g = MemberGroup(c, iq, src.GetAttribute("groupid"));
             if (g == null) return;
+            lock (groupChats) groupChats[iq.Id ?? ""] = new KeyValuePair<string, string>(c.User.Jid, g.Id);
             foreach (var jid in Store.GroupMembers(g.Id).Where(j => j != c.User.Jid))
             {
                 var gc = new GroupChat();
