@@ -141,5 +141,23 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(alice.WaitFor("IMGroupEvent_Exit", "\"State\":\"deletegroup\""));
             Assert.DoesNotContain("Short-lived", (string)alice.Run(a => Await(cb => new Group().Refresh(cb))));
         }
+    
+        [Fact]
+        public void GroupReadMarksAreCountedAndOnlyTheSenderRevokes()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            string id = SendToGroup(alice, "1001", "please read");
+            Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
+            bob.Run(a => { new Manager.Message().ReplyRead("groupchat", "1001", (string)a[0]); return null; }, id);
+            Assert.NotNull(alice.WaitFor("IMMessageReadEvent", "\"From\":\"1001\""));
+            Assert.Equal("[\"alice@im.dravaza.local\",\"bob@im.dravaza.local\"]",
+                alice.Run(a => JsonConvert.SerializeObject(IMApplication.Instance().MDM.GetGroupMsgReadList("1001", (string)a[0])), id));
+
+            Func<object[], object> revoke = a => Await(cb => new Manager.Message().RevokeMessage("groupchat", "1001", (string)a[0], cb));
+            Assert.Contains("9999", (string)bob.Run(revoke, id));
+            Assert.Contains("0000", (string)alice.Run(revoke, id));
+            Assert.NotNull(bob.WaitFor("IMSARevokeMessage", "alice@im.dravaza.local"));
+            Assert.DoesNotContain(id, (string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().GetGroupMessageList("1001"))));
+        }
     }
 }

@@ -18,7 +18,8 @@ namespace ImServer
             var to = Recipients(r);
             if (to == null) return Err("未知的接收类型 " + r["receivetype"]);
             JToken data = Json(r["data"]), notice = string.IsNullOrEmpty(r["noticeinfo"]) ? null : Json(r["noticeinfo"]);
-            string from = Store.FindUser(r["from"])?.Jid ?? r["from"], bid = string.IsNullOrEmpty(r["bid"]) ? null : r["bid"];
+            // to a group: from the group (msg_group_read's receivers read the group id there)
+            string from = r["receivetype"] == "group" ? r["to"] : Store.FindUser(r["from"])?.Jid ?? r["from"], bid = string.IsNullOrEmpty(r["bid"]) ? null : r["bid"];
             foreach (var u in to) PushBusiness(u.Jid, from, r["code"], data, notice, bid);
             return Ok(new JObject { ["count"] = to.Count });
         }

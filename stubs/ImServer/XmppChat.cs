@@ -34,11 +34,12 @@ namespace ImServer
             foreach (var o in others) { sync.SetAttribute("to", o.Jid.ToString()); o.Send(sync); }
         }
 
-        // msgid, jid (chat peer): the caller's own message is revoked; the peer gets business message_revoke {msgid, jid}
+        // msgid, jid (chat peer) or groupid: the caller's own message is revoked; the peer gets business message_revoke {msgid, jid}
         [Http("Api.revokeMsg")]
         object RevokeMsg(Req r)
         {
             if (r.User == null) return Err("未登录");
+            if (r["groupid"] != null) return RevokeGroupMsg(r);
             Tuple<string, string> chat;
             lock (chats) chats.TryGetValue(r["msgid"] ?? "", out chat);
             if (chat == null || chat.Item1 != r.User.Jid || (r["jid"] != null && Store.FindUser(r["jid"])?.Jid != chat.Item2)) return Err("消息不存在");
