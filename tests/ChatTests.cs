@@ -56,6 +56,23 @@ namespace dravaza.sdk.win.Tests
         }
 
         [Fact]
+        public void MessageSentFromAnotherDeviceArrivesAsSync()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), phone = NewClient("alice-phone");
+            phone.Run(a =>
+            {
+                IMApplication app = IMApplication.Instance();
+                app.Register("testapp", "testkey", Path.Combine(Path.GetTempPath(), "sdk-" + System.Guid.NewGuid().ToString("N")));
+                SdkClient.Current.Watch(app);
+                IMConn.Instance().IsAutoConnectionIM = true;
+                return IMConn.Instance().Connection("http://127.0.0.1", (int)a[0], "alice", "alice123", "Phone");
+            }, Im.Server.HttpPort);
+            Assert.NotNull(phone.WaitFor("IMRosterEvent", Bob));
+            string id = Send(alice, Bob, "sent on the desktop");
+            Assert.Contains(id, Val(phone, "select content from msg where msgtype='sync_message'"));
+        }
+
+        [Fact]
         public void MessagesKeptWhileOfflineMakeTheHistoryAndTheRecentList()
         {
             SdkClient alice = SignIn("alice", "alice123");
@@ -114,6 +131,19 @@ namespace dravaza.sdk.win.Tests
             Assert.Equal("quarterly numbers", (string)bob.Run(a => File.ReadAllText(IMSession.Instance().FileDir + "\\" + a[0]), Path.GetFileName(path)));
             var files = JArray.Parse((string)alice.Run(a => JsonConvert.SerializeObject(new Manager.Message().QueryChatFileList((string)a[0], "", "")), Bob));
             Assert.Equal(Path.GetFileName(path), (string)files.Single()["FileName"]);
+
+            // a picture token {[<md5>.png]} names a file of the sender's receive folder; the receiver's picture list links to it
+            string pic = (string)alice.Run(a =>
+            {
+                string name = util.Util.GetMd5Hash("picture") + ".png";
+                File.WriteAllBytes(IMSession.Instance().FileDir + "\\" + name, new byte[] { 137, 80, 78, 71 });
+                return name;
+            });
+            Send(alice, Bob, "{[" + pic + "]}");
+            Assert.NotNull(Val(bob, "select id from msg where content like '%message_pic%'"));
+            var pics = JArray.Parse((string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().QueryChatPicList((string)a[0], "")), Alice));
+            string url = System.Text.RegularExpressions.Regex.Match((string)pics.Single(), "src='([^']*)'").Groups[1].Value;
+            Assert.Equal(new byte[] { 137, 80, 78, 71 }, new System.Net.WebClient().DownloadData(url));
         }
 
         [Fact]
