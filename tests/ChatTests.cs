@@ -68,7 +68,7 @@ namespace dravaza.sdk.win.Tests
                 return IMConn.Instance().Connection("http://127.0.0.1", (int)a[0], "alice", "alice123", "Phone");
             }, Im.Server.HttpPort);
             Assert.NotNull(phone.WaitFor("IMRosterEvent", Bob));
-            string id = Send(alice, Bob, "sent on the desktop");
+            string id = Send(alice, "carol@im.dravaza.local", "sent on the desktop");
             Assert.Contains(id, Val(phone, "select content from msg where msgtype='sync_message'"));
         }
 
