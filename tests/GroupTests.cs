@@ -159,5 +159,18 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(bob.WaitFor("IMSARevokeMessage", "alice@im.dravaza.local"));
             Assert.DoesNotContain(id, (string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().GetGroupMessageList("1001"))));
         }
+    
+        [Fact]
+        public void InvitedUserJoinsWhenAcceptingWhereTheGroupAsks()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            Func<object[], object> accept = a => Await(cb => new Group().AcceptInvite("1002", "bob@im.dravaza.local", cb));
+            Assert.Contains("9999", (string)bob.Run(accept));
+            alice.Run(a => Await(cb => new Group().Invite("1002", "bob@im.dravaza.local", cb)));
+            Assert.Null(bob.WaitFor("IMGroupEvent_Join", "Sales desk", 500));
+            Assert.Contains("0000", (string)bob.Run(accept));
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_Join", "Sales desk"));
+            Assert.NotNull(alice.WaitFor("IMGroupEvent_Member_Join", "\"EmployeeId\":\"bob@im.dravaza.local\""));
+        }
     }
 }
