@@ -104,21 +104,20 @@ namespace ImServer
             return ret;
         }
 
-        // the notice with that id when the user sent or received it
-        JObject Notice(Req r)
+        // the notices the user sent or received
+        List<JObject> Notices(Req r)
         {
-            lock (Store.Lock)
-                return Store.Notices.FirstOrDefault(n => (string)n["id"] == r["noticeid"]
-                    && ((string)n["sender"] == r.User.Jid || n["receivers"].Any(j => (string)j == r.User.Jid)));
+            lock (Store.Lock) return Store.Notices.Where(n => (string)n["sender"] == r.User.Jid || n["receivers"].Any(j => (string)j == r.User.Jid)).ToList();
         }
+
+        // the one with id noticeid
+        JObject Notice(Req r) { return Notices(r).FirstOrDefault(n => (string)n["id"] == r["noticeid"]); }
 
         [Http("ApiNotice.push_all_list")]
         object NoticeList(Req r)
         {
             if (r.User == null) return Err(NoSession);
-            lock (Store.Lock)
-                return Ok(new JArray(Store.Notices.Where(n => (int)n["id"] > Num(r["lastid"])
-                    && ((string)n["sender"] == r.User.Jid || n["receivers"].Any(j => (string)j == r.User.Jid)))));
+            lock (Store.Lock) return Ok(new JArray(Notices(r).Where(n => (int)n["id"] > Num(r["lastid"]))));
         }
 
         // a reply is kept and pushed to the notice's sender (push-notice-reply)

@@ -22,7 +22,7 @@ namespace ImServer
             var f = SaveUpload(r);
             if (f == null) return Err("no file");
             if (f.Type == "clouddisk" && CloudUpload(r, f) is JObject e) return e;
-            string url = r.BaseUrl + "/getfile/" + f.Id, ext = Path.GetExtension(f.Name).TrimStart('.').ToLower();
+            string url = FileUrl(r, f.Id), ext = Path.GetExtension(f.Name).TrimStart('.').ToLower();
             string hash;
             using (var md5 = MD5.Create()) hash = BitConverter.ToString(md5.ComputeHash(f.Bytes)).Replace("-", "").ToLower();
             return Ok(new JObject

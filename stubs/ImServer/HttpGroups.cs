@@ -1,5 +1,4 @@
 // Part of the stand-in for the company's IM server: group info, logos and the group's shared files over HTTP (http.md 4.5).
-using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -14,7 +13,7 @@ namespace ImServer
             var g = Store.FindGroup((string)r.Params["groupid"]);
             if (g == null) return Err("No such group");
             var data = GroupJson(g, r.User?.Jid);
-            data["logo"] = LogoUrl(r, g.Logo);
+            data["logo"] = FileUrl(r, g.Logo);
             return Ok(data);
         }
 
@@ -23,24 +22,13 @@ namespace ImServer
         object GetLogo(Req r)
         {
             string logo = r["type"] == "GROUP" ? Store.FindGroup(r["id"])?.Logo : Store.FindUser(r["id"])?.Photo;
-            return logo == null ? Err("No such " + r["type"]) : Ok(LogoUrl(r, logo));
+            return logo == null ? Err("No such " + r["type"]) : Ok(FileUrl(r, logo));
         }
 
-        static string LogoUrl(Req r, string logo)
+        // the /getfile/ URL of a stored file id (or a logo path); an absolute URL as it is; "" for none
+        static string FileUrl(Req r, string id)
         {
-            return string.IsNullOrEmpty(logo) || logo.StartsWith("http") ? logo ?? "" : r.BaseUrl + "/getfile/" + logo.TrimStart('/');
-        }
-
-        // revokeMsg with msgid, groupid: the sender's own group message; the other members get business message_revoke {msgid, groupid}
-        object RevokeGroupMsg(Req r)
-        {
-            KeyValuePair<string, string> m;
-            lock (groupChats) groupChats.TryGetValue(r["msgid"] ?? "", out m);
-            if (r.User == null || m.Key != r.User.Jid || m.Value != r["groupid"]) return Err("消息不存在");
-            lock (groupChats) groupChats.Remove(r["msgid"]);
-            foreach (var jid in Store.GroupMembers(m.Value).Where(j => j != m.Key))
-                PushBusiness(jid, m.Key, "message_revoke", new JObject { ["msgid"] = r["msgid"], ["groupid"] = m.Value });
-            return Ok();
+            return string.IsNullOrEmpty(id) || id.StartsWith("http") ? id ?? "" : r.BaseUrl + "/getfile/" + id.TrimStart('/');
         }
 
         // params={"groupid","lastid","pagesize"}: the group's files uploaded after number lastid, for its members

@@ -22,8 +22,7 @@ namespace ImServer
         [Http("ApiHR.staff_query")]
         object StaffQuery(Req r)
         {
-            int.TryParse(r["limit"], out int limit);
-            int.TryParse(r["page_num"], out int page);
+            int limit = Num(r["limit"]), page = Num(r["page_num"]);
             var list = new JArray();
             foreach (var u in StaffSearch(r).Skip(Math.Max(page - 1, 0) * limit).Take(limit > 0 ? limit : int.MaxValue))
             {
@@ -71,7 +70,7 @@ namespace ImServer
             var u = Store.FindUser(r["staff"]);
             if (u == null || u != r.User) return Err("Not signed in as " + r["staff"]);
             if (f == null || f.Bytes.Length == 0) return Err("No photo");
-            lock (Store.Lock) u.Photo = r.BaseUrl + "/getfile/" + f.Id;
+            lock (Store.Lock) u.Photo = FileUrl(r, f.Id);
             StaffChanged(u, new JObject { ["jid"] = u.Jid, ["photo_path"] = u.Photo });
             return Ok(new JObject { ["photo_path"] = u.Photo });
         }

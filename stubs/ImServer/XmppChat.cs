@@ -10,7 +10,7 @@ namespace ImServer
 {
     public partial class Server
     {
-        // chat message id -> (sender, receiver) bare jids
+        // message id -> (sender, receiver) bare jids of chat messages, (sender, groupid) of group messages
         readonly Dictionary<string, Tuple<string, string>> chats = new Dictionary<string, Tuple<string, string>>();
 
         // a routed chat message (from already set): logged, and shown to the sender's other connections as message_send_sync
@@ -24,7 +24,7 @@ namespace ImServer
             item.SetAttribute("to", m.To.Bare);
             item.SetAttribute("type", "chat");
             item.SetAttribute("id", m.Id);
-            item.SetAttribute("sendtime", m.SelectSingleElement("sendtime")?.Value ?? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            item.SetAttribute("sendtime", m.SelectSingleElement("sendtime")?.Value ?? Now());
             item.SetAttribute("text", m.Body);
             item.SetAttribute("name", Store.FindUser(m.To.Bare)?.NickName ?? "");
             var sync = new Message();
@@ -34,17 +34,21 @@ namespace ImServer
             foreach (var o in others) { sync.SetAttribute("to", o.Jid.ToString()); o.Send(sync); }
         }
 
-        // msgid, jid (chat peer) or groupid: the caller's own message is revoked; the peer gets business message_revoke {msgid, jid}
+        // msgid, jid (chat peer) or groupid: the caller's own message is revoked; the peer gets business message_revoke {msgid, jid},
+        // or the group's other members {msgid, groupid}
         [Http("Api.revokeMsg")]
         object RevokeMsg(Req r)
         {
             if (r.User == null) return Err("未登录");
-            if (r["groupid"] != null) return RevokeGroupMsg(r);
+            string gid = r["groupid"];
             Tuple<string, string> chat;
             lock (chats) chats.TryGetValue(r["msgid"] ?? "", out chat);
-            if (chat == null || chat.Item1 != r.User.Jid || (r["jid"] != null && Store.FindUser(r["jid"])?.Jid != chat.Item2)) return Err("消息不存在");
+            if (chat == null || chat.Item1 != r.User.Jid || (gid != null ? chat.Item2 != gid : r["jid"] != null && Store.FindUser(r["jid"])?.Jid != chat.Item2)) return Err("消息不存在");
             lock (chats) chats.Remove(r["msgid"]);
-            PushBusiness(chat.Item2, chat.Item1, "message_revoke", new JObject { ["msgid"] = r["msgid"], ["jid"] = chat.Item1 });
+            var data = new JObject { ["msgid"] = r["msgid"] };
+            if (gid != null) data["groupid"] = gid; else data["jid"] = chat.Item1;
+            foreach (var jid in gid != null ? Store.GroupMembers(gid).Where(j => j != chat.Item1) : new[] { chat.Item2 })
+                PushBusiness(jid, chat.Item1, "message_revoke", data);
             return Ok();
         }
     }

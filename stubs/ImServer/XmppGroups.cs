@@ -1,4 +1,5 @@
 // Part of the stand-in for the company's IM server: group chat, the group IQs (namespace .../group) and the group pushes.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using agsXMPP.protocol.client;
@@ -12,7 +13,6 @@ namespace ImServer
     public partial class Server
     {
         public const string GroupNs = "http://im.private-en.com/namespace/group";
-        readonly Dictionary<string, KeyValuePair<string, string>> groupChats = new Dictionary<string, KeyValuePair<string, string>>();   // msgid -> (sender, groupid)
 
         // <groupchat groupid>text</groupchat> from a member: a <message type=groupchat> to every other member (stored if offline)
         [Iq("groupchat", GroupNs)]
@@ -21,7 +21,7 @@ namespace ImServer
             var src = iq.FirstChild;
             var g = MemberGroup(c, iq, src.GetAttribute("groupid"));
             if (g == null) return;
-            lock (groupChats) groupChats[iq.Id ?? ""] = new KeyValuePair<string, string>(c.User.Jid, g.Id);
+            lock (chats) chats[iq.Id ?? ""] = Tuple.Create(c.User.Jid, g.Id);
             foreach (var jid in Store.GroupMembers(g.Id).Where(j => j != c.User.Jid))
             {
                 var gc = new GroupChat();
@@ -114,12 +114,9 @@ namespace ImServer
         [Iq("removemember", GroupNs)]
         void GroupRemoveMember(Client c, IQ iq)
         {
-            string gid = iq.FirstChild.GetAttribute("groupid"), jid = new agsXMPP.Jid(iq.FirstChild.GetAttribute("employeeid") ?? "").Bare;
-            var g = jid == c.User.Jid ? MemberGroup(c, iq, gid) : OwnGroup(c, iq, gid);
-            if (g == null) return;
-            GroupMemberInfo m;
-            lock (Store.Lock) m = g.Members.FirstOrDefault(x => x.Jid == jid);
-            if (m == null) { ReplyError(c, iq, 404, "cancel", "item-not-found", "not a member"); return; }
+            var m = TargetMember(c, iq, out var g);
+            if (m == null) return;
+            string jid = m.Jid;
             var data = new JArray(MemberJson(g, m, "delete"));
             lock (Store.Lock) g.Members.Remove(m);
             Reply(c, iq, null);
@@ -157,17 +154,9 @@ namespace ImServer
         [Iq("setmemberinfo", GroupNs)]
         void GroupSetMemberInfo(Client c, IQ iq)
         {
-            var e = iq.FirstChild;
-            string jid = new agsXMPP.Jid(e.GetAttribute("employeeid") ?? "").Bare;
-            var g = jid == c.User.Jid ? MemberGroup(c, iq, e.GetAttribute("groupid")) : OwnGroup(c, iq, e.GetAttribute("groupid"));
-            if (g == null) return;
-            GroupMemberInfo m;
-            lock (Store.Lock)
-            {
-                m = g.Members.FirstOrDefault(x => x.Jid == jid);
-                if (m != null) { m.Nick = e.GetAttribute("employeenick"); m.Note = e.GetAttribute("employeenote"); }
-            }
-            if (m == null) { ReplyError(c, iq, 404, "cancel", "item-not-found", "not a member"); return; }
+            var m = TargetMember(c, iq, out var g);
+            if (m == null) return;
+            lock (Store.Lock) { m.Nick = iq.FirstChild.GetAttribute("employeenick"); m.Note = iq.FirstChild.GetAttribute("employeenote"); }
             Reply(c, iq, null);
             PushGroup(Store.GroupMembers(g.Id), "groupmember", new JArray(MemberJson(g, m, "modified")));
         }
@@ -191,6 +180,18 @@ namespace ImServer
             if (g != null && Store.GroupMembers(g.Id).Contains(c.User.Jid)) return g;
             ReplyError(c, iq, g == null ? 404 : 403, "cancel", g == null ? "item-not-found" : "forbidden", g == null ? "no such group" : "not a member");
             return null;
+        }
+
+        // the member employeeid names and (g) its group: the sender themself or, for the creator, anyone; else an error reply and null
+        GroupMemberInfo TargetMember(Client c, IQ iq, out Group g)
+        {
+            string gid = iq.FirstChild.GetAttribute("groupid"), jid = new agsXMPP.Jid(iq.FirstChild.GetAttribute("employeeid") ?? "").Bare;
+            var group = g = jid == c.User.Jid ? MemberGroup(c, iq, gid) : OwnGroup(c, iq, gid);
+            if (g == null) return null;
+            GroupMemberInfo m;
+            lock (Store.Lock) m = group.Members.FirstOrDefault(x => x.Jid == jid);
+            if (m == null) ReplyError(c, iq, 404, "cancel", "item-not-found", "not a member");
+            return m;
         }
 
         // the group when the sender created it; else an error reply and null

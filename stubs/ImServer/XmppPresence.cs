@@ -1,5 +1,4 @@
 // Part of the stand-in for the company's IM server: presence between both-way friends, offline messages, business pushes.
-using System.Linq;
 using agsXMPP.protocol.client;
 using agsXMPP.Xml.Dom;
 using Newtonsoft.Json;
@@ -23,12 +22,7 @@ namespace ImServer
             foreach (var f in friends) Push(f.Jid, p);
             if (type != null || !initial) return;
             // the new user gets the friends' presences, then what was stored while offline
-            foreach (var f in friends)
-                foreach (var fc in Online(f.Jid))
-                {
-                    var fp = fc.Presence;
-                    if (fp != null) lock (fp) { fp.SetAttribute("to", c.Jid.ToString()); c.Send(fp); }
-                }
+            ShowPresences(c, friends);
             foreach (var m in Store.TakeOffline(c.Jid.Bare)) Push(c.Jid.ToString(), m);
         }
 
