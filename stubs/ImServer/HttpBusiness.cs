@@ -14,6 +14,16 @@ namespace ImServer
 
         static string Now() { return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"); }
 
+        // a new message from a user, with its send time
+        static Message Stamped(string from)
+        {
+            var m = new Message();
+            m.GenerateId();
+            m.SetAttribute("from", from);
+            m.SetAttribute("sendtime", Now());
+            return m;
+        }
+
         static int Num(string s) { int n; return int.TryParse(s, out n) ? n : 0; }
 
         // the service accounts the user follows
@@ -200,10 +210,7 @@ namespace ImServer
         {
             foreach (var u in Store.Users.Where(u => u.Jid != from))
             {
-                var m = new Message();
-                m.GenerateId();
-                m.SetAttribute("from", from);
-                m.SetAttribute("sendtime", Now());
+                var m = Stamped(from);
                 m.AddChild(new Element("headline") { Value = text });
                 Push(u.Jid, m);
             }

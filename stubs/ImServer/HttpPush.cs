@@ -45,10 +45,9 @@ namespace ImServer
             if (to == null) return Err("未知的接收类型 " + r["receivetype"]);
             foreach (var u in to)
             {
-                var m = new Message { Type = MessageType.chat, Body = text };
-                m.GenerateId();
-                m.SetAttribute("from", from.Jid);
-                m.SetAttribute("sendtime", Now());
+                var m = Stamped(from.Jid);
+                m.Type = MessageType.chat;
+                m.Body = text;
                 Push(u.Jid, m);
             }
             return Ok(new JObject { ["count"] = to.Count });
