@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using agsXMPP;
 using agsXMPP.Xml.Dom;
@@ -125,9 +124,8 @@ namespace dravaza.sdk.win.Tests
             m.From = new Jid("admin@d");
             m.To = new Jid(Me);
             m.Id = Guid.NewGuid().ToString("N");
-            // Element's constructor and Value setter are internal in stubs/agsXMPP
-            Element e = (Element)Activator.CreateInstance(typeof(Element), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { "business", "http://im.private-en.com/namespace/business" }, null);
-            typeof(Element).GetProperty("Value").SetValue(e, json);
+            Element e = new Element("business", "http://im.private-en.com/namespace/business");
+            e.Value = json;
             m.AddChild(e);
             return m;
         }

@@ -20,7 +20,7 @@ namespace agsXMPP.Xml.Dom
         internal string text;
 
         internal Element(string tagName) { tag = tagName; }
-        internal Element(string tagName, string xmlns) { tag = tagName; ns = xmlns; }
+        public Element(string tagName, string xmlns) { tag = tagName; ns = xmlns; }
 
         public string TagName { get { return tag; } }
         // the element's xmlns; an element without its own inherits its parent's
@@ -28,7 +28,7 @@ namespace agsXMPP.Xml.Dom
         {
             get { return ns ?? parent?.Namespace; }
         }
-        public string Value { get { return text ?? ""; } internal set { text = value; } }
+        public string Value { get { return text ?? ""; } set { text = value; } }
         public string InnerXml
         {
             get

@@ -106,7 +106,7 @@ namespace dravaza.sdk.win.Message
                 r.To = msg.From;
                 r.GenerateId();
                 r.SetAttribute("sendtime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                agsXMPP.Xml.Dom.Element e = util.Util.NewElement("received", "urn:xmpp:receipts");
+                agsXMPP.Xml.Dom.Element e = new agsXMPP.Xml.Dom.Element("received", "urn:xmpp:receipts");
                 e.SetAttribute("id", msg.Id);
                 r.AddChild(e);
                 IMSession.Instance().XmppConn.Send(r);

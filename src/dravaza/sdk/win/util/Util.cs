@@ -154,15 +154,10 @@ namespace dravaza.sdk.win.util
             IQ iq = new IQ();
             iq.Type = iqType;
             iq.To = new Jid(string.IsNullOrEmpty(to) ? "systeminfo@" + conn.Server : to);
-            Element q = NewElement("querymediaserver", "http://im.private-en.com/namespace/querymediaserver");
+            Element q = new Element("querymediaserver", "http://im.private-en.com/namespace/querymediaserver");
             q.SetAttribute("type", type);
             iq.AddChild(q);
             return iq;
-        }
-
-        internal static Element NewElement(string tag, string ns)
-        {
-            return (Element)Activator.CreateInstance(typeof(Element), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { tag, ns }, null);
         }
 
         public static string GetServerAddrAndPort(IQ iq)
