@@ -27,7 +27,7 @@ namespace ImServer
     class Req
     {
         public HttpListenerContext Ctx;
-        public string Path, Body, BaseUrl;   // BaseUrl = "http://<host:port>", for absolute URLs in replies
+        public string Path, BaseUrl;   // BaseUrl = "http://<host:port>", for absolute URLs in replies
         public byte[] Bytes;                 // the raw body (multipart uploads)
         public User User;
         public readonly Dictionary<string, string> Args = new Dictionary<string, string>();
@@ -76,9 +76,8 @@ namespace ImServer
                 string raw = q.RawUrl;
                 int qi = raw.IndexOf('?');
                 var r = new Req { Ctx = c, Bytes = ms.ToArray(), Path = Unescape(qi < 0 ? raw : raw.Substring(0, qi)), BaseUrl = "http://" + q.Url.Authority };
-                r.Body = Encoding.UTF8.GetString(r.Bytes);
                 if (qi >= 0) ParseForm(raw.Substring(qi + 1), r.Args);
-                if (!(q.ContentType ?? "").StartsWith("multipart/")) ParseForm(r.Body, r.Args);
+                if (!(q.ContentType ?? "").StartsWith("multipart/")) ParseForm(Encoding.UTF8.GetString(r.Bytes), r.Args);
                 var sid = q.Cookies["sid"];
                 if (sid != null) lock (webSessions) webSessions.TryGetValue(sid.Value, out r.User);
                 var handler = FindRoute(r.Path == DataAccess ? r["module"] + "." + r["action"] : r.Path);
