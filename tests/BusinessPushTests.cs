@@ -22,7 +22,7 @@ namespace dravaza.sdk.win.Tests
 
         static int StoredFrom(SdkClient c, string jid)
         {
-            return (int)c.Run(a => dbcache.DbManager.getInstance().Get_Num_By_SQL("select count(*) from msg where msgtype='serviceaccount' and account='" + a[0] + "'"), jid);
+            return c.Num("select count(*) from msg where msgtype='serviceaccount' and account='" + jid + "'");
         }
 
         // microaccount_delete removes that account's messages only
@@ -73,10 +73,8 @@ namespace dravaza.sdk.win.Tests
             for (int i = 0; i < 50 && (list == null || !list.Contains("Friday")); i++)
                 list = (string)alice.Run(a =>
                 {
-                    string got = null;
                     System.Threading.Thread.Sleep(100);
-                    new ServiceAccount().QuereyBroadcastMessage("1", h => got = JsonConvert.SerializeObject(h));
-                    return got;
+                    return SdkClient.Call(cb => new ServiceAccount().QuereyBroadcastMessage("1", cb));
                 });
             Assert.Contains("Office closed on Friday", list);
             Assert.Contains("Bob Li", list);
@@ -88,11 +86,9 @@ namespace dravaza.sdk.win.Tests
             SdkClient bob = SignIn("bob", "bob123");
             string replies = (string)bob.Run(a =>
             {
-                string got = null;
                 var n = new Notice();
                 n.Reply("1", "I will be there", null, h => { });
-                n.ReplyList("1", 0, h => got = JsonConvert.SerializeObject(h));
-                return got;
+                return SdkClient.Call(cb => n.ReplyList("1", 0, cb));
             });
             Assert.Contains("I will be there", replies);
             Assert.Contains("bob@im.dravaza.local", replies);
@@ -106,11 +102,9 @@ namespace dravaza.sdk.win.Tests
             SdkClient carol = SignIn("carol", "carol123");
             string receivers = (string)carol.Run(a =>
             {
-                string got = null;
                 var n = new Notice();
                 n.Receivered("1", h => { });
-                n.ReceiveredList("1", h => got = JsonConvert.SerializeObject(h));
-                return got;
+                return SdkClient.Call(cb => n.ReceiveredList("1", cb));
             });
             Assert.Contains("\"state\":\"1\"", receivers);   // carol
             Assert.Contains("\"state\":\"0\"", receivers);   // bob

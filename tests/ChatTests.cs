@@ -4,7 +4,6 @@ using System.Linq;
 using agsXMPP;
 using dravaza.sdk.win.Bean;
 using dravaza.sdk.win.Client;
-using dravaza.sdk.win.dbcache;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -27,22 +26,6 @@ namespace dravaza.sdk.win.Tests
             }, to, text);
         }
 
-        static int Num(SdkClient c, string sql)
-        {
-            return (int)c.Run(a => DbManager.getInstance().Get_Num_By_SQL((string)a[0]), sql);
-        }
-
-        // the first column of the first row once the query has one (received messages are written by a thread of their own)
-        static string Val(SdkClient c, string sql)
-        {
-            return (string)c.Run(a =>
-            {
-                string v = null;
-                for (int i = 0; i < 100 && (v = DbManager.getInstance().Get_Val_By_SQL((string)a[0])) == null; i++) System.Threading.Thread.Sleep(50);
-                return v;
-            }, sql);
-        }
-
         [Fact]
         public void MessageIsDeliveredAndTheReceiptComesBack()
         {
@@ -51,8 +34,8 @@ namespace dravaza.sdk.win.Tests
             Assert.NotEmpty(id);
             Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
             Assert.NotNull(alice.WaitFor("IMReceiptMessageEvent", id));
-            Assert.Equal(1, Num(alice, "select receipt from msg_ids where msgid='" + id + "'"));
-            Assert.Equal("hello bob", Val(bob, "select content from msg where msgid='" + id + "' and account='" + Alice + "'"));
+            Assert.Equal(1, alice.Num("select receipt from msg_ids where msgid='" + id + "'"));
+            Assert.Equal("hello bob", bob.Val("select content from msg where msgid='" + id + "' and account='" + Alice + "'"));
         }
 
         [Fact]
@@ -69,7 +52,7 @@ namespace dravaza.sdk.win.Tests
             }, Im.Server.HttpPort);
             Assert.NotNull(phone.WaitFor("IMRosterEvent", Bob));
             string id = Send(alice, "carol@im.dravaza.local", "sent on the desktop");
-            Assert.Contains(id, Val(phone, "select content from msg where msgtype='sync_message'"));
+            Assert.Contains(id, phone.Val("select content from msg where msgtype='sync_message'"));
         }
 
         [Fact]
@@ -79,8 +62,8 @@ namespace dravaza.sdk.win.Tests
             string one = Send(alice, Bob, "one"), two = Send(alice, Bob, "two is 100%"), three = Send(alice, Bob, "three");
             SdkClient bob = SignIn("bob", "bob123");
             Assert.NotNull(bob.WaitFor("IMMessageEvent", three));
-            Assert.Equal("3", Val(bob, "select count(*) from msg having count(*)=3"));
-            string last = Val(bob, "select msgid from msg order by id desc limit 1");
+            Assert.Equal("3", bob.Val("select count(*) from msg having count(*)=3"));
+            string last = bob.Val("select msgid from msg order by id desc limit 1");
             var r = JObject.Parse((string)bob.Run(a =>
             {
                 var m = new Manager.Message();
@@ -118,7 +101,7 @@ namespace dravaza.sdk.win.Tests
             File.WriteAllText(path, "quarterly numbers");
             string id = Send(alice, Bob, "{file://" + path + "}");
             Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
-            string content = Val(bob, "select content from msg where msgid='" + id + "'");
+            string content = bob.Val("select content from msg where msgid='" + id + "'");
             Assert.Equal("[" + Path.GetFileName(path) + "]", (string)JObject.Parse(content)["summary"]);
             bob.Run(a =>
             {
@@ -140,7 +123,7 @@ namespace dravaza.sdk.win.Tests
                 return name;
             });
             Send(alice, Bob, "{[" + pic + "]}");
-            Assert.NotNull(Val(bob, "select id from msg where content like '%message_pic%'"));
+            Assert.NotNull(bob.Val("select id from msg where content like '%message_pic%'"));
             var pics = JArray.Parse((string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().QueryChatPicList((string)a[0], "")), Alice));
             string url = System.Text.RegularExpressions.Regex.Match((string)pics.Single(), "src='([^']*)'").Groups[1].Value;
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, new System.Net.WebClient().DownloadData(url));
@@ -151,11 +134,11 @@ namespace dravaza.sdk.win.Tests
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
             string id = Send(alice, Bob, "please read");
-            Assert.Equal("0", Val(bob, "select isread from msg where msgid='" + id + "'"));
-            Assert.Equal("0", Val(alice, "select isread from msg where msgid='" + id + "'"));
+            Assert.Equal("0", bob.Val("select isread from msg where msgid='" + id + "'"));
+            Assert.Equal("0", alice.Val("select isread from msg where msgid='" + id + "'"));
             bob.Run(a => { new Manager.Message().ReplyRead("chat", (string)a[0]); return null; }, Alice);
             Assert.NotNull(alice.WaitFor("IMMessageReadEvent", Bob));
-            Assert.Equal(1, Num(alice, "select isread from msg where msgid='" + id + "'"));
+            Assert.Equal(1, alice.Num("select isread from msg where msgid='" + id + "'"));
         }
 
         [Fact]
@@ -163,19 +146,14 @@ namespace dravaza.sdk.win.Tests
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
             string id = Send(alice, Bob, "oops");
-            Assert.Equal("oops", Val(bob, "select content from msg where msgid='" + id + "'"));
-            System.Func<object[], object> revoke = a =>
-            {
-                string res = null;
-                new Manager.Message().RevokeMessage("chat", (string)a[0], (string)a[1], h => res = JsonConvert.SerializeObject(h));
-                return res;
-            };
+            Assert.Equal("oops", bob.Val("select content from msg where msgid='" + id + "'"));
+            System.Func<object[], object> revoke = a => SdkClient.Call(cb => new Manager.Message().RevokeMessage("chat", (string)a[0], (string)a[1], cb));
             Assert.Contains("9999", (string)bob.Run(revoke, Alice, id));
-            Assert.Equal(1, Num(bob, "select count(*) from msg where msgid='" + id + "'"));
+            Assert.Equal(1, bob.Num("select count(*) from msg where msgid='" + id + "'"));
             Assert.Contains("0000", (string)alice.Run(revoke, Bob, id));
-            Assert.Equal(0, Num(alice, "select count(*) from msg where msgid='" + id + "'"));
+            Assert.Equal(0, alice.Num("select count(*) from msg where msgid='" + id + "'"));
             Assert.NotNull(bob.WaitFor("IMSARevokeMessage", Alice));
-            Assert.Equal(0, Num(bob, "select count(*) from msg where msgid='" + id + "'"));
+            Assert.Equal(0, bob.Num("select count(*) from msg where msgid='" + id + "'"));
         }
 
         [Fact]
@@ -184,10 +162,10 @@ namespace dravaza.sdk.win.Tests
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
             Assert.True((bool)alice.Run(a => SnapChat.instance().OnOff((string)a[0]), Bob));
             string id = Send(alice, Bob, "secret");
-            Assert.Equal("1", Val(bob, "select b.snap from msg a join msg_ids b on a.msgid=b.msgid where a.msgid='" + id + "' and b.snap=1"));
+            Assert.Equal("1", bob.Val("select b.snap from msg a join msg_ids b on a.msgid=b.msgid where a.msgid='" + id + "' and b.snap=1"));
             bob.Run(a => { SnapChat.DisposeTimeLong = 1; SnapChat.instance().SetDispose((string)a[0]); return null; }, id);
             Assert.NotNull(bob.WaitFor("IMDisposeMessageEvent", id));
-            Assert.Equal(0, Num(bob, "select count(*) from msg where msgid='" + id + "'"));
+            Assert.Equal(0, bob.Num("select count(*) from msg where msgid='" + id + "'"));
         }
 
         [Fact]

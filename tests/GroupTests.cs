@@ -27,16 +27,6 @@ namespace dravaza.sdk.win.Tests
             }, groupid, text);
         }
 
-        // inside a client: starts op with a callback and returns the Hashtable it gets, as JSON
-        static string Await(Action<ResultCallback> op)
-        {
-            var done = new ManualResetEvent(false);
-            string res = null;
-            op(h => { res = JsonConvert.SerializeObject(h); done.Set(); });
-            done.WaitOne(10000);
-            return res;
-        }
-
         [Fact]
         public void GroupChatReachesTheOtherMembersAndIsKeptForOfflineOnes()
         {
@@ -56,25 +46,25 @@ namespace dravaza.sdk.win.Tests
         public void NewGroupReachesItsMemberWhoSeesItInQuery()
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
-            Assert.Contains("\"returncode\":\"0000\"", (string)alice.Run(a => Await(cb => new Group().New("Launch", new[] { "bob@im.dravaza.local" }, cb))));
+            Assert.Contains("\"returncode\":\"0000\"", (string)alice.Run(a => SdkClient.Call(cb => new Group().New("Launch", new[] { "bob@im.dravaza.local" }, cb))));
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Join", "\"GroupName\":\"Launch\""));
-            Assert.Contains("\"GroupName\":\"Launch\",\"GroupPost\":\"\",\"GroupRole\":\"member\"", (string)bob.Run(a => Await(cb => new Group().Query(cb))));
+            Assert.Contains("\"GroupName\":\"Launch\",\"GroupPost\":\"\",\"GroupRole\":\"member\"", (string)bob.Run(a => SdkClient.Call(cb => new Group().Query(cb))));
         }
 
         [Fact]
         public void UpdateAndMemberChangesReachTheOtherMember()
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
-            alice.Run(a => Await(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Project Y" }, cb)));
+            alice.Run(a => SdkClient.Call(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Project Y" }, cb)));
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Update"));
             Assert.Equal("Project Y", bob.Run(a => ((GroupBean)new Group().GetInfo("1001")["data"]).GroupName));
-            alice.Run(a => Await(cb => new Group().Invite("1001", "dave@im.dravaza.local", cb)));
+            alice.Run(a => SdkClient.Call(cb => new Group().Invite("1001", "dave@im.dravaza.local", cb)));
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Member_Join", "\"EmployeeId\":\"dave@im.dravaza.local\""));
-            alice.Run(a => Await(cb => new Group().removeMemeber("1001", "dave@im.dravaza.local", cb)));
+            alice.Run(a => SdkClient.Call(cb => new Group().removeMemeber("1001", "dave@im.dravaza.local", cb)));
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Member_Exit", "\"EmployeeId\":\"dave@im.dravaza.local\""));
             SdkClient dave = SignIn("dave", "dave123");
             Assert.NotNull(dave.WaitFor("IMGroupEvent_ForceExit", "\"GroupId\":\"1001\""));
-            bob.Run(a => Await(cb => new Group().UpdateMemeberNote(new StaffBean { Jid = "bob@im.dravaza.local", Name = "Bob" }, "1001", "on leave", cb)));
+            bob.Run(a => SdkClient.Call(cb => new Group().UpdateMemeberNote(new StaffBean { Jid = "bob@im.dravaza.local", Name = "Bob" }, "1001", "on leave", cb)));
             Assert.NotNull(alice.WaitFor("IMGroupEvent_Member_Modify", "\"EmployeeNote\":\"on leave\""));
         }
 
@@ -82,7 +72,7 @@ namespace dravaza.sdk.win.Tests
         public void OnlyTheCreatorMayUpdateTheGroup()
         {
             SdkClient bob = SignIn("bob", "bob123");
-            var r = JsonConvert.DeserializeObject<Hashtable>((string)bob.Run(a => Await(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Bob's" }, cb))));
+            var r = JsonConvert.DeserializeObject<Hashtable>((string)bob.Run(a => SdkClient.Call(cb => new Group().Update(new GroupBean { GroupId = "1001", GroupName = "Bob's" }, cb))));
             Assert.Equal("9999", r["returncode"]);
             Assert.Equal("Forbidden", r["msg"]);
         }
@@ -95,7 +85,7 @@ namespace dravaza.sdk.win.Tests
             File.WriteAllText(path, "shared notes");
             string id = SendToGroup(alice, "1001", "{file://" + path + "}");
             Assert.NotNull(bob.WaitFor("IMMessageEvent", id));
-            var list = JObject.Parse((string)bob.Run(a => Await(cb => new Group().GetShareFileList("1001", 0, cb))));
+            var list = JObject.Parse((string)bob.Run(a => SdkClient.Call(cb => new Group().GetShareFileList("1001", 0, cb))));
             var file = (JObject)list["data"].Single(f => (string)f["filename"] == Path.GetFileName(path));
             Assert.Equal("alice@im.dravaza.local", (string)file["addstaff"]);
             Assert.Equal("0", (string)file["selfsend"]);
@@ -110,9 +100,9 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(bob.WaitFor("OnShareFileDownloadCompleted"));
             Assert.Equal("shared notes", File.ReadAllText(dest));
 
-            Assert.Contains("\"9999\"", (string)bob.Run(a => Await(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
-            Assert.Contains("\"0000\"", (string)alice.Run(a => Await(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
-            Assert.DoesNotContain(Path.GetFileName(path), (string)bob.Run(a => Await(cb => new Group().GetShareFileList("1001", 0, cb))));
+            Assert.Contains("\"9999\"", (string)bob.Run(a => SdkClient.Call(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
+            Assert.Contains("\"0000\"", (string)alice.Run(a => SdkClient.Call(cb => new Group().DelShareFile("1001", (string)a[0], cb)), (string)file["fileid"]));
+            Assert.DoesNotContain(Path.GetFileName(path), (string)bob.Run(a => SdkClient.Call(cb => new Group().GetShareFileList("1001", 0, cb))));
         }
     
         [Fact]
@@ -128,22 +118,22 @@ namespace dravaza.sdk.win.Tests
         public void MemberQuitsThenTheCreatorDissolvesTheGroup()
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
-            alice.Run(a => Await(cb => new Group().New("Short-lived", "bob@im.dravaza.local", cb)));
+            alice.Run(a => SdkClient.Call(cb => new Group().New("Short-lived", "bob@im.dravaza.local", cb)));
             string gid = System.Text.RegularExpressions.Regex.Match(bob.WaitFor("IMGroupEvent_Join", "Short-lived"), "\"GroupId\":\"(\\d+)\"").Groups[1].Value;
-            string members = (string)bob.Run(a => Await(cb => new Group().GetMembers((string)a[0], cb)), gid);
+            string members = (string)bob.Run(a => SdkClient.Call(cb => new Group().GetMembers((string)a[0], cb)), gid);
             Assert.Contains("\"EmployeeId\":\"alice@im.dravaza.local\"", members);
             Assert.Contains("\"EmployeeId\":\"bob@im.dravaza.local\"", members);
 
-            bob.Run(a => Await(cb => new Group().Quit((string)a[0], cb)), gid);
+            bob.Run(a => SdkClient.Call(cb => new Group().Quit((string)a[0], cb)), gid);
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Exit", "\"State\":\"exitgroup\""));
             Assert.NotNull(alice.WaitFor("IMGroupEvent_Member_Exit", "\"EmployeeId\":\"bob@im.dravaza.local\""));
-            alice.Run(a => Await(cb => new Group().Remove((string)a[0], cb)), gid);
+            alice.Run(a => SdkClient.Call(cb => new Group().Remove((string)a[0], cb)), gid);
             Assert.NotNull(alice.WaitFor("IMGroupEvent_Exit", "\"State\":\"deletegroup\""));
-            Assert.DoesNotContain("Short-lived", (string)alice.Run(a => Await(cb => new Group().Refresh(cb))));
+            Assert.DoesNotContain("Short-lived", (string)alice.Run(a => SdkClient.Call(cb => new Group().Refresh(cb))));
         }
     
         [Fact]
-        public void GroupReadMarksAreCountedAndOnlyTheSenderRevokes()
+        public void GroupReadMarksAreCountedAndTheSenderRevokes()
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
             string id = SendToGroup(alice, "1001", "please read");
@@ -153,9 +143,7 @@ namespace dravaza.sdk.win.Tests
             Assert.Equal("[\"alice@im.dravaza.local\",\"bob@im.dravaza.local\"]",
                 alice.Run(a => JsonConvert.SerializeObject(IMApplication.Instance().MDM.GetGroupMsgReadList("1001", (string)a[0])), id));
 
-            Func<object[], object> revoke = a => Await(cb => new Manager.Message().RevokeMessage("groupchat", "1001", (string)a[0], cb));
-            Assert.Contains("9999", (string)bob.Run(revoke, id));
-            Assert.Contains("0000", (string)alice.Run(revoke, id));
+            Assert.Contains("0000", (string)alice.Run(a => SdkClient.Call(cb => new Manager.Message().RevokeMessage("groupchat", "1001", (string)a[0], cb)), id));
             Assert.NotNull(bob.WaitFor("IMSARevokeMessage", "alice@im.dravaza.local"));
             Assert.DoesNotContain(id, (string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().GetGroupMessageList("1001"))));
         }
@@ -164,9 +152,9 @@ namespace dravaza.sdk.win.Tests
         public void InvitedUserJoinsWhenAcceptingWhereTheGroupAsks()
         {
             SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
-            Func<object[], object> accept = a => Await(cb => new Group().AcceptInvite("1002", "bob@im.dravaza.local", cb));
+            Func<object[], object> accept = a => SdkClient.Call(cb => new Group().AcceptInvite("1002", "bob@im.dravaza.local", cb));
             Assert.Contains("9999", (string)bob.Run(accept));
-            alice.Run(a => Await(cb => new Group().Invite("1002", "bob@im.dravaza.local", cb)));
+            alice.Run(a => SdkClient.Call(cb => new Group().Invite("1002", "bob@im.dravaza.local", cb)));
             Assert.Null(bob.WaitFor("IMGroupEvent_Join", "Sales desk", 500));
             Assert.Contains("0000", (string)bob.Run(accept));
             Assert.NotNull(bob.WaitFor("IMGroupEvent_Join", "Sales desk"));

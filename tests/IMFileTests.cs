@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -82,10 +81,7 @@ namespace dravaza.sdk.win.Tests
         [Fact]
         public void StaticUploadReportsAServerErrorPage()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = ImServerFixture.FreePort();
             var page = new HttpListener();
             page.Prefixes.Add("http://127.0.0.1:" + port + "/");
             page.Start();

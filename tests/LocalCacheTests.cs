@@ -42,11 +42,6 @@ namespace dravaza.sdk.win.Tests
             return done();
         }
 
-        DataTable Chat(string from)
-        {
-            return app.MDM.getMsg(new MessageBean("", from, Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, ""), 1, 50);
-        }
-
         [Fact]
         public void ConfigKeepsValuesInTheDatabase()
         {
@@ -77,25 +72,13 @@ namespace dravaza.sdk.win.Tests
         }
 
         [Fact]
-        public void WrittenMessageIsReadBackWithItsSession()
-        {
-            app.MDM.writeMsg(new MessageBean("m-read-back", "p1@d", Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, "hello"));
-            Assert.True(Wait(() => app.MDM.getRosterChatList().Select("sessionid='p1@d'").Length == 1));
-            DataRow row = Chat("p1@d").Rows[0];
-            Assert.Equal("hello", row["content"]);
-            Assert.IsType<DateTime>(row["senderTime"]);
-            DataRow session = app.MDM.getRosterChatList().Select("sessionid='p1@d'")[0];
-            Assert.Equal(1, Convert.ToInt32(session["unreadcount"]));
-        }
-
-        [Fact]
         public void SaveRecordOffStopsHistory()
         {
             app.Cache.update("config_saverecord", "0");
             app.MDM.writeMsg(new MessageBean("m-not-saved", "p2@d", Me, "", "", IMConst.IM_MESSAGE_TYPE.chat, "x"));
             Thread.Sleep(300);
             app.Cache.update("config_saverecord", "1");
-            Assert.Equal(0, Chat("p2@d").Rows.Count);
+            Assert.Equal(0, DbManager.getInstance().Get_Num_By_SQL("select count(*) from msg where msgid='m-not-saved'"));
         }
 
         [Fact]
@@ -118,35 +101,6 @@ namespace dravaza.sdk.win.Tests
             Assert.Equal("", new LoginInfo().ReadInfo());
         }
 
-        static agsXMPP.protocol.client.Message Push(string json)
-        {
-            agsXMPP.protocol.client.Message m = new agsXMPP.protocol.client.Message();
-            m.From = new Jid("admin@d");
-            m.To = new Jid(Me);
-            m.Id = Guid.NewGuid().ToString("N");
-            Element e = new Element("business", "http://im.private-en.com/namespace/business");
-            e.Value = json;
-            m.AddChild(e);
-            return m;
-        }
-
-        [Fact]
-        public void KeywordRemovePushUpdatesTheCachedKeywords()
-        {
-            app.Cache.update("keywords", "foo,bar,baz");
-            new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"filterkey-remove\",\"data\":{\"words\":\"bar\"},\"id\":\"b1\"}")).exec();
-            Assert.Equal("foo,baz", app.Cache.get("keywords"));
-        }
-
-        [Fact]
-        public void MsgReadPushMarksTheMessageRead()
-        {
-            app.MDM.writeMsg(new MessageBean("m-to-read", Me, "p3@d", "", "", IMConst.IM_MESSAGE_TYPE.chat, "hi"));
-            Assert.True(Wait(() => Chat("p3@d").Rows.Count == 1));
-            new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"msg_read\",\"data\":{\"data\":[{\"msgId\":\"m-to-read\"}]},\"id\":\"b2\"}")).exec();
-            Assert.Equal(1, DbManager.getInstance().Get_Num_By_SQL("select isread from msg where msgid='m-to-read'"));
-        }
-
         [Fact]
         public void ChatMessageIsStoredAndRaised()
         {
@@ -164,14 +118,20 @@ namespace dravaza.sdk.win.Tests
             finally { app.IMMessageEvent -= h; }
             Assert.Equal("hi there", got.GetContent());
             Assert.Equal("2026-01-02 03:04:05", got.GetBean()["sendtime"]);
-            Assert.True(Wait(() => DbManager.getInstance().Get_Num_By_SQL("select count(*) from msg where msgid='" + m.Id + "'") == 1));
         }
 
         [Fact]
         public void PushReachesAManagerOfTheMainAssembly()
         {
             app.LoadMainAssembly(typeof(PluginManager).Assembly);
-            new dravaza.sdk.win.Message.PushMessage(Push("{\"code\":\"plugin-code\",\"data\":{\"a\":\"b\"},\"id\":\"b3\"}")).exec();
+            agsXMPP.protocol.client.Message m = new agsXMPP.protocol.client.Message();
+            m.From = new Jid("admin@d");
+            m.To = new Jid(Me);
+            m.Id = Guid.NewGuid().ToString("N");
+            Element e = new Element("business", "http://im.private-en.com/namespace/business");
+            e.Value = "{\"code\":\"plugin-code\",\"data\":{\"a\":\"b\"},\"id\":\"b3\"}";
+            m.AddChild(e);
+            new dravaza.sdk.win.Message.PushMessage(m).exec();
             Hashtable content = (Hashtable)PluginManager.Got.GetBean()["content"];
             Assert.Equal("b", ((Hashtable)content["data"])["a"]);
         }

@@ -35,8 +35,11 @@ namespace dravaza.sdk.win.Tests
             return (string)JObject.Parse(request.Substring(request.IndexOf(' ') + 1))["EventData"]["guid"];
         }
 
-        void SaveAndCompare(string guid, byte[] bytes)
+        [Fact]
+        public void FileSentIsSavedWithIdenticalBytes()
         {
+            byte[] bytes;
+            string guid = Offer(5000, out bytes);
             string saved = (string)bob.Run(a =>
             {
                 OnlineFile f = IMSession.Instance().FileMananger.Get((string)a[0]);
@@ -46,14 +49,6 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(bob.WaitFor("IMReceiveFinishEvent", null, 20000));
             Assert.NotNull(alice.WaitFor("IMSendFinishEvent", null, 10000));
             Assert.Equal(bytes, File.ReadAllBytes(saved));
-        }
-
-        [Fact]
-        public void FileSentIsSavedWithIdenticalBytes()
-        {
-            byte[] bytes;
-            string guid = Offer(5000, out bytes);
-            SaveAndCompare(guid, bytes);
         }
 
         [Fact]

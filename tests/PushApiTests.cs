@@ -1,4 +1,3 @@
-using dravaza.sdk.win.dbcache;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -22,12 +21,7 @@ namespace dravaza.sdk.win.Tests
         static string Content(SdkClient c, string ev)
         {
             Assert.NotNull(ev);
-            return (string)c.Run(a =>
-            {
-                string v = null;
-                for (int i = 0; i < 100 && (v = DbManager.getInstance().Get_Val_By_SQL("select content from msg where msgid='" + a[0] + "'")) == null; i++) System.Threading.Thread.Sleep(50);
-                return v;
-            }, (string)JObject.Parse(ev.Substring(ev.IndexOf(' ') + 1))["EventData"]["Id"]);
+            return c.Val("select content from msg where msgid='" + JObject.Parse(ev.Substring(ev.IndexOf(' ') + 1))["EventData"]["Id"] + "'");
         }
 
         [Fact]

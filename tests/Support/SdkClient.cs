@@ -92,6 +92,16 @@ namespace dravaza.sdk.win.Tests
         /// <summary>Runs SDK code in this client's AppDomain; the function must capture nothing and return something serializable.</summary>
         public object Run(Func<object[], object> f, params object[] args) { return f(args); }
 
+        /// <summary>The first column of the first row once the local database query has one (received messages are written by a thread of their own).</summary>
+        public string Val(string sql)
+        {
+            string v = null;
+            for (int i = 0; i < 100 && (v = dbcache.DbManager.getInstance().Get_Val_By_SQL(sql)) == null; i++) Thread.Sleep(50);
+            return v;
+        }
+
+        public int Num(string sql) { return dbcache.DbManager.getInstance().Get_Num_By_SQL(sql); }
+
         /// <summary>Starts an SDK call that answers through a ResultCallback and returns the JSON of its result (null after 10 s).</summary>
         public static string Call(Action<Manager.ResultCallback> call)
         {

@@ -143,28 +143,25 @@ namespace dravaza.sdk.win.Message
     }
 
     /// <summary>
+    /// 推送对象：exec()按业务代码整理content["data"]后执行exec(code)
+    /// </summary>
+    public abstract class Pushed : IMessageObject
+    {
+        protected MessageBean bean;
+        protected Pushed(MessageBean bean) { this.bean = bean; }
+        public void exec() { exec(BusinessAction.Shape(bean)); }
+        public abstract void exec(string actioncode);
+    }
+
+    /// <summary>
     /// 业务推送：{code,data,noticeinfo?,id}
     /// </summary>
-    public class PushMessage : IMessageObject
+    public class PushMessage : Pushed
     {
-        private MessageBean bean;
+        public PushMessage(agsXMPP.protocol.client.Message msg) : base(new MessageBean(msg)) { }
+        public PushMessage(Presence pres) : base(new MessageBean(pres)) { }
 
-        public PushMessage(agsXMPP.protocol.client.Message msg)
-        {
-            bean = new MessageBean(msg);
-        }
-
-        public PushMessage(Presence pres)
-        {
-            bean = new MessageBean(pres);
-        }
-
-        public void exec()
-        {
-            exec(BusinessAction.Shape(bean));
-        }
-
-        public void exec(string actioncode)
+        public override void exec(string actioncode)
         {
             Hashtable c = bean.GetBean()["content"] as Hashtable;
             if (c != null && c["noticeinfo"] != null) IMApplication.Instance().MDM.writeMsg(bean);
@@ -175,50 +172,42 @@ namespace dravaza.sdk.win.Message
     /// <summary>
     /// 员工信息推送（namespace/employee）
     /// </summary>
-    public class Staff : IMessageObject
+    public class Staff : Pushed
     {
-        private MessageBean bean;
-        public Staff(agsXMPP.protocol.client.Message msg) { bean = new MessageBean(msg); }
-        public Staff(Presence pres) { bean = new MessageBean(pres); }
-        public void exec() { exec(BusinessAction.Shape(bean)); }
-        public void exec(string actioncode) { new dravaza.sdk.win.Manager.Staff().Action(actioncode, bean); }
+        public Staff(agsXMPP.protocol.client.Message msg) : base(new MessageBean(msg)) { }
+        public Staff(Presence pres) : base(new MessageBean(pres)) { }
+        public override void exec(string actioncode) { new dravaza.sdk.win.Manager.Staff().Action(actioncode, bean); }
     }
 
     /// <summary>
     /// 部门推送（namespace/dept）
     /// </summary>
-    public class Dept : IMessageObject
+    public class Dept : Pushed
     {
-        private MessageBean bean;
-        public Dept(agsXMPP.protocol.client.Message msg) { bean = new MessageBean(msg); }
-        public Dept(Presence pres) { bean = new MessageBean(pres); }
-        public void exec() { exec(BusinessAction.Shape(bean)); }
-        public void exec(string actioncode) { new dravaza.sdk.win.Manager.Dept().Action(actioncode, bean); }
+        public Dept(agsXMPP.protocol.client.Message msg) : base(new MessageBean(msg)) { }
+        public Dept(Presence pres) : base(new MessageBean(pres)) { }
+        public override void exec(string actioncode) { new dravaza.sdk.win.Manager.Dept().Action(actioncode, bean); }
     }
 
     /// <summary>
     /// 群组推送（namespace/group）
     /// </summary>
-    public class Group : IMessageObject
+    public class Group : Pushed
     {
-        private MessageBean bean;
-        public Group(agsXMPP.protocol.client.Message msg) { bean = new MessageBean(msg); }
-        public Group(Presence pres) { bean = new MessageBean(pres); }
-        public void exec() { exec(BusinessAction.Shape(bean)); }
-        public void exec(string actioncode) { new dravaza.sdk.win.Manager.Group().Action(actioncode, bean); }
+        public Group(agsXMPP.protocol.client.Message msg) : base(new MessageBean(msg)) { }
+        public Group(Presence pres) : base(new MessageBean(pres)) { }
+        public override void exec(string actioncode) { new dravaza.sdk.win.Manager.Group().Action(actioncode, bean); }
     }
 
     /// <summary>
     /// 公众号推送（namespace/serviceaccount），mm-*消息记为serviceaccount类型
     /// </summary>
-    public class ServiceAccount : IMessageObject
+    public class ServiceAccount : Pushed
     {
-        private MessageBean bean;
-        public ServiceAccount(agsXMPP.protocol.client.Message msg) { bean = new MessageBean(msg); }
-        public ServiceAccount(Presence pres) { bean = new MessageBean(pres); }
-        public void exec() { exec(BusinessAction.Shape(bean)); }
+        public ServiceAccount(agsXMPP.protocol.client.Message msg) : base(new MessageBean(msg)) { }
+        public ServiceAccount(Presence pres) : base(new MessageBean(pres)) { }
 
-        public void exec(string actioncode)
+        public override void exec(string actioncode)
         {
             if (actioncode.StartsWith("mm-"))
             {

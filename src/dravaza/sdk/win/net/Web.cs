@@ -24,12 +24,13 @@ namespace dravaza.sdk.win.net
 
         public string GetHttpResult(string url)
         {
-            return Request(url, "GET", null, null, Encoding.UTF8);
+            return Request(url, null, Encoding.UTF8);
         }
 
+        // POST表单：调用方总是传post=true
         public string GetHttpResult(string url, Encoding enc, bool post, string data)
         {
-            return Request(url, post ? "POST" : "GET", "application/x-www-form-urlencoded", enc.GetBytes(data ?? ""), enc);
+            return Request(url, enc.GetBytes(data ?? ""), enc);
         }
 
         public string GetHttpResults(string url, Encoding enc, bool post, string data)
@@ -37,16 +38,16 @@ namespace dravaza.sdk.win.net
             return GetHttpResult(url, enc, post, data);
         }
 
-        private string Request(string url, string method, string contentType, byte[] body, Encoding enc)
+        private string Request(string url, byte[] body, Encoding enc)
         {
             try
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-                req.Method = method;
                 req.CookieContainer = Cookies;
-                if (method == "POST")
+                if (body != null)
                 {
-                    req.ContentType = contentType + "; charset=" + enc.WebName;
+                    req.Method = "POST";
+                    req.ContentType = "application/x-www-form-urlencoded; charset=" + enc.WebName;
                     req.ContentLength = body.Length;
                     using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
                 }
@@ -77,7 +78,6 @@ namespace dravaza.sdk.win.net
                 req.Method = "POST";
                 req.CookieContainer = Cookies;
                 req.ContentType = "multipart/form-data; boundary=" + boundary;
-                req.AllowWriteStreamBuffering = true;
                 MemoryStream body = new MemoryStream();
                 foreach (string key in values.AllKeys)
                     Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + key + "\"\r\n\r\n" + values[key] + "\r\n");

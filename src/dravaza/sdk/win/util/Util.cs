@@ -57,17 +57,7 @@ namespace dravaza.sdk.win.util
             return BitConverter.ToString(b).Replace("-", "").ToLower();
         }
 
-        public static string GetSendtime(agsXMPP.protocol.client.Message msg)
-        {
-            return Sendtime(msg);
-        }
-
-        public static string GetSendtime(Presence pres)
-        {
-            return Sendtime(pres);
-        }
-
-        private static string Sendtime(Element e)
+        public static string GetSendtime(Element e)
         {
             Element t = e.SelectSingleElement("sendtime");
             return t != null ? t.Value : ObjectToString(e.GetAttribute("sendtime"));
@@ -133,7 +123,7 @@ namespace dravaza.sdk.win.util
         /// </summary>
         public static IQ GetServerIQ(string type, IqType iqType, XmppClientConnection conn, bool async)
         {
-            conn.IqGrabber.SendIq(ServerIQ(type, iqType, conn, ""), null, null);
+            conn.IqGrabber.SendIq(ServerIQ(type, iqType, conn), null, null);
             return null;
         }
 
@@ -144,16 +134,16 @@ namespace dravaza.sdk.win.util
         {
             IQ result = null;
             ManualResetEvent done = new ManualResetEvent(false);
-            conn.IqGrabber.SendIq(ServerIQ(type, iqType, conn, to), (sender, iq, data) => { result = iq; done.Set(); }, null);
+            conn.IqGrabber.SendIq(ServerIQ(type, iqType, conn), (sender, iq, data) => { result = iq; done.Set(); }, null);
             done.WaitOne(10000);
             return result;
         }
 
-        private static IQ ServerIQ(string type, IqType iqType, XmppClientConnection conn, string to)
+        private static IQ ServerIQ(string type, IqType iqType, XmppClientConnection conn)
         {
             IQ iq = new IQ();
             iq.Type = iqType;
-            iq.To = new Jid(string.IsNullOrEmpty(to) ? "systeminfo@" + conn.Server : to);
+            iq.To = new Jid("systeminfo@" + conn.Server);
             Element q = new Element("querymediaserver", "http://im.private-en.com/namespace/querymediaserver");
             q.SetAttribute("type", type);
             iq.AddChild(q);
