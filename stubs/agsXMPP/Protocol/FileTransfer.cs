@@ -143,8 +143,7 @@ namespace agsXMPP.protocol.extensions.bytestreams
     // <activate>target jid</activate>
     public class Activate : Element
     {
-        internal Activate() : base("activate", "http://jabber.org/protocol/bytestreams") { }
-        public Activate(Jid jid) : this() { Value = jid.ToString(); }
+        public Activate(Jid jid) : base("activate", "http://jabber.org/protocol/bytestreams") { Value = jid.ToString(); }
     }
 
     // SOCKS5 bytestream socket: connects to a stream host (SyncConnect) or accepts the peer (Listen);

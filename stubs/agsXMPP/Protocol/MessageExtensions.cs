@@ -15,8 +15,7 @@ namespace agsXMPP.protocol.extensions.nickname
     // <nick xmlns='http://jabber.org/protocol/nick'>name</nick>
     public class Nickname : Element
     {
-        internal Nickname() : base("nick", "http://jabber.org/protocol/nick") { }
-        public Nickname(string nick) : this() { Value = nick; }
+        public Nickname(string nick) : base("nick", "http://jabber.org/protocol/nick") { Value = nick; }
     }
 }
 
@@ -25,8 +24,7 @@ namespace agsXMPP.protocol.extensions.sendtime
     // <sendtime xmlns='http://im.private-en.com/namespace/sendtime'>yyyy-MM-dd HH:mm:ss</sendtime>
     public class Sendtime : Element
     {
-        internal Sendtime() : base("sendtime", Ns.Private + "sendtime") { }
-        public Sendtime(string time) : this() { Value = time; }
+        public Sendtime(string time) : base("sendtime", Ns.Private + "sendtime") { Value = time; }
     }
 }
 

@@ -68,10 +68,9 @@ namespace agsXMPP.Xml.Dom
             var kv = new KeyValuePair<string, string>(name, value);
             if (i >= 0) attrs[i] = kv; else attrs.Add(kv);
         }
-        public void SetAttribute(string name, int value) { SetAttribute(name, value.ToString()); }
+        public void SetAttribute(string name, long value) { SetAttribute(name, value.ToString()); }
 
         // helpers for the typed classes
-        internal void SetAttribute(string name, long value) { SetAttribute(name, value.ToString()); }
         internal long GetAttributeLong(string name)
         {
             long.TryParse(GetAttribute(name), out long v);
