@@ -1,4 +1,5 @@
 // Stand-in for agsXMPP's custom group extension (agsXMPP.protocol.iq.group), namespace http://im.private-en.com/namespace/group.
+using agsXMPP.protocol.client;
 using agsXMPP.Xml.Dom;
 
 namespace agsXMPP.protocol.iq.group
@@ -11,11 +12,6 @@ namespace agsXMPP.protocol.iq.group
         public string SnapChat { get { return GetAttribute("snapchat"); } set { SetAttribute("snapchat", value); } }
         public string Text { get { return Value; } set { Value = value; } }
     }
-}
-
-namespace agsXMPP.protocol.iq.group
-{
-    using agsXMPP.protocol.client;
 
     // a group, or a member of one: <item groupid groupname groupclass groupdesc grouppost grouplogo grouprole creator members
     //   add_member_method state employeeid employeenick employeenote/>

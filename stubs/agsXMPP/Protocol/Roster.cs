@@ -46,10 +46,7 @@ namespace agsXMPP.protocol.iq.roster
             conn.IqGrabber.SendIq(iq, null, null);
         }
     }
-}
 
-namespace agsXMPP.protocol.iq.roster
-{
     // friend requests: <iq type='set'><add|agree|reject|delete xmlns='.../friend' jid='friend' [groupname authdesc]/></iq>
     public class FriendAddQuery : Element
     {

@@ -108,14 +108,11 @@ namespace agsXMPP.Xml.Dom
         internal void Write(StringBuilder sb)
         {
             sb.Append('<').Append(tag);
-            if (ns != null && (parent == null ? ns != "jabber:client" : ns != parent.Namespace))
+            if (ns != null && (parent == null ? ns != Ns.Client : ns != parent.Namespace))
                 sb.Append(" xmlns=\"").Append(Escape(ns, true)).Append('"');
             foreach (var a in attrs) sb.Append(' ').Append(a.Key).Append("=\"").Append(Escape(a.Value, true)).Append('"');
             if (string.IsNullOrEmpty(text) && children.Count == 0) { sb.Append("/>"); return; }
-            sb.Append('>');
-            if (text != null) sb.Append(Escape(text, false));
-            foreach (var c in children) c.Write(sb);
-            sb.Append("</").Append(tag).Append('>');
+            sb.Append('>').Append(InnerXml).Append("</").Append(tag).Append('>');
         }
 
         internal static string Escape(string s, bool attr)

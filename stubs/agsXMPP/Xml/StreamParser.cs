@@ -71,8 +71,6 @@ namespace agsXMPP.Xml
         Element ReadElement()
         {
             Element e = ElementFactory.Create(r.LocalName, r.NamespaceURI);
-            e.tag = r.LocalName;
-            e.ns = r.NamespaceURI;
             bool empty = r.IsEmptyElement;
             if (r.MoveToFirstAttribute())
             {
