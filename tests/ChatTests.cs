@@ -44,10 +44,7 @@ namespace dravaza.sdk.win.Tests
             SdkClient alice = SignIn("alice", "alice123"), phone = NewClient("alice-phone");
             phone.Run(a =>
             {
-                IMApplication app = IMApplication.Instance();
-                app.Register("testapp", "testkey", Path.Combine(Path.GetTempPath(), "sdk-" + System.Guid.NewGuid().ToString("N")));
-                SdkClient.Current.Watch(app);
-                IMConn.Instance().IsAutoConnectionIM = true;
+                SdkClient.Current.Register();
                 return IMConn.Instance().Connection("http://127.0.0.1", (int)a[0], "alice", "alice123", "Phone");
             }, Im.Server.HttpPort);
             Assert.NotNull(phone.WaitFor("IMRosterEvent", Bob));

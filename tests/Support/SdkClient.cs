@@ -30,14 +30,20 @@ namespace dravaza.sdk.win.Tests
         /// <summary>Registers the app and signs in with the XMPP session; waits for LoginOnEvent or an error.</summary>
         public string SignIn(string server, string account, string password)
         {
-            var app = IMApplication.Instance();
-            app.Register("testapp", "testkey", Path.Combine(Path.GetTempPath(), "sdk-" + Guid.NewGuid().ToString("N")));
-            Watch(app);
-            Client.IMConn.Instance().IsAutoConnectionIM = true;
+            Register();
             Login = new Login();
             Watch(Login);
             Login.On(server, account, password);
             return WaitFor("IMErrorEvent", null, 0) ?? WaitFor("LoginOnEvent", null, 15000);
+        }
+
+        /// <summary>Registers the app (recorded) with a base dir of its own and the XMPP session on.</summary>
+        public void Register()
+        {
+            var app = IMApplication.Instance();
+            app.Register("testapp", "testkey", Path.Combine(Path.GetTempPath(), "sdk-" + Guid.NewGuid().ToString("N")));
+            Watch(app);
+            Client.IMConn.Instance().IsAutoConnectionIM = true;
         }
 
         public void SignOut() { Login.Out(); }
