@@ -48,6 +48,19 @@ namespace dravaza.sdk.win.Tests
         }
 
         [Fact]
+        public void BusinessMessageToAUserTagReachesItsStaff()
+        {
+            SdkClient bob = SignIn("bob", "bob123");
+            string r = (string)AppServer().Run(a => new Push.Message("alice", "")
+            {
+                BusinessCode = "mm-textmsg", BusinessId = "b2",
+                BusinessData = new System.Collections.Hashtable { { "msgid", "8" }, { "content", "Leads meet at four" } }
+            }.sendTagBusiness("leads", false));
+            Assert.Equal(2, (int)JObject.Parse(r)["data"]["count"]);   // bob, and carol who gets it at sign-in
+            Assert.NotNull(bob.WaitFor("IMSAReceiveTextMsg", "\"From\":\"alice@im.dravaza.local\""));
+        }
+
+        [Fact]
         public void ShareMessageReachesTheSendersFriends()
         {
             SdkClient bob = SignIn("bob", "bob123");

@@ -54,8 +54,8 @@ namespace ImServer
         }
 
         // the recipients by receivetype: staff (the `to` accounts or jids), dept (its staff and below), group (its members),
-        // roster (the sender's friends), all (everyone but the sender); only the online ones for onlyonline=1; null for a
-        // receivetype not handled (tag: the server keeps no user tags)
+        // tag (the staff the user tag names), roster (the sender's friends), all (everyone but the sender); only the online
+        // ones for onlyonline=1; null for another receivetype
         List<User> Recipients(Req r)
         {
             var from = Store.FindUser(r["from"]);
@@ -65,6 +65,7 @@ namespace ImServer
                 case "staff": to = (r["to"] ?? "").Split(',').Select(Store.FindUser); break;
                 case "dept": to = Store.FindDept(r["to"]) == null ? new List<User>() : Store.DeptUsers(r["to"]); break;
                 case "group": to = Store.GroupMembers(r["to"]).Select(Store.FindUser); break;
+                case "tag": to = Store.Tags.TryGetValue(r["to"] ?? "", out var tagged) ? tagged.Select(Store.FindUser) : new List<User>(); break;
                 case "roster": to = from == null ? new List<User>() : Store.BothFriends(from); break;
                 case "all": to = Store.DeptUsers(null).Where(u => u != from); break;
                 default: return null;

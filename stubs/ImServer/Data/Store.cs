@@ -48,6 +48,7 @@ namespace ImServer.Data
         [JsonProperty("domain")] public string Domain;
         [JsonProperty("users")] public List<User> Users = new List<User>();
         [JsonProperty("depts")] public List<Dept> Depts = new List<Dept>();
+        [JsonProperty("tags")] public Dictionary<string, List<string>> Tags = new Dictionary<string, List<string>>();   // user tag id -> staff jids
         readonly Dictionary<string, List<Element>> offline = new Dictionary<string, List<Element>>();
 
         public Store(string seedPath) { JsonConvert.PopulateObject(File.ReadAllText(seedPath), this); }
