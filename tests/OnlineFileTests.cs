@@ -16,21 +16,32 @@ namespace dravaza.sdk.win.Tests
 
         SdkClient alice, bob;
 
+        static string TempFile(byte[] bytes)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N") + ".bin");
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+
         // alice and bob signed in and recording their IMFile events; alice offers bob (full jid) a file of n random bytes
         // and bob gets the request; returns the guid of bob's OnlineFile
         string Offer(int n, out byte[] bytes)
+        {
+            bytes = new byte[n];
+            new Random().NextBytes(bytes);
+            return Offer(TempFile(bytes));
+        }
+
+        // the same with a file already there; bob's request is found by the file name up to its first dot
+        string Offer(string path)
         {
             alice = SignIn("alice", "alice123");
             bob = SignIn("bob", "bob123");
             foreach (var c in new[] { alice, bob })
                 c.Run(a => { SdkClient.Current.Watch(IMSession.Instance().FileMananger); return null; });
             string bobJid = (string)bob.Run(a => IMSession.Instance().XmppConn.MyJID.ToString());
-            bytes = new byte[n];
-            new Random().NextBytes(bytes);
-            string path = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N") + ".bin");
-            File.WriteAllBytes(path, bytes);
             alice.Run(a => new OnlineFile(new Jid((string)a[0]), (string)a[1]).FileName, bobJid, path);
-            string request = bob.WaitFor("IMFileRequestEvent", Path.GetFileName(path));
+            string request = bob.WaitFor("IMFileRequestEvent", Path.GetFileName(path).Split('.')[0]);
             Assert.NotNull(request);
             return (string)JObject.Parse(request.Substring(request.IndexOf(' ') + 1))["EventData"]["guid"];
         }
@@ -59,6 +70,43 @@ namespace dravaza.sdk.win.Tests
             bob.Run(a => { IMSession.Instance().FileMananger.Get((string)a[0]).RefuseRecvFile(); return null; }, guid);
             Assert.NotNull(alice.WaitFor("IMReceiveRejectEvent"));
             Assert.Null(alice.WaitFor("IMSendFinishEvent", null, 1000));
+        }
+
+        // the caller zips a folder as "<name>.folder.zip" (FileHelper); bob's client unzips it into his receive folder
+        [Fact]
+        public void FolderTravelsZippedAndIsUnzipped()
+        {
+            byte[] bytes = new byte[3000];
+            new Random().NextBytes(bytes);
+            string folder = "folder-" + Guid.NewGuid().ToString("N");
+            string zip = Path.Combine(Path.GetTempPath(), folder + FileHelper.FOLDER_ZIP);
+            using (var z = ICSharpCode.SharpZipLib.Zip.ZipFile.Create(zip))
+            {
+                z.BeginUpdate();
+                z.Add(TempFile(bytes), "sub/data.bin");
+                z.CommitUpdate();
+            }
+            string guid = Offer(zip);
+            string receive = (string)bob.Run(a =>
+            {
+                IMSession.Instance().FileMananger.Get((string)a[0]).Save();
+                return IMSession.Instance().FileDir;
+            }, guid);
+            Assert.NotNull(bob.WaitFor("IMReceiveFinishEvent", null, 20000));
+            // the received zip is deleted once unzipped
+            for (int i = 0; i < 100 && File.Exists(Path.Combine(receive, folder + FileHelper.FOLDER_ZIP)); i++) System.Threading.Thread.Sleep(100);
+            string file = Path.Combine(receive, folder, "sub", "data.bin");
+            Assert.Equal(bytes, File.ReadAllBytes(file));
+        }
+
+        // alice withdraws her offer before bob saves it: bob's client gets the cancel IQ and reports the failure
+        [Fact]
+        public void SenderCancelReachesTheReceiver()
+        {
+            byte[] bytes;
+            string guid = Offer(100, out bytes);
+            alice.Run(a => { IMSession.Instance().FileMananger.Get((string)a[0]).Cancel(); return null; }, guid);
+            Assert.NotNull(bob.WaitFor("IMReceiveFailEvent", "对方取消了文件发送"));
         }
 
         [Fact]

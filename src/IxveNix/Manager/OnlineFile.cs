@@ -134,7 +134,7 @@ namespace dravaza.sdk.win.Manager
         }
         public void Save()
         {
-            LocalPath = session.FileDir + "\\" + FileName;
+            LocalPath = System.IO.Path.Combine(session.FileDir, FileName);
             SaveAsFile(LocalPath);
         }
 
@@ -280,7 +280,7 @@ namespace dravaza.sdk.win.Manager
                     if (f.Exists)
                     {
                         //接受者
-                        var dir = f.Directory.FullName + "\\" + FileHelper.Instance.GetZipFolderName(LocalPath);
+                        var dir = System.IO.Path.Combine(f.Directory.FullName, FileHelper.Instance.GetZipFolderName(LocalPath));
                         new ZipTool().UnZip(LocalPath, dir);
 
                         try
