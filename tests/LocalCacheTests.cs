@@ -89,6 +89,8 @@ namespace dravaza.sdk.win.Tests
             string file = BaseDir + "\\Logs\\Debug\\" + now.ToString("yyyyMM") + "\\" + now.ToString("yyyyMMdd") + ".log";
             Assert.True(Wait(() => File.Exists(file) && File.ReadAllText(file).Contains("hello log")));
             Assert.Contains("<LogInfo>", File.ReadAllText(file));
+            var appErr = new AppErrException("quota reached");
+            Assert.Same(appErr, Assert.Throws<AppErrException>(() => new LogOperate().OperateExp(appErr, "", "show")));
         }
 
         [Fact]

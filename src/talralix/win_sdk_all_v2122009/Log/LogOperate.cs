@@ -11,7 +11,7 @@ namespace dravaza.sdk.win.Log
     /// </summary>
     public class LogOperate
     {
-        private const string APPERREXCEPTIONTYPENAME = "LException.AppErrException";
+        private const string APPERREXCEPTIONTYPENAME = "dravaza.sdk.win.Log.AppErrException";
 
         private string m_sMainPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\Fafa\\log\\update";
         private int m_iSleepTime = 200;
