@@ -35,13 +35,16 @@ namespace dravaza.sdk.win.Tests
         }
 
         [Fact]
-        public void SubscribingToADeptShowsItsOnlineStaff()
+        public void SubscribingToADeptShowsItsOnlineStaffThenTheirSignOut()
         {
-            SdkClient alice = SignIn("alice", "alice123");
-            SignIn("dave", "dave123");
+            SdkClient alice = SignIn("alice", "alice123"), dave = SignIn("dave", "dave123");
             Assert.Null(alice.WaitFor("IMStatusChangeEvent", "dave@", 500));
             alice.Run(a => { new Dept().SubscribeState("102"); return null; });
             Assert.NotNull(alice.WaitFor("IMStatusChangeEvent", "dave@"));
+            alice.Clear();
+            dave.SignOut();
+            Assert.Contains("\"Status\":" + (int)agsXMPP.protocol.client.PresenceType.unavailable, alice.WaitFor("IMStatusChangeEvent", "dave@"));
+            Assert.Equal("False", alice.Run(a => OnlineRosters.IsOnline("dave@im.dravaza.local").ToString()));
         }
 
         [Fact]

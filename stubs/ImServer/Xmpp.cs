@@ -33,6 +33,7 @@ namespace ImServer
         internal User User;
         internal Jid Jid;             // full jid after bind
         internal Presence Presence;   // last broadcast presence; null = not available
+        internal readonly HashSet<string> Subscribed = new HashSet<string>();   // bare jids whose state this connection subscribed to
         internal Client(TcpClient tcp) { Tcp = tcp; }
 
         public void Send(string xml)
@@ -150,7 +151,7 @@ namespace ImServer
                 var p = new Presence();
                 p.SetAttribute("type", "unavailable");
                 p.SetAttribute("from", c.Jid.ToString());
-                foreach (var f in Store.BothFriends(c.User)) Push(f.Jid, p);
+                BroadcastPresence(c, p);
             }
             c.Send("</stream:stream>");
             try { c.Tcp.Close(); } catch { }

@@ -52,7 +52,7 @@ namespace ImServer
             Reply(c, iq, r);
         }
 
-        // <subscribe xmlns=.../state><item rid rtype=0 (dept) | 1 (group) | 2 (staff) action/></subscribe>: the presences of the online ones
+        // <subscribe xmlns=.../state><item rid rtype=0 (dept) | 1 (group) | 2 (staff) action/></subscribe>: the presences of the online ones, then their changes while c is connected
         [Iq("subscribe", Private + "state")]
         void SubscribeState(Client c, IQ iq)
         {
@@ -62,7 +62,9 @@ namespace ImServer
                 string rid = item.GetAttribute("rid"), rtype = item.GetAttribute("rtype");
                 var users = rtype == "0" ? Store.DeptUsers(rid) : rtype == "1" ? Store.GroupMembers(rid).Select(Store.FindUser).ToList()
                     : rtype == "2" ? new List<User> { Store.FindUser(rid) } : new List<User>();
-                ShowPresences(c, users.Where(u => u != null && u != c.User));
+                users = users.Where(u => u != null && u != c.User).ToList();
+                lock (c.Subscribed) c.Subscribed.UnionWith(users.Select(u => u.Jid));
+                ShowPresences(c, users);
             }
         }
 

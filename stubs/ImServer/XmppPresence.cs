@@ -1,6 +1,9 @@
-// Part of the stand-in for the company's IM server: presence between both-way friends, offline messages, business pushes.
+// Part of the stand-in for the company's IM server: presence between both-way friends and to state subscribers, offline messages, business pushes.
+using System.Collections.Generic;
+using System.Linq;
 using agsXMPP.protocol.client;
 using agsXMPP.Xml.Dom;
+using ImServer.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -18,12 +21,21 @@ namespace ImServer
             if (type != null && type != "unavailable") return;
             bool initial = c.Presence == null;
             c.Presence = type == null ? p : null;
-            var friends = Store.BothFriends(c.User);
-            foreach (var f in friends) Push(f.Jid, p);
+            var friends = BroadcastPresence(c, p);
             if (type != null || !initial) return;
             // the new user gets the friends' presences, then what was stored while offline
             ShowPresences(c, friends);
             foreach (var m in Store.TakeOffline(c.Jid.Bare)) Push(c.Jid.ToString(), m);
+        }
+
+        // c's presence to its user's both-way friends and to the other connections that subscribed to its state; returns the friends
+        List<User> BroadcastPresence(Client c, Presence p)
+        {
+            var friends = Store.BothFriends(c.User);
+            foreach (var f in friends) Push(f.Jid, p);
+            foreach (var s in Online(null).Where(x => !friends.Contains(x.User)))
+                lock (s.Subscribed) if (s.Subscribed.Contains(c.User.Jid)) lock (p) { p.SetAttribute("to", s.Jid.ToString()); s.Send(p); }
+            return friends;
         }
 
         // A business push: <message from to id><business xmlns=.../business>{"code","data","noticeinfo"?,"id"}</business></message>
