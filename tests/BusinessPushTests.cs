@@ -87,11 +87,20 @@ namespace dravaza.sdk.win.Tests
             string replies = (string)bob.Run(a =>
             {
                 var n = new Notice();
-                n.Reply("1", "I will be there", null, h => { });
+                n.Reply("1", "I will be there & bring slides", null, h => { });
                 return SdkClient.Call(cb => n.ReplyList("1", 0, cb));
             });
-            Assert.Contains("I will be there", replies);
+            Assert.Contains("I will be there & bring slides", replies);
             Assert.Contains("bob@im.dravaza.local", replies);
+            // a new notice handed to a Notice whose OnNewNotice has a subscriber raises it
+            bob.Run(a =>
+            {
+                var n = new Notice();
+                SdkClient.Current.Watch(n);
+                n.Action("push-notice", new Bean.MessageBean("n1", "alice@im.dravaza.local", "bob@im.dravaza.local", "", "", IMConst.IM_MESSAGE_TYPE.business_message, ""));
+                return null;
+            });
+            Assert.NotNull(bob.WaitFor("OnNewNotice", "\"Id\":\"n1\""));
         }
 
         // Nobody can subscribe to OnReceiveNotice of the Notice instance the push creates.

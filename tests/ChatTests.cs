@@ -111,6 +111,13 @@ namespace dravaza.sdk.win.Tests
             Assert.Equal("quarterly numbers", (string)bob.Run(a => File.ReadAllText(IMSession.Instance().FileDir + "\\" + a[0]), Path.GetFileName(path)));
             var files = JArray.Parse((string)alice.Run(a => JsonConvert.SerializeObject(new Manager.Message().QueryChatFileList((string)a[0], "", "")), Bob));
             Assert.Equal(Path.GetFileName(path), (string)files.Single()["FileName"]);
+            // a file from an account the server does not know is listed without a sender name
+            var unknown = JArray.Parse((string)alice.Run(a =>
+            {
+                IMApplication.Instance().MDM.insert(new MessageBean("f-ghost", "ghost@im.dravaza.local", (string)a[0], "", "", IMConst.IM_MESSAGE_TYPE.chat, "{file://" + a[1] + "}"));
+                return JsonConvert.SerializeObject(new Manager.Message().QueryChatFileList("ghost@im.dravaza.local", "", ""));
+            }, Alice, path));
+            Assert.Equal("", (string)unknown.Single()["from"]);
 
             // a picture token {[<md5>.png]} names a file of the sender's receive folder; the receiver's picture list links to it
             string pic = (string)alice.Run(a =>
@@ -124,6 +131,13 @@ namespace dravaza.sdk.win.Tests
             var pics = JArray.Parse((string)bob.Run(a => JsonConvert.SerializeObject(new Manager.Message().QueryChatPicList((string)a[0], "")), Alice));
             string url = System.Text.RegularExpressions.Regex.Match((string)pics.Single(), "src='([^']*)'").Groups[1].Value;
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, new System.Net.WebClient().DownloadData(url));
+            // the picture's name is escaped in the markup
+            Assert.Contains("name='Ann&#39;s day.png'", (string)bob.Run(a =>
+            {
+                IMApplication.Instance().MDM.insert(new MessageBean("p-named", (string)a[0], IMSession.Instance().IMUser, "", "", IMConst.IM_MESSAGE_TYPE.chat,
+                    "{\"code\":\"message_pic\",\"data\":{\"url\":\"http://127.0.0.1/ann.png\",\"name\":\"Ann's day\",\"file_ext\":\"png\"}}"));
+                return string.Join("", new Manager.Message().QueryChatPicList((string)a[0], ""));
+            }, Alice));
         }
 
         [Fact]

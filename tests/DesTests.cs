@@ -12,11 +12,11 @@ namespace dravaza.sdk.win.Tests
             string text = "密码 password 123";
             string hex = DES.EncryptStr(text);
             Assert.Matches("^[0-9A-F]+$", hex);
-            Assert.Equal(text, DES.DecryptStr(hex).TrimEnd('\0'));
+            Assert.Equal(text, DES.DecryptStr(hex));
 
             string withKey = DES.EncryptStr(text, "k3y-8byt");
             Assert.NotEqual(hex, withKey);
-            Assert.Equal(text, DES.DecryptStr(withKey, "k3y-8byt").TrimEnd('\0'));
+            Assert.Equal(text, DES.DecryptStr(withKey, "k3y-8byt"));
         }
 
         [Fact]

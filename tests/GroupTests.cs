@@ -113,6 +113,19 @@ namespace dravaza.sdk.win.Tests
             dave.Run(a => { new Group().SubscribeState("1001"); return null; });
             Assert.NotNull(dave.WaitFor("IMStatusChangeEvent", "alice@"));
         }
+
+        // with neither IMGroupEvent_Exit nor IMGroupEvent subscribed, a removed member still gets IMGroupEvent_ForceExit
+        [Fact]
+        public void RemovedMemberGetsForceExitWithoutExitSubscribers()
+        {
+            SdkClient alice = SignIn("alice", "alice123"), bob = SignIn("bob", "bob123");
+            alice.Run(a => SdkClient.Call(cb => new Group().New("Removal", "bob@im.dravaza.local", cb)));
+            string gid = System.Text.RegularExpressions.Regex.Match(bob.WaitFor("IMGroupEvent_Join", "Removal"), "\"GroupId\":\"(\\d+)\"").Groups[1].Value;
+            bob.Ignore("IMGroupEvent_Exit");
+            bob.Ignore("IMGroupEvent");
+            alice.Run(a => SdkClient.Call(cb => new Group().removeMemeber((string)a[0], "bob@im.dravaza.local", cb)), gid);
+            Assert.NotNull(bob.WaitFor("IMGroupEvent_ForceExit", "\"GroupId\":\"" + gid + "\""));
+        }
     
         [Fact]
         public void MemberQuitsThenTheCreatorDissolvesTheGroup()

@@ -52,12 +52,17 @@ namespace dravaza.sdk.win.Tests
                 Hashtable ret = im.StaticUploadFile(src);
                 string url = (string)((JObject)ret["data"])["path"];
                 new Manager.OfflineFile(im.GetNetFileShowBean(url)) { Url = url, LocalPath = dest }.Exec();
-                return JsonConvert.SerializeObject(new { code = ret["returncode"], chunks = im.CheckUploadChunk(src), src, dest });
+                return JsonConvert.SerializeObject(new { code = ret["returncode"], chunks = im.CheckUploadChunk(src), src, dest, url });
             }));
             Assert.Equal("0000", (string)r.code);
             Assert.Equal(1, (int)r.chunks);
             Assert.NotNull(alice.WaitFor("IMReceiveFinishEvent"));
             Assert.Equal(File.ReadAllText((string)r.src), File.ReadAllText((string)r.dest));
+            // a download that fails is reported as failed
+            alice.Clear();
+            alice.Run(a => { new Manager.OfflineFile(new Hashtable()) { Url = a[0] + "-missing", LocalPath = a[1] + "-missing" }.Exec(); return null; }, (string)r.url, (string)r.dest);
+            Assert.NotNull(alice.WaitFor("IMReceiveFailEvent"));
+            Assert.Null(alice.WaitFor("IMReceiveFinishEvent", null, 500));
         }
 
         [Fact]

@@ -91,6 +91,34 @@ namespace dravaza.sdk.win.Tests
             Assert.Contains("<LogInfo>", File.ReadAllText(file));
             var appErr = new AppErrException("quota reached");
             Assert.Same(appErr, Assert.Throws<AppErrException>(() => new LogOperate().OperateExp(appErr, "", "show")));
+
+            // two entries written at once through one LogOperate both reach the file
+            var op = new LogOperate("Debug");
+            op.Write(new LogInfo("first of two", ""));
+            op.Write(new LogInfo("second of two", ""));
+            Assert.True(Wait(() => File.ReadAllText(file).Contains("first of two") && File.ReadAllText(file).Contains("second of two")));
+
+            // Init reads its settings from the child elements of the configuration node
+            string main = "logs-" + Guid.NewGuid().ToString("N");
+            var config = new System.Xml.XmlDocument();
+            config.LoadXml("<Log><MainPath>" + main + "</MainPath><SleepTime>50</SleepTime><TryCnt>5</TryCnt><TempTryCnt>5</TempTryCnt></Log>");
+            var configured = new LogOperate();
+            configured.Init(config.DocumentElement);
+            configured.Write(new LogInfo("configured", ""));
+            string dir = ".\\" + main + "\\" + now.ToString("yyyyMM") + "\\", configuredFile = dir + now.ToString("yyyyMMdd") + ".log";
+            Assert.True(Wait(() => File.Exists(configuredFile) && File.ReadAllText(configuredFile).Contains("configured")));
+            File.Delete(configuredFile);
+            Directory.Delete(dir);
+        }
+
+        [Fact]
+        public void RosterCacheRemovesOnlyTheWholeId()
+        {
+            var roster = new Manager.Roster();
+            roster.AppendRosterToCache("joann@d", "{}");
+            roster.AppendRosterToCache("ann@d", "{}");
+            roster.RemoveRosterToCache("ann@d");
+            Assert.Equal("joann@d", roster.GetRosterIds());
         }
 
         [Fact]

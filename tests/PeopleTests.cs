@@ -23,6 +23,7 @@ namespace dravaza.sdk.win.Tests
             Assert.DoesNotContain("Support", (string)alice.Run(a => SdkClient.Call(cb => new Dept().LoadDept("100", cb))));
             alice.Run(a => { new Dept().ForceRefresh(null); return null; });
             Assert.NotNull(alice.WaitFor("IMDeptEvent", "Dravaza"));
+            Assert.Contains("\"DeptName\":\"Dravaza\"", (string)alice.Run(a => SdkClient.Call(cb => new Dept().ForceRefresh(cb))));
             Assert.Contains("Support", (string)alice.Run(a => SdkClient.Call(cb => new Dept().LoadDept("100", cb))));
         }
 
@@ -134,10 +135,13 @@ namespace dravaza.sdk.win.Tests
             Assert.NotNull(dave.WaitFor("IMRosterEvent_Request", "alice@im.dravaza.local"));
             Assert.Contains("0000", (string)dave.Run(a => SdkClient.Call(cb => new Roster().FriendAgree(new agsXMPP.Jid("alice@im.dravaza.local"), cb))));
             Assert.NotNull(alice.WaitFor("IMRosterEvent_Agree", "dave@im.dravaza.local"));
-            Assert.NotNull(dave.WaitFor("IMRosterEvent", "alice@im.dravaza.local"));
+            Assert.Contains("\"Type\":\"query\"", dave.WaitFor("IMRosterEvent", "alice@im.dravaza.local"));
             Assert.Contains("dave@im.dravaza.local", (string)alice.Run(a => SdkClient.Call(cb => new Roster().Refresh(cb))));
             Assert.Contains("0000", (string)alice.Run(a => SdkClient.Call(cb => new Roster().FriendDelete(new agsXMPP.Jid("dave@im.dravaza.local"), cb))));
             Assert.NotNull(dave.WaitFor("IMRosterEvent_Remove", "alice@im.dravaza.local"));
+            // dave's refreshed roster has no friend left, and his cached list no longer holds alice
+            dave.Run(a => SdkClient.Call(cb => new Roster().Refresh(cb)));
+            Assert.Equal("", dave.Run(a => new Roster().GetRosterIds()));
         }
 
         [Fact]

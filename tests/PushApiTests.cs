@@ -31,20 +31,20 @@ namespace dravaza.sdk.win.Tests
             string r = (string)AppServer().Run(a => new Push.Message("alice", "bob")
             {
                 BusinessCode = "mm-textmsg", BusinessId = "b1",
-                BusinessData = new System.Collections.Hashtable { { "msgid", "7" }, { "content", "Pay slips are out" } },
+                BusinessData = new System.Collections.Hashtable { { "msgid", "7" }, { "content", "Pay slips & bonuses are out" } },
                 Notice = new Push.MessageNotice("Pay slips")   // its nickname comes from getappinfo
             }.Send());
             Assert.Equal("0000", (string)JObject.Parse(r)["returncode"]);
-            Assert.NotNull(bob.WaitFor("IMSAReceiveTextMsg", "\"From\":\"alice@im.dravaza.local\""));
+            Assert.Contains("bonuses are out", Content(bob, bob.WaitFor("IMSAReceiveTextMsg", "\"From\":\"alice@im.dravaza.local\"")));
         }
 
         [Fact]
         public void ChatMessageToADepartmentReachesItsOnlineStaff()
         {
             SdkClient bob = SignIn("bob", "bob123");
-            string r = (string)AppServer().Run(a => new Push.Message("alice", "", Push.MessageType.Chat) { Text = "Stand-up moved to ten" }.sendDeptChat("101", true));
+            string r = (string)AppServer().Run(a => new Push.Message("alice", "", Push.MessageType.Chat) { Text = "Stand-up & retro moved to 10+1" }.sendDeptChat("101", true));
             Assert.Equal(1, (int)JObject.Parse(r)["data"]["count"]);   // alice, offline, left out
-            Assert.Equal("Stand-up moved to ten", Content(bob, bob.WaitFor("IMMessageEvent", "\"From\":\"alice@im.dravaza.local\"")));
+            Assert.Equal("Stand-up & retro moved to 10+1", Content(bob, bob.WaitFor("IMMessageEvent", "\"From\":\"alice@im.dravaza.local\"")));
         }
 
         [Fact]
@@ -65,11 +65,11 @@ namespace dravaza.sdk.win.Tests
         {
             SdkClient bob = SignIn("bob", "bob123");
             string r = (string)AppServer().Run(a => JsonConvert.SerializeObject(
-                new Push.SharedMessage("alice", "", "Q3 report", "Sales up five points", "", "Reports", "http://intra.local/q3").SendRoster()));
+                new Push.SharedMessage("alice", "", "Q3 report", "Sales up five points", "", "Reports", "http://intra.local/report?q=3&year=2026").SendRoster()));
             Assert.Equal("0000", (string)JObject.Parse(r)["returncode"]);
             var card = JObject.Parse(Content(bob, bob.WaitFor("IMMessageEvent", "\"From\":\"alice@im.dravaza.local\"")));
             Assert.Equal("Q3 report", (string)card["title"]);
-            Assert.Equal("http://intra.local/q3", (string)card["link"]);
+            Assert.Equal("http://intra.local/report?q=3&year=2026", (string)card["link"]);
             Assert.Equal("Alice Wang", (string)card["sendername"]);
         }
 

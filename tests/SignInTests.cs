@@ -33,6 +33,11 @@ namespace dravaza.sdk.win.Tests
             alice.Run(a => { SdkClient.Current.Login.On((string)a[0], "alice", "alice123"); return null; }, Im.Http);
             Assert.NotNull(alice.WaitFor("LoginOnEvent", null, 15000));
             Assert.NotNull(alice.WaitFor("IMRosterEvent", Bob));
+            Assert.Equal(1, alice.Count("LoginOnEvent"));   // the second On did not add its handlers again
+            // the session's Close ends a signed-in connection
+            alice.Clear();
+            alice.Run(a => { Client.IMSession.Instance().Close(); return null; });
+            Assert.NotNull(alice.WaitFor("IMStatusChangeEvent", "\"Status\":" + (int)agsXMPP.protocol.client.PresenceType.unavailable));
         }
 
         [Fact]

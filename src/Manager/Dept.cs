@@ -85,7 +85,7 @@ namespace dravaza.sdk.win.Manager
         {
             DeptMode deptmode = new DeptMode();
             deptmode.Clear();
-            Query(null);
+            Query(func);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace dravaza.sdk.win.Manager
                 if (iq.Type == IqType.result)
                 {
                     agsXMPP.protocol.iq.org.OrgItem[] items = ((agsXMPP.protocol.iq.org.OrgQuery)iq.Query).GetOrgItems();
-                    if (items == null) return;
+                    if (items == null) items = new agsXMPP.protocol.iq.org.OrgItem[0];
                     List<Bean.DeptBean> deptinfo = new List<Bean.DeptBean>();
                     foreach (agsXMPP.protocol.iq.org.OrgItem item in items)
                     {

@@ -319,7 +319,7 @@ namespace dravaza.sdk.win.Manager
             int o = Array.IndexOf(strlist.Split(','), jid);
             if (o == -1) return;
 
-            strlist = strlist.Replace(jid,"").Replace(",,",",").Trim(',');
+            strlist = string.Join(",", Array.FindAll(strlist.Split(','), id => id != jid));
 
             string key = "roster_" + jid;
             imapp.Cache.remove(key);
@@ -523,6 +523,7 @@ namespace dravaza.sdk.win.Manager
                 {
                     imapp.Cache.update("roster_list", strJids.Remove(0, 1).ToString());
                 }
+                else imapp.Cache.update("roster_list", "");
 
                 rosterlist.Sort(delegate(RosterBean obj1, RosterBean obj2)
                 {
@@ -544,7 +545,7 @@ namespace dravaza.sdk.win.Manager
                 if (data == null)
                 {
                     IMEventArgs imea = new IMEventArgs(rosterlist, "query");
-                    imapp.OnRosterEvent(this, rosterlist);
+                    imapp.OnRosterEvent(this, imea);
                 }
                 else
                 {

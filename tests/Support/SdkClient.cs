@@ -76,6 +76,9 @@ namespace dravaza.sdk.win.Tests
             lock (events) { events.Add(name + " " + json); Monitor.PulseAll(events); }
         }
 
+        /// <summary>How many events of that name were recorded.</summary>
+        public int Count(string eventName) { lock (events) return events.FindAll(s => s.StartsWith(eventName + " ")).Count; }
+
         /// <summary>Forgets the events recorded so far.</summary>
         public void Clear() { lock (events) events.Clear(); }
 

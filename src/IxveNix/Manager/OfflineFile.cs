@@ -38,7 +38,9 @@ namespace dravaza.sdk.win.Manager
 
         private void DownFile_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            session.FileMananger.OnReceiveFinish(this, null);
+            if (e.Cancelled) return; //Cancel已报告失败
+            if (e.Error != null) session.FileMananger.OnReceiveFail(this, null);
+            else session.FileMananger.OnReceiveFinish(this, null);
         }
 
         public void Cancel()

@@ -134,7 +134,7 @@ namespace dravaza.sdk.win.Manager
         }
         public void Save()
         {
-            LocalPath = System.IO.Path.Combine(session.FileDir, FileName);
+            LocalPath = System.IO.Path.Combine(session.FileDir, System.IO.Path.GetFileName(FileName));
             SaveAsFile(LocalPath);
         }
 

@@ -78,7 +78,7 @@ namespace dravaza.sdk.win.Manager
         /// <returns></returns>
         public Hashtable Reply(string noticeid, string content, string[] files, ResultCallback func)
         {
-            var post = "noticeid=" + noticeid + "&reply-text=" + content + "&files=" + (files == null ? "" : string.Join(",", files));
+            var post = "noticeid=" + noticeid + "&reply-text=" + Uri.EscapeDataString(content) + "&files=" + (files == null ? "" : Uri.EscapeDataString(string.Join(",", files)));
             var res = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.noticeReply, Encoding.UTF8, true, post);
             var result = (Hashtable)JsonConvert.DeserializeObject(res, typeof(Hashtable));
             if (func != null)
@@ -145,6 +145,11 @@ namespace dravaza.sdk.win.Manager
 
         private void newnotice(string code, MessageBean msgdata)
         {
+            if (OnNewNotice != null)
+            {
+                OnNewNotice(this, new IMEventArgs(msgdata));
+                return;
+            }
             IMApplication app = IMApplication.Instance();
             app.OnNoticeNewEvent(this,msgdata);
         }

@@ -317,16 +317,16 @@ namespace dravaza.sdk.win.Push
             }
 
             StringBuilder post = new StringBuilder();
-            post.Append("from=" + vfrom);
-            post.Append("&to=" + to);
+            post.Append("from=" + Uri.EscapeDataString(vfrom));
+            post.Append("&to=" + Uri.EscapeDataString(to));
             post.Append("&receivetype=" + this.Receivetype);
 
 
             post.Append("&code=" + this.BusinessCode);
 
             post.Append("&bid=" + this.BusinessId);
-            post.Append("&data=" + objectToString(this.BusinessData));
-            if (this.Notice != null) post.Append("&noticeinfo=" + objectToString(Notice.Attrs()));
+            post.Append("&data=" + Uri.EscapeDataString(objectToString(this.BusinessData)));
+            if (this.Notice != null) post.Append("&noticeinfo=" + Uri.EscapeDataString(objectToString(Notice.Attrs())));
             if (!String.IsNullOrEmpty(targetdevice))
             {
                 post.Append("&targetdevice=" + this.targetdevice);
@@ -497,11 +497,11 @@ namespace dravaza.sdk.win.Push
             }
 
             StringBuilder post = new StringBuilder();
-            post.Append("from=" + vfrom);
-            post.Append("&to=" + to);
+            post.Append("from=" + Uri.EscapeDataString(vfrom));
+            post.Append("&to=" + Uri.EscapeDataString(to));
             post.Append("&receivetype=" + receivetype);
 
-            post.Append("&message=" + Text);
+            post.Append("&message=" + Uri.EscapeDataString(Text));
             if (onlinedevice)
             {
                 post.Append("&onlyonline=1");

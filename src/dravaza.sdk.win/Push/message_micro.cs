@@ -15,11 +15,11 @@ namespace dravaza.sdk.win.Push
         /// <summary>
         /// 文本消息
         /// </summary>
-        public const String TextMsg = "TextMsg";
+        public const String TextMsg = "TextMessage";
         /// <summary>
         /// 图片消息
         /// </summary>
-        public const String PictureMsg = "PictureMsg";
+        public const String PictureMsg = "PictureMessage";
 
         /// <summary>
         /// 图文消息
@@ -107,11 +107,11 @@ namespace dravaza.sdk.win.Push
 
 
             StringBuilder post = new StringBuilder();
-            post.Append("micro_account=" + this.micro_account);
+            post.Append("micro_account=" + Uri.EscapeDataString(this.micro_account));
             post.Append("&");
-            post.Append("micro_groupid=" + this.GroupID);
+            post.Append("micro_groupid=" + Uri.EscapeDataString(this.GroupID));
             post.Append("&");
-            post.Append("msg=" + itemStr);
+            post.Append("msg=" + Uri.EscapeDataString(itemStr));
 
             return new Web().GetHttpResult(url, Encoding.UTF8, true, post.ToString());
         }

@@ -560,7 +560,7 @@ namespace dravaza.sdk.win.Manager
             if (picUrl != null && picUrl != "")
             {
                 string fileName = ((data["data"] as JObject)["name"]).ToString() + "." + ((data["data"] as JObject)["file_ext"]).ToString();
-                msg = "<img class='pic'" + "name='" + fileName + "' src='" + Util.ParseRequestUrl(picUrl) + "' />";
+                msg = "<img class='pic'" + "name='" + System.Net.WebUtility.HtmlEncode(fileName) + "' src='" + System.Net.WebUtility.HtmlEncode(Util.ParseRequestUrl(picUrl)) + "' />";
             }
             return msg;
         }
@@ -737,7 +737,8 @@ namespace dravaza.sdk.win.Manager
                 else
                 {
                     Staff user = new Staff();
-                    username = (user.GetInfo(userjid)["data"] as StaffBean).Name;
+                    StaffBean staff = user.GetInfo(userjid)["data"] as StaffBean;
+                    username = staff != null ? staff.Name : "";
                     userNameSet.Add(userjid, username);
                 }
                 if (file.ContainsKey("from"))

@@ -220,7 +220,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
         public void OnGroupEvent_Exit(object sender, IMEventArgs e)
@@ -231,7 +231,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
         public void OnGroupEvent_ForceExit(object sender, IMEventArgs e)
@@ -242,7 +242,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
         public void OnGroupEvent_Update(object sender, IMEventArgs e)
@@ -253,7 +253,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
         public void OnGroupEvent_Member_Join(object sender, IMEventArgs e)
@@ -264,7 +264,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
 
@@ -276,7 +276,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
 
@@ -288,7 +288,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMGroupEvent(sender, e);
+                OnGroupEvent(sender, e);
             }
         }
 
@@ -333,7 +333,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMStaffEvent(sender, e);
+                OnStaffEvent(sender, e);
             }
         }
         public void OnStaffEvent_ModifyStaff(object sender, IMEventArgs e)
@@ -344,7 +344,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMStaffEvent(sender, e);
+                OnStaffEvent(sender, e);
             }
         }
         public void OnStaffEvent_DisabledStaff(object sender, IMEventArgs e)
@@ -355,7 +355,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMStaffEvent(sender, e);
+                OnStaffEvent(sender, e);
             }
         }
 
@@ -367,7 +367,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMStaffEvent(sender, e);
+                OnStaffEvent(sender, e);
             }
         }
 
@@ -379,7 +379,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMStaffEvent(sender, e);
+                OnStaffEvent(sender, e);
             }
         }
 
@@ -391,7 +391,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMStaffEvent(sender, e);
+                OnStaffEvent(sender, e);
             }
         }
 
@@ -403,7 +403,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMRosterEvent(sender, e);
+                OnRosterEvent(sender, e);
             }
         }
 
@@ -415,7 +415,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMRosterEvent(sender, e);
+                OnRosterEvent(sender, e);
             }
         }
         public void OnRosterEvent_Reject(object sender, IMEventArgs e)
@@ -426,7 +426,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMRosterEvent(sender, e);
+                OnRosterEvent(sender, e);
             }
         }
 
@@ -438,7 +438,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMRosterEvent(sender, e);
+                OnRosterEvent(sender, e);
             }
 
         }
@@ -465,7 +465,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMServiceAccountEvent(sender, e);
+                OnServiceAccountEvent(sender, e);
             }
         }
         public void OnServiceNoDeleteMessage(object sender, IMEventArgs e)
@@ -476,7 +476,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMServiceAccountEvent(sender, e);
+                OnServiceAccountEvent(sender, e);
             }
         }
 
@@ -488,7 +488,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMServiceAccountEvent(sender, e);
+                OnServiceAccountEvent(sender, e);
             }
         }
 
@@ -500,7 +500,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMServiceAccountEvent(sender, e);
+                OnServiceAccountEvent(sender, e);
             }
         }
 
@@ -512,7 +512,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMServiceAccountEvent(sender, e);
+                OnServiceAccountEvent(sender, e);
             }
         }
         public void OnServiceNoReceivePictureMsg(object sender, IMEventArgs e)
@@ -523,7 +523,7 @@ namespace dravaza.sdk.win
             }
             else
             {
-                IMServiceAccountEvent(sender, e);
+                OnServiceAccountEvent(sender, e);
             }
         }
         /* 消息相关事件 */

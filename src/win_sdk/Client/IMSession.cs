@@ -326,7 +326,7 @@ namespace dravaza.sdk.win.Client {
 
         public void Close() {
 
-            if (XmppConn != null && XmppConn.XmppConnectionState == XmppConnectionState.Connected) XmppConn.Close();
+            if (XmppConn != null && XmppConn.XmppConnectionState != XmppConnectionState.Disconnected) XmppConn.Close();
             user = null;
             OnlineRosters = new Hashtable();
         }

@@ -526,6 +526,7 @@ namespace dravaza.sdk.win.Client
                 {
                     application.Cache.update("roster_list", roser_list.Remove(0, 1).ToString());
                 }
+                else application.Cache.update("roster_list", "");
             });
 
             application.OnRosterEvent(IMSession.Instance(), rosters);

@@ -46,10 +46,13 @@ namespace dravaza.sdk.win
             _u = user;
             _p = pass;
 
+            conn.XmppCon.OnLogin -= XmppCon_OnLogin;
             conn.XmppCon.OnLogin += new agsXMPP.ObjectHandler(XmppCon_OnLogin);
             
+            conn.XmppCon.OnAuthError -= XmppCon_OnAuthError;
             conn.XmppCon.OnAuthError += new agsXMPP.XmppElementHandler(XmppCon_OnAuthError);
 
+            conn.XmppCon.OnXmppConnectionStateChanged -= XmppCon_OnXmppConnectionStateChanged;
             conn.XmppCon.OnXmppConnectionStateChanged += XmppCon_OnXmppConnectionStateChanged;
 
             if (!conn.Connection(server, user, pass))

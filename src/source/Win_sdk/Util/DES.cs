@@ -103,7 +103,8 @@ namespace Selvoza.MiChat.Util
             encStream.FlushFinalBlock();
             //返回解密后的字符串
             byte[] returnBtye = ms.ToArray();
-            return System.Text.Encoding.UTF8.GetString(returnBtye);
+            //去掉加密时补齐8字节的零
+            return System.Text.Encoding.UTF8.GetString(returnBtye).TrimEnd('\0');
         }
     }
 }

@@ -1,4 +1,5 @@
 using dravaza.sdk.win.util;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections;
 using dravaza.sdk.win.net;
@@ -52,7 +53,7 @@ namespace dravaza.sdk.win.Push
                 {
                     return ResultWrap.WrapError(picJSonobj["msg"].ToString());
                 }
-                return "{\"title\":\"" + this._title + "\",\"content\":\"" + this._content + "\",\"summary\":\"" + this._summary + "\",\"image\":\"" + picJSonobj["data"].ToString() + "\"}";
+                return "{\"title\":" + JsonConvert.ToString(this._title) + ",\"content\":" + JsonConvert.ToString(this._content) + ",\"summary\":" + JsonConvert.ToString(this._summary) + ",\"image\":" + JsonConvert.ToString(picJSonobj["data"].ToString()) + "}";
             }
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using dravaza.sdk.win.util;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text;
 using System.Collections; 
@@ -58,7 +59,7 @@ namespace dravaza.sdk.win.Push
             } 
             StringBuilder jsonData = new StringBuilder();
             jsonData.Append("{");
-            jsonData.Append("\"headitem\":{\"title\":\"" + headitem["title"] + "\",\"content\":\"" + headitem["content"] + "\",\"image\":\"" + headitem["image"] + "\"}"); 
+            jsonData.Append("\"headitem\":{\"title\":" + JsonConvert.ToString(headitem["title"]) + ",\"content\":" + JsonConvert.ToString(headitem["content"]) + ",\"image\":" + JsonConvert.ToString(picJSonobj["data"].ToString()) + "}"); 
             jsonData.Append(",\"items\":[");
             string[] strArray=new string [items.Count-1];
             for (int i = 1; i < items.Count; i++){ 
@@ -69,7 +70,7 @@ namespace dravaza.sdk.win.Push
                 {
                     return ResultWrap.WrapError(picJSonobj["msg"].ToString());
                 }
-                strArray[i-1]="{\"title\":\"" + item["title"] + "\",\"content\":\"" + item["content"] + "\",\"image\":\"" + item["image"] + "\"}";
+                strArray[i-1]="{\"title\":" + JsonConvert.ToString(item["title"]) + ",\"content\":" + JsonConvert.ToString(item["content"]) + ",\"image\":" + JsonConvert.ToString(picJSonobj["data"].ToString()) + "}";
             }
             jsonData.Append(string.Join(",", strArray));
             jsonData.Append("]}");

@@ -181,27 +181,27 @@ namespace dravaza.sdk.win.Push
 
 
             StringBuilder strData = new StringBuilder("");
-            strData.Append("from=" + sfrom);
+            strData.Append("from=" + Uri.EscapeDataString(sfrom));
             strData.Append("&");
-            strData.Append("to=" + to); 
+            strData.Append("to=" + Uri.EscapeDataString(to)); 
             strData.Append("&");
             strData.Append("title=");
-            strData.Append(Title);
+            strData.Append(Uri.EscapeDataString(Title));
             strData.Append("&");
             strData.Append("summary=");
-            strData.Append(Summary);
+            strData.Append(Uri.EscapeDataString(Summary));
             strData.Append("&");
             strData.Append("image=");
-            strData.Append(ImageUrl);
+            strData.Append(Uri.EscapeDataString(ImageUrl));
             strData.Append("&");
             strData.Append("source=");
-            strData.Append(Source);
+            strData.Append(Uri.EscapeDataString(Source));
             strData.Append("&");
             strData.Append("link=");
-            strData.Append(LinkUrl);
+            strData.Append(Uri.EscapeDataString(LinkUrl));
             strData.Append("&");
             strData.Append("sendername=");
-            strData.Append(Sendername);
+            strData.Append(Uri.EscapeDataString(Sendername));
             strData.Append("&");
             strData.Append("receivetype=");
             strData.Append(type);

@@ -1,4 +1,5 @@
 using dravaza.sdk.win.util;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using dravaza.sdk.win.net;
 using ICSharpCode.SharpZipLib.Zip;
@@ -31,7 +32,7 @@ namespace dravaza.sdk.win.Push
                 return ResultWrap.WrapError("正文不能为空");
             }
             else
-                return   "{\"title\":\""+ _title  + "\",\"content\":\""+ _content  + "\"}";
+                return   "{\"title\":"+ JsonConvert.ToString(_title)  + ",\"content\":"+ JsonConvert.ToString(_content)  + "}";
         }
       
     }

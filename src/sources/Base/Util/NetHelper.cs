@@ -50,7 +50,7 @@ namespace dravaza.sdk.win.Push.Util
             _httpRequest.Abort();
             _httpResponse.Close();
 
-            Regex regex = new Regex(@"(>)((([1-9]|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5])))\.)((d|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5])))\.){2}([1-9]|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5]))))(<)");
+            Regex regex = new Regex(@"(>)((([1-9]|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5])))\.)((\d|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5])))\.){2}([1-9]|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5]))))(<)");
             Match m = regex.Match(returnHtml);
             if (m.Success)
             {

@@ -39,16 +39,17 @@ namespace dravaza.sdk.win.Log
         {
             try
             {
-                m_sMainPath = ".\\" + p_nd.SelectSingleNode("MainPath").Value.Trim() + "\\";
-                m_iSleepTime = int.Parse(p_nd.SelectSingleNode("SleepTime").Value);
-                m_iTryCnt = int.Parse(p_nd.SelectSingleNode("TryCnt").Value);
-                m_iTempTryCnt = int.Parse(p_nd.SelectSingleNode("TempTryCnt").Value);
+                m_sMainPath = ".\\" + p_nd.SelectSingleNode("MainPath").InnerText.Trim() + "\\";
+                m_iSleepTime = int.Parse(p_nd.SelectSingleNode("SleepTime").InnerText);
+                m_iTryCnt = int.Parse(p_nd.SelectSingleNode("TryCnt").InnerText);
+                m_iTempTryCnt = int.Parse(p_nd.SelectSingleNode("TempTryCnt").InnerText);
             }
             catch
             {
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Write(LogBase p_log)
         {
             MemoryStream stream = new MemoryStream();
@@ -98,7 +99,8 @@ namespace dravaza.sdk.win.Log
 
             m_sTime = p_log.Time;
             m_sXmlLog = xml;
-            Thread thread = new Thread(new ThreadStart(WriteToFile));
+            //由本条日志的副本写文件，之后的Write不会改动它的路径、时间和内容
+            Thread thread = new Thread(new ThreadStart(((LogOperate)MemberwiseClone()).WriteToFile));
             thread.Start();
         }
 

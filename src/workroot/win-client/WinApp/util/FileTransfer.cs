@@ -429,7 +429,8 @@ namespace dravaza.sdk.win.util
                         //如果对方选择的是fafaudp传输方式,通过udp发送文件
                         a = "开始传输文件";
                         UdpClient.AddProcFunc("10", new ProcFuncHandle(OnProcFunc_10_Offer));
-                        Offer_SendFile_FAFAUdp(bs.StreamHostUsed.GetAttribute("host"), bs.StreamHostUsed.GetAttributeInt("port"));
+                        //在自己的线程里发送，不阻塞连接的IQ处理
+                        new Thread(() => Offer_SendFile_FAFAUdp(bs.StreamHostUsed.GetAttribute("host"), bs.StreamHostUsed.GetAttributeInt("port"))) { IsBackground = true }.Start();
                     }
                     else if (used != null && used.Equals(XmppConn.MyJID, new agsXMPP.Collections.FullJidComparer()))
                     {
@@ -712,6 +713,7 @@ namespace dravaza.sdk.win.util
 
                 //开始构造SteamHost阻塞式Socket
                 StreamHost[] streamHosts = bs.GetStreamHosts();
+                bool used = false;
                 foreach (StreamHost sh in streamHosts)
                 {
                     try
@@ -724,6 +726,7 @@ namespace dravaza.sdk.win.util
                                 {
                                     UdpClient.AddProcFunc("10", new ProcFuncHandle(OnProcFunc_10_Receiver));
                                     Recv_SendStreamHostUsedResponse(sh, iq);
+                                    used = true;
                                     break;
                                 }
                                 continue;
@@ -748,6 +751,7 @@ namespace dravaza.sdk.win.util
                                 if (jep65sRecv.Connected)
                                 {
                                     Recv_SendStreamHostUsedResponse(sh, iq);
+                                    used = true;
                                     break;
                                 }
                             }
@@ -758,6 +762,11 @@ namespace dravaza.sdk.win.util
                     {
                     }
 
+                }
+                if (!used)
+                {
+                    ErrorInfo = "无法连接对方提供的文件传输地址";
+                    if (OnFailed != null) OnFailed(this, null);
                 }
             }
         }
@@ -954,7 +963,7 @@ namespace dravaza.sdk.win.util
 
                 if (RecvedFileStream == null)
                 {
-                    RecvedFileStream = new FileStream(FilePath, FileMode.OpenOrCreate);
+                    RecvedFileStream = new FileStream(RecvTmpFilePath, FileMode.OpenOrCreate);
                     //标记开始传输文件
                     if (OnStartTransmit != null) OnStartTransmit(null, null);
                 }
