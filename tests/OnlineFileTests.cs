@@ -15,7 +15,7 @@ using Xunit;
 
 namespace dravaza.sdk.win.Tests
 {
-    /// <summary>J22: online file transfer between two signed-in clients (SI offer, SOCKS5 bytestreams, file proxy).</summary>
+    /// <summary>Online file transfer between two signed-in clients (SI offer, SOCKS5 bytestreams, file proxy).</summary>
     public class OnlineFileTests : ServerTest
     {
         public OnlineFileTests(ImServerFixture im) : base(im) { }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace dravaza.sdk.win.Tests
 {
-    /// <summary>J24, J25: the UDP link and the UDP file service against ImServer's UDP server.</summary>
+    /// <summary>The UDP link and the UDP file service against ImServer's UDP server.</summary>
     public class UdpTests : ServerTest
     {
         public UdpTests(ImServerFixture im) : base(im) { }

@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: service accounts, push apps, notices, keywords, version check (http.md 4.7-4.9, 4.12) and their pushes.
+// Part of the stand-in for the company's IM server: service accounts, push apps, notices, keywords, version check and their pushes.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: the cloud disk's HTTP API (http.md 4.6) and checkfilechunk.
+// Part of the stand-in for the company's IM server: the cloud disk's HTTP API and checkfilechunk.
 using System.IO;
 using System.Linq;
 using ImServer.Data;

@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: file upload /api/send/file and the download URLs (http.md 4.10, 5).
+// Part of the stand-in for the company's IM server: file upload /api/send/file and the download URLs.
 using System;
 using System.Collections.Generic;
 using System.IO;

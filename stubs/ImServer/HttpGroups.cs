@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: group info, logos and the group's shared files over HTTP (http.md 4.5).
+// Part of the stand-in for the company's IM server: group info, logos and the group's shared files over HTTP.
 using System.Linq;
 using Newtonsoft.Json.Linq;
 

@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: HTTP sign-in and staff card (http.md sections 3, 4.2, 4.4).
+// Part of the stand-in for the company's IM server: HTTP sign-in and staff card.
 using Newtonsoft.Json.Linq;
 
 namespace ImServer

@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: the Push API's ApiMessage (http.md 4.11), delivered as XMPP business pushes.
+// Part of the stand-in for the company's IM server: the Push API's ApiMessage, delivered as XMPP business pushes.
 using System.Collections.Generic;
 using System.Linq;
 using agsXMPP.protocol.client;

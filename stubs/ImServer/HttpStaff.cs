@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: the staff directory and own profile over HTTP (http.md 4.2, 4.3; getLogo is in HttpGroups.cs).
+// Part of the stand-in for the company's IM server: the staff directory and own profile over HTTP (getLogo is in HttpGroups.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;

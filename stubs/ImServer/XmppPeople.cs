@@ -1,4 +1,4 @@
-// Part of the stand-in for the company's IM server: departments, employees, presence subscriptions, friends and friend groups (xmpp.md S10-S14).
+// Part of the stand-in for the company's IM server: departments, employees, presence subscriptions, friends and friend groups.
 using System.Collections.Generic;
 using System.Linq;
 using agsXMPP.protocol.client;
