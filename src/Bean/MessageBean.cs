@@ -210,7 +210,7 @@ namespace dravaza.sdk.win.Bean
         public Hashtable ReturnResultOK()
         {
             Hashtable h = new Hashtable();
-            h.Add("returncode", "0000");
+            h.Add("returncode", IMConst.RESULT_OK);
             h.Add("data", "");
             h.Add("msg", "");
             return h;
@@ -219,7 +219,7 @@ namespace dravaza.sdk.win.Bean
         public Hashtable ReturnResultOK(object data)
         {
             Hashtable h = new Hashtable();
-            h.Add("returncode", "0000");
+            h.Add("returncode", IMConst.RESULT_OK);
             h.Add("data", data);
             h.Add("msg", "");
             return h;
@@ -228,7 +228,7 @@ namespace dravaza.sdk.win.Bean
         public Hashtable ReturnResultOK(object data, string msg)
         {
             Hashtable h = new Hashtable();
-            h.Add("returncode", "0000");
+            h.Add("returncode", IMConst.RESULT_OK);
             h.Add("data", data);
             h.Add("msg", msg);
             return h;
@@ -237,7 +237,7 @@ namespace dravaza.sdk.win.Bean
         public Hashtable ReturnResultError(string msg)
         {
             Hashtable h = new Hashtable();
-            h.Add("returncode", "9999");
+            h.Add("returncode", IMConst.RESULT_ERROR);
             h.Add("msg", msg);
             return h;
         }
@@ -245,7 +245,7 @@ namespace dravaza.sdk.win.Bean
         public Hashtable ReturnResultError(string msg, string errorcode)
         {
             Hashtable h = new Hashtable();
-            h.Add("returncode", "9999");
+            h.Add("returncode", IMConst.RESULT_ERROR);
             h.Add("errorcode", errorcode);
             h.Add("msg", msg);
             return h;

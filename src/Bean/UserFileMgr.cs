@@ -1,4 +1,5 @@
 using dravaza.sdk.win.Log;
+using dravaza.sdk.win.Client;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
@@ -216,7 +217,7 @@ namespace dravaza.sdk.win.Bean
                             byte[] responseString = web.UploadFiles(serviceAddress, files, values);
                             string rdata = System.Text.Encoding.Default.GetString(responseString);
                             JObject jsondata = JObject.Parse(rdata);
-                            if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals("9999"))
+                            if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
                                 LogWrite log = new LogWrite("Debug", "info", "图片（文件）发送失败",
                               "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n图片（文件）名称：" + filename + "\r\n错误信息:\r\n");
@@ -367,7 +368,7 @@ namespace dravaza.sdk.win.Bean
                             byte[] responseString = web.UploadFiles(serviceAddress, files, values);
                             string rdata = System.Text.Encoding.Default.GetString(responseString);
                             JObject jsondata = JObject.Parse(rdata);
-                            if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals("9999"))
+                            if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
                                 LogWrite log = new LogWrite("Debug", "info", "图片（文件）发送失败",
                               "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n图片（文件）名称：" + filename + "\r\n错误信息:\r\n");

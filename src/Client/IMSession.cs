@@ -169,7 +169,7 @@ namespace dravaza.sdk.win.Client {
                     m.Body = r.Replace(m.Body, "");
                 }
 
-                if (!String.IsNullOrEmpty(m.Body.Trim(new char[] { (char)32, (char)10 }))) {
+                if (!String.IsNullOrEmpty(m.Body.Trim(new char[] { ' ', '\n' }))) {
                     if (!IMApplication.Instance().MDM.checkRepeat(m.Id, true)) {
                         IMApplication.Instance().MDM.writeMsg(msgbean);
                     }
@@ -222,7 +222,7 @@ namespace dravaza.sdk.win.Client {
             string emp_nick = "";
             if (m.From != null) {
                 Hashtable hashmy = new Staff().GetInfo(from.Bare);
-                if (!hashmy["returncode"].Equals("0000")) {
+                if (!hashmy["returncode"].Equals(IMConst.RESULT_OK)) {
                     String error = "人员信息获取失败";
                     IMApplication.Instance().OnErrorEvent(this, new ReturnResult().ReturnResultError(error));
                     return "";

@@ -113,7 +113,7 @@ namespace dravaza.sdk.win.Manager
 
             Hashtable data = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonret, typeof(Hashtable));
             string returncode = Util.ObjectToString(data["returncode"]);
-            if (!returncode.Equals("0000"))
+            if (!returncode.Equals(IMConst.RESULT_OK))
             {
                 if (func != null)
                 {
@@ -158,7 +158,7 @@ namespace dravaza.sdk.win.Manager
 
             Hashtable data = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonret, typeof(Hashtable));
             string returncode = Util.ObjectToString(data["returncode"]);
-            if (!returncode.Equals("0000"))
+            if (!returncode.Equals(IMConst.RESULT_OK))
             {
                 if (func != null)
                 {
@@ -204,7 +204,7 @@ namespace dravaza.sdk.win.Manager
 
             Hashtable data = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonret, typeof(Hashtable));
             string returncode = Util.ObjectToString(data["returncode"]);
-            if (!returncode.Equals("0000"))
+            if (!returncode.Equals(IMConst.RESULT_OK))
             {
                 if (func != null)
                 {
@@ -245,7 +245,7 @@ namespace dravaza.sdk.win.Manager
 
             Hashtable data = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonret, typeof(Hashtable));
             string returncode = Util.ObjectToString(data["returncode"]);
-            if (!returncode.Equals("0000"))
+            if (!returncode.Equals(IMConst.RESULT_OK))
             {
                 if (func != null)
                 {

@@ -105,7 +105,7 @@ namespace dravaza.sdk.win.Manager
         /// <returns></returns>
         public string GetLogoUrl(String id)
         {
-            MediaCache DBMedia = new MediaCache("3");
+            MediaCache DBMedia = new MediaCache(MediaCache.IMAGE_LOGO);
             IMApplication Instance = IMApplication.Instance();
             string LogoUrl = DBMedia.get(id);
             if (!string.IsNullOrEmpty(LogoUrl))
@@ -117,7 +117,7 @@ namespace dravaza.sdk.win.Manager
             string Ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getLogo, Encoding.UTF8, true, http_param);
             Hashtable recv = (Hashtable)JsonConvert.DeserializeObject(Ret, typeof(Hashtable));
             string returncode = Util.ObjectToString(recv["returncode"]);
-            if (returncode.Equals("0000"))
+            if (returncode.Equals(IMConst.RESULT_OK))
             {
                 Ret = Util.ObjectToString(recv["data"]);
                 if (!Ret.Equals(""))
@@ -425,7 +425,7 @@ namespace dravaza.sdk.win.Manager
             string response = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getGroupInfo + param, Encoding.UTF8, true, param);
             ret = (Hashtable)JsonConvert.DeserializeObject(response, typeof(Hashtable));
             String returncode = Util.ObjectToString(ret["returncode"]);
-            if (!returncode.Equals("0000"))
+            if (!returncode.Equals(IMConst.RESULT_OK))
             {
                 return ret;
             }
@@ -446,7 +446,7 @@ namespace dravaza.sdk.win.Manager
                 Inst.Cache.update("group_list", rooms);
             }
 
-            MediaCache DBMedia = new MediaCache("3");
+            MediaCache DBMedia = new MediaCache(MediaCache.IMAGE_LOGO);
             DBMedia.set(groupid, beans.GroupLogo);
 
             Inst.Cache.update("group_" + groupid, JsonConvert.SerializeObject(beans));
@@ -542,7 +542,7 @@ namespace dravaza.sdk.win.Manager
             Hashtable recv = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
             String returncode = Util.ObjectToString(recv["returncode"]);
             string userid = IMSession.Instance().XmppConn.MyJID.Bare;
-            if (returncode.Equals("0000"))
+            if (returncode.Equals(IMConst.RESULT_OK))
             {
                 string dir = IMSession.Instance().FileDir;
                 JArray jarr = recv["data"] as JArray;
@@ -756,7 +756,7 @@ namespace dravaza.sdk.win.Manager
         /// <param name="func"></param>
         private void OnGetRooms(object sender, IQ iq, object func)
         {
-            MediaCache DBMedia = new MediaCache("3");
+            MediaCache DBMedia = new MediaCache(MediaCache.IMAGE_LOGO);
             IMApplication Instance = IMApplication.Instance();
 
             if (iq.Type == IqType.result)
@@ -935,7 +935,7 @@ namespace dravaza.sdk.win.Manager
                 bean.GroupDesc = Util.ObjectToString(msgbean["groupdesc"]);
                 bean.GroupClass = Util.ObjectToString(msgbean["groupclass"]);
 
-                MediaCache DBMedia = new MediaCache("3");
+                MediaCache DBMedia = new MediaCache(MediaCache.IMAGE_LOGO);
                 DBMedia.set(groupId, bean.GroupLogo);
                 Instance.Cache.update(cacheKey, JsonConvert.SerializeObject(bean));
             }

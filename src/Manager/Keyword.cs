@@ -58,7 +58,7 @@ namespace dravaza.sdk.win.Manager
             string s = Util.GetFullUrl() + ServiceInterface.getKeywrods + JsonConvert.SerializeObject(javaScriptObject);
             string data = web.GetHttpResult(s, Encoding.UTF8, true, "");
             Hashtable info = (Hashtable)JsonConvert.DeserializeObject(data, typeof(Hashtable));
-            if (info["returncode"].Equals("0000"))
+            if (info["returncode"].Equals(IMConst.RESULT_OK))
             {
                 IMApplication application = IMApplication.Instance();
                 string str3 = ((JObject)(info["data"] as JObject))["keys"].ToString();

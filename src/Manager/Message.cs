@@ -210,7 +210,7 @@ namespace dravaza.sdk.win.Manager
             string resultdata = (new Web()).GetHttpResult(Util.GetFullUrl() + ServiceInterface.RevokeMessage, Encoding.UTF8, true, formdata);
 
             Hashtable obj2 = (Hashtable)JsonConvert.DeserializeObject(resultdata, typeof(Hashtable));
-            if (obj2["returncode"].ToString() == "0000")
+            if (obj2["returncode"].ToString() == IMConst.RESULT_OK)
             {
 
                 MessageBean msgbean = new MessageBean(msgid, "", "", "", "", dravaza.sdk.win.Client.IMConst.IM_MESSAGE_TYPE.chat, "");
@@ -525,7 +525,7 @@ namespace dravaza.sdk.win.Manager
                         if (retGroup == null)
                         {
                             Hashtable tst = manager2.GetInfo(to);
-                            if (tst["returncode"].ToString().Equals("0000"))
+                            if (tst["returncode"].ToString().Equals(IMConst.RESULT_OK))
                             {
                                 retGroup = tst["data"] as GroupBean;
                                 if (retGroup == null && tst["data"] != null)

@@ -14,6 +14,7 @@ using agsXMPP.protocol.iq.org;
 using System.Threading;
 using Newtonsoft.Json;
 using dravaza.sdk.win.Message;
+using dravaza.sdk.win.Client;
 using System.Text;
 
 using Newtonsoft.Json.Linq;
@@ -190,7 +191,7 @@ namespace dravaza.sdk.win.Manager
                     if (row["msgtype"].Equals("chat"))
                     {
                         Hashtable resultInfo = staff.GetInfo(item["from"].ToString()); 
-                        if (resultInfo["returncode"].ToString().Equals("0000"))
+                        if (resultInfo["returncode"].ToString().Equals(IMConst.RESULT_OK))
                         {
                             string name = (resultInfo["data"] as StaffBean).Name;
                             item.Add("name", name);
@@ -212,7 +213,7 @@ namespace dravaza.sdk.win.Manager
                     else if (row["msgtype"].Equals("groupchat"))
                     {
                         Hashtable groupInfo = group.GetInfo(chatto);
-                        if (groupInfo["returncode"].ToString().Equals("0000"))
+                        if (groupInfo["returncode"].ToString().Equals(IMConst.RESULT_OK))
                         {
                             GroupBean groupData = groupInfo["data"] as GroupBean;
                             if (groupData != null)
@@ -232,7 +233,7 @@ namespace dravaza.sdk.win.Manager
                         }
 
                         Hashtable staffInfo = staff.GetInfo(jid);
-                        if (staffInfo["returncode"].ToString().Equals("0000"))
+                        if (staffInfo["returncode"].ToString().Equals(IMConst.RESULT_OK))
                         {
                             StaffBean staffData = (staffInfo["data"] as StaffBean);
 
@@ -269,7 +270,7 @@ namespace dravaza.sdk.win.Manager
                     else if (row["msgtype"].Equals("broadcast"))
                     {
                         Hashtable staffInfo = staff.GetInfo(jid);
-                        string name =  staffInfo["returncode"].Equals("0000") ? (staffInfo["data"] as StaffBean).Name : "";
+                        string name =  staffInfo["returncode"].Equals(IMConst.RESULT_OK) ? (staffInfo["data"] as StaffBean).Name : "";
                         item.Add("name", "群发广播");
                         item.Add("sendname", name);
                         item.Add("logo","images/broadcast.png");

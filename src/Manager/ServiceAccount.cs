@@ -93,7 +93,7 @@ namespace dravaza.sdk.win.Manager
 
 
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
-            if (ret["returncode"].Equals("0000"))
+            if (ret["returncode"].Equals(IMConst.RESULT_OK))
             {
                 JArray listob = ret["list"] as JArray;
                 if (listob != null && listob.Count > 0)
@@ -212,7 +212,7 @@ namespace dravaza.sdk.win.Manager
 
 
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
-            if (ret["returncode"].Equals("0000"))
+            if (ret["returncode"].Equals(IMConst.RESULT_OK))
             {
                 JArray listob = ret["list"] as JArray;
                 if (listob != null && listob.Count > 0)
@@ -296,7 +296,7 @@ namespace dravaza.sdk.win.Manager
                 if (!staffmp.ContainsKey(key))
                 {
                     Hashtable res = staff.GetInfo(key);
-                    if (res != null && res["returncode"].Equals("0000"))
+                    if (res != null && res["returncode"].Equals(IMConst.RESULT_OK))
                     {
                         st = res["data"] as StaffBean;
                     }
@@ -399,7 +399,7 @@ namespace dravaza.sdk.win.Manager
             string result = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.queryLastMsgMicroApp + "&lastmsgid=" + msgid + "&limit=" + limit);
 
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
-            if (ret["returncode"].Equals("0000"))
+            if (ret["returncode"].Equals(IMConst.RESULT_OK))
             {
                 list = ret["data"] as JArray;
                 if (list != null && list.Count > 0)
@@ -445,7 +445,7 @@ namespace dravaza.sdk.win.Manager
             {
                 string result = new Web().GetHttpResult((Util.GetFullUrl() + ServiceInterface.pushAppInfo).ToString(), Encoding.UTF8, true, "params={\"pushappid\":\""+appid+"\"}");
                 Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
-                if (ret["returncode"].Equals("0000"))
+                if (ret["returncode"].Equals(IMConst.RESULT_OK))
                 {
                     JObject rows = ret["data"] as JObject;
                     if (rows == null || rows.Count == 0) return null;
@@ -514,7 +514,7 @@ namespace dravaza.sdk.win.Manager
             Web web = new Web();
             string result = web.GetHttpResult((Util.GetFullUrl() + ServiceInterface.microAppAttend).ToString(), Encoding.UTF8, true, "");
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
-            if (ret["returncode"].Equals("0000"))
+            if (ret["returncode"].Equals(IMConst.RESULT_OK))
             {
                 JArray listob = ret["list"] as JArray;
                 if (listob != null && listob.Count > 0)

@@ -158,7 +158,7 @@ namespace dravaza.sdk.win.Manager
                 string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getUsereExtentinfo + Xmppjid, Encoding.UTF8, true, "");
                 Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
                 string returncode = Util.ObjectToString(htret["returncode"]);
-                if (!returncode.Equals("0000"))
+                if (!returncode.Equals(IMConst.RESULT_OK))
                     return "0";
                 string userjson = JsonConvert.SerializeObject(htret["data"]);
                 if (userjson.Equals("[]"))
@@ -208,7 +208,7 @@ namespace dravaza.sdk.win.Manager
         /// <returns>头像HTTP URL</returns>
         public string GetUserPhotoUrl(string staffid)
         {
-            photocache = new MediaCache("1");
+            photocache = new MediaCache(MediaCache.IMAGE_PHOTO);
 
             string photourl = photocache.get(staffid);
 
@@ -221,7 +221,7 @@ namespace dravaza.sdk.win.Manager
             string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getLogo, Encoding.UTF8, true, prama);
             Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
             string returncode = Util.ObjectToString(htret["returncode"]);
-            if (returncode.Equals("0000"))
+            if (returncode.Equals(IMConst.RESULT_OK))
             {
                 photourl = Util.ParseRequestUrl(Util.ObjectToString(htret["data"]));
                 if (!photourl.Equals(""))
@@ -306,7 +306,7 @@ namespace dravaza.sdk.win.Manager
             {
                 if (iq.Type == agsXMPP.protocol.client.IqType.result)
                 {
-                    photocache = new MediaCache("1");
+                    photocache = new MediaCache(MediaCache.IMAGE_PHOTO);
                     EmployeeItem[] items = (iq.Query as EmployeeQuery).GetEmployeeItems();
                     if (items == null) return;
                     staffDB = new StaffMode();
@@ -365,7 +365,7 @@ namespace dravaza.sdk.win.Manager
             string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.DeptSaffQuery, Encoding.UTF8, true, parment);
             Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
             string returncode = Util.ObjectToString(htret["returncode"]);
-            if (!returncode.Equals("0000"))
+            if (!returncode.Equals(IMConst.RESULT_OK))
             {
                 if (func != null)
                 {
@@ -374,7 +374,7 @@ namespace dravaza.sdk.win.Manager
                 return htret;
             }
 
-            photocache = new MediaCache("1");
+            photocache = new MediaCache(MediaCache.IMAGE_PHOTO);
             IMApplication imapp = IMApplication.Instance();
             Roster roster = new Roster();
             IList list = (ArrayList)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(htret["data"]), typeof(ArrayList));
@@ -433,7 +433,7 @@ namespace dravaza.sdk.win.Manager
                 string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getStaff + jid, Encoding.UTF8, true, "");
                 Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
                 string returncode = Util.ObjectToString(htret["returncode"]);
-                if (!returncode.Equals("0000"))
+                if (!returncode.Equals(IMConst.RESULT_OK))
                     return htret;
                 string userjson = JsonConvert.SerializeObject(htret["staff_full"]);
                 staff = (Hashtable)JsonConvert.DeserializeObject(userjson,
@@ -461,7 +461,7 @@ namespace dravaza.sdk.win.Manager
             {
                 if (string.IsNullOrEmpty(data))
                 {
-                    photocache = new MediaCache("1");
+                    photocache = new MediaCache(MediaCache.IMAGE_PHOTO);
                     photocache.set(bean.Jid, bean.Photo);
                 }
             }
@@ -510,7 +510,7 @@ namespace dravaza.sdk.win.Manager
                     , Encoding.UTF8, true, "");
                 Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
                 string returncode = Util.ObjectToString(htret["returncode"]);
-                if (!returncode.Equals("0000"))
+                if (!returncode.Equals(IMConst.RESULT_OK))
                     return htret;
                 datastaff = Util.ObjectToString(htret["data"]);
                 imapp.Cache.update("staff_deptname_" + staffid, datastaff);

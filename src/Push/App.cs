@@ -8,6 +8,7 @@ using System.Text;
 
 using dravaza.sdk.win.net;
 using dravaza.sdk.win.Push.Util;
+using dravaza.sdk.win.Client;
 using Newtonsoft.Json;
 
 namespace dravaza.sdk.win.Push
@@ -155,12 +156,12 @@ namespace dravaza.sdk.win.Push
                 {
                     Hashtable r = new Hashtable();
                     r.Add("path", result["filepath"]);
-                    result.Add("returncode", "0000");
+                    result.Add("returncode", IMConst.RESULT_OK);
                     result.Add("data", r);
                 }
                 else
                 {
-                    result.Add("returncode", "9999");
+                    result.Add("returncode", IMConst.RESULT_ERROR);
                 }
                 return result;
 

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using dravaza.sdk.win.Manager;
 using dravaza.sdk.win.Push.Util;
+using dravaza.sdk.win.Client;
 
 namespace dravaza.sdk.win.Push
 {
@@ -262,9 +263,9 @@ namespace dravaza.sdk.win.Push
             }
 
 
-            if (!(vto.Count < 5000))
+            if (!(vto.Count < User.PUSH_MAX_COUNT))
             {
-                return ResultWrap.WrapError("消息接收者超过单次推送帐号数限制" + 5000);
+                return ResultWrap.WrapError("消息接收者超过单次推送帐号数限制" + User.PUSH_MAX_COUNT);
             }
 
             String to = String.Join(",", vto.ToArray());
@@ -456,9 +457,9 @@ namespace dravaza.sdk.win.Push
             }
 
 
-            if (!(vto.Count < 5000))
+            if (!(vto.Count < User.PUSH_MAX_COUNT))
             {
-                return ResultWrap.WrapError("消息接收者超过单次推送帐号数限制" + 5000);
+                return ResultWrap.WrapError("消息接收者超过单次推送帐号数限制" + User.PUSH_MAX_COUNT);
             }
 
             String to = String.Join(",", vto.ToArray());
@@ -474,7 +475,7 @@ namespace dravaza.sdk.win.Push
             //获取员工信息
             try
             {
-                if (!htFrom["returncode"].Equals("0000"))
+                if (!htFrom["returncode"].Equals(IMConst.RESULT_OK))
                 {
                     return ResultWrap.WrapError("消息发送者帐号无效");
                 }

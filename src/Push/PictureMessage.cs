@@ -6,6 +6,7 @@ using dravaza.sdk.win.net;
 using ICSharpCode.SharpZipLib.Zip;
 
 using dravaza.sdk.win.Push.Util;
+using dravaza.sdk.win.Client;
 using System;
 
 
@@ -49,7 +50,7 @@ namespace dravaza.sdk.win.Push
             else {
                 FileMgr fileMgr = new FileMgr(this._image);
                 Hashtable picJSonobj = fileMgr.ParsePicture();
-                if (!picJSonobj["returncode"].Equals("0000"))
+                if (!picJSonobj["returncode"].Equals(IMConst.RESULT_OK))
                 {
                     return ResultWrap.WrapError(picJSonobj["msg"].ToString());
                 }

@@ -8,6 +8,7 @@ using dravaza.sdk.win.net;
 using ICSharpCode.SharpZipLib.Zip;
 
 using dravaza.sdk.win.Push.Util;
+using dravaza.sdk.win.Client;
 using System;
 
 namespace dravaza.sdk.win.Push
@@ -53,7 +54,7 @@ namespace dravaza.sdk.win.Push
             FileMgr fileMgr = new FileMgr(headitem["image"].ToString());
 
             Hashtable picJSonobj = fileMgr.ParsePicture();
-            if (!picJSonobj["returncode"].Equals("0000"))
+            if (!picJSonobj["returncode"].Equals(IMConst.RESULT_OK))
             {
                 return ResultWrap.WrapError(picJSonobj["msg"].ToString());
             } 
@@ -66,7 +67,7 @@ namespace dravaza.sdk.win.Push
                 Hashtable item = items[i];
                 fileMgr = new FileMgr(item["image"].ToString());
                 picJSonobj = fileMgr.ParsePicture();
-                if (!picJSonobj["returncode"].Equals("0000"))
+                if (!picJSonobj["returncode"].Equals(IMConst.RESULT_OK))
                 {
                     return ResultWrap.WrapError(picJSonobj["msg"].ToString());
                 }

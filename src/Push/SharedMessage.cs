@@ -8,6 +8,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using dravaza.sdk.win.Manager;
 
 using dravaza.sdk.win.Push.Util;
+using dravaza.sdk.win.Client;
 using Newtonsoft.Json;
 using System;
 
@@ -137,7 +138,7 @@ namespace dravaza.sdk.win.Push
             string sfrom = "";
             try
             {
-                if (!agenUser["returncode"].Equals("0000"))
+                if (!agenUser["returncode"].Equals(IMConst.RESULT_OK))
                 {
                     return ResultWrap.WrapErrorObject("消息发送者帐号无效");
                 }

@@ -25,23 +25,23 @@ namespace dravaza.sdk.win.DBCache
             IMApplication app = IMApplication.Instance();
             switch (caty)
             {
-                case "3":
+                case IMAGE_LOGO:
                     dirname = "face";
                     format = "jpg";
                     break;
-                case "1":
+                case IMAGE_PHOTO:
                     dirname = "face";
                     format = "jpg";
                     break;
-                case "2":
+                case IMAGE_PIC:
                     dirname = "receive";
                     format = "png";
                     break;
-                case "4":
+                case VOICE:
                     dirname = "receive";
                     format = "amr";
                     break;
-                case "5":
+                case VIDEO:
                     dirname = "receive";
                     format = "mp4";
                     break;

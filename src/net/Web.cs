@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Text;
+using dravaza.sdk.win.Client;
 
 namespace dravaza.sdk.win.net
 {
@@ -63,7 +64,7 @@ namespace dravaza.sdk.win.net
 
         private static string Error(string msg)
         {
-            return Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<string, string> { { "returncode", "9999" }, { "msg", msg } });
+            return Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<string, string> { { "returncode", IMConst.RESULT_ERROR }, { "msg", msg } });
         }
 
         /// <summary>

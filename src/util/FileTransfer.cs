@@ -319,7 +319,7 @@ namespace dravaza.sdk.win.util
             }
             else if (iq.Type == IqType.error)
             {
-                if ((int)iq.Error.Code == 403)
+                if (iq.Error.Code == ErrorCode.Forbidden)
                 {
                     string msg = string.Format("用户拒绝接收文件:{0}", FileName);
                     if (OnOffer_Refused != null) OnOffer_Refused(msg, null);
@@ -1122,7 +1122,7 @@ namespace dravaza.sdk.win.util
             }
             else if (iq.Type == IqType.error)
             {
-                if (iq.Error != null && (int)iq.Error.Code == 403)
+                if (iq.Error != null && iq.Error.Code == ErrorCode.Forbidden)
                 {
                     if (iq.Error.Message != null && iq.Error.Message.Split('|')[0] == this.SID)
                     {

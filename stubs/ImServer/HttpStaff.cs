@@ -86,7 +86,7 @@ namespace ImServer
         {
             var u = r.User;
             var p = r.Params;
-            if (u == null) return Err("Not signed in");
+            if (u == null) return Err(NoSession);
             lock (Store.Lock)
             {
                 if (u.Password != (string)p["txtoldpwd"]) return Err("Wrong old password");

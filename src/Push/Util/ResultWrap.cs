@@ -1,5 +1,6 @@
 using System.Collections;
 using dravaza.sdk.win.net;
+using dravaza.sdk.win.Client;
 using Newtonsoft.Json.Linq;
 
 namespace dravaza.sdk.win.Push.Util
@@ -10,7 +11,7 @@ namespace dravaza.sdk.win.Push.Util
         public static string WrapOK(object data)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "0000");
+            hash.Add("returncode", IMConst.RESULT_OK);
             hash.Add("data", data);
             hash.Add("msg", "");
             return JObject.FromObject(hash).ToString();
@@ -19,7 +20,7 @@ namespace dravaza.sdk.win.Push.Util
         public static string WrapOK(object data, string msg)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "0000");
+            hash.Add("returncode", IMConst.RESULT_OK);
             hash.Add("data", data);
             hash.Add("msg", msg);
             return JObject.FromObject(hash).ToString();
@@ -28,7 +29,7 @@ namespace dravaza.sdk.win.Push.Util
         public static string WrapError(string msg)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "9999");
+            hash.Add("returncode", IMConst.RESULT_ERROR);
             hash.Add("msg", msg);
             return JObject.FromObject(hash).ToString();
         }
@@ -36,7 +37,7 @@ namespace dravaza.sdk.win.Push.Util
         public static string WrapError(string code, string msg)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "9999");
+            hash.Add("returncode", IMConst.RESULT_ERROR);
             hash.Add("code", code);
             hash.Add("msg", msg);
             return JObject.FromObject(hash).ToString();
@@ -45,7 +46,7 @@ namespace dravaza.sdk.win.Push.Util
         public static Hashtable WrapOKObject(object data)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "0000");
+            hash.Add("returncode", IMConst.RESULT_OK);
             hash.Add("data", data);
             hash.Add("msg", "");
             return hash;
@@ -54,7 +55,7 @@ namespace dravaza.sdk.win.Push.Util
         public static Hashtable WrapOKObject(object data, string msg)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "0000");
+            hash.Add("returncode", IMConst.RESULT_OK);
             hash.Add("data", data);
             hash.Add("msg", msg);
             return hash;
@@ -63,7 +64,7 @@ namespace dravaza.sdk.win.Push.Util
         public static Hashtable WrapErrorObject(string msg)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "9999");
+            hash.Add("returncode", IMConst.RESULT_ERROR);
             hash.Add("msg", msg);
             return hash;
         }
@@ -71,7 +72,7 @@ namespace dravaza.sdk.win.Push.Util
         public static Hashtable WrapErrorObject(string code, string msg)
         {
             Hashtable hash = new Hashtable();
-            hash.Add("returncode", "9999");
+            hash.Add("returncode", IMConst.RESULT_ERROR);
             hash.Add("code", code);
             hash.Add("msg", msg);
             return hash;

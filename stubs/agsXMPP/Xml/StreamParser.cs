@@ -38,7 +38,7 @@ namespace agsXMPP.Xml
 
         internal static string StreamHeader(string to, string from, string id)
         {
-            var sb = new StringBuilder("<?xml version='1.0'?><stream:stream xmlns='jabber:client' xmlns:stream='" + StreamNs + "' version='1.0'");
+            var sb = new StringBuilder("<?xml version='1.0'?><stream:stream xmlns='" + Ns.Client + "' xmlns:stream='" + StreamNs + "' version='1.0'");
             if (to != null) sb.Append(" to='").Append(Element.Escape(to, true)).Append('\'');
             if (from != null) sb.Append(" from='").Append(Element.Escape(from, true)).Append('\'');
             if (id != null) sb.Append(" id='").Append(Element.Escape(id, true)).Append('\'');
