@@ -155,7 +155,7 @@ namespace dravaza.sdk.win.Tests
                     send(a[1] + "|" + offset + "|", file.Skip(offset).Take(1024).ToArray());
                 send(a[1] + "|-1|0", new byte[0]);
                 return null;
-            }, (string)bob.Run(a => IMSession.Instance().XmppConn.MyJID.ToString()), guid, Im.Server.UdpPort, bytes);
+            }, bob.Run(a => IMSession.Instance().XmppConn.MyJID.ToString()), guid, Im.Server.UdpPort, bytes);
             Assert.NotNull(bob.WaitFor("IMReceiveFinishEvent", null, 10000));
             Assert.Equal(bytes, File.ReadAllBytes(saved));
         }

@@ -177,7 +177,7 @@ namespace dravaza.sdk.win.Bean
                                     ContentType = "text/plain", 
                                     Stream = new System.IO.FileStream(userFile.FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)
                                 }};
-                            if (((System.IO.Stream)((dravaza.sdk.win.net.UploadFile)files[0]).Stream).Length == 0)
+                            if (files[0].Stream.Length == 0)
                             {
                                 instance.FileMananger.OnSendFail(userFile, new ReturnResult().ReturnResultError("不能发送内容为空的文件！"));
                                 continue;

@@ -119,7 +119,7 @@ namespace dravaza.sdk.win.Manager
                 List<Bean.DeptBean> deptinfo = new List<Bean.DeptBean>();
                 foreach (DataRow row in rows.Rows)
                 {
-                    Bean.DeptBean bean = (Newtonsoft.Json.JsonConvert.DeserializeObject(row["datainfo"].ToString(), typeof(Bean.DeptBean))) as Bean.DeptBean;
+                    Bean.DeptBean bean = Newtonsoft.Json.JsonConvert.DeserializeObject(row["datainfo"].ToString(), typeof(Bean.DeptBean)) as Bean.DeptBean;
                     deptinfo.Add(bean);
                 }
                 if (func == null)

@@ -132,8 +132,8 @@ namespace dravaza.sdk.win.Manager
                 }
             }
 
-            DBMedia.set(id, (Util.GetFullUrl() + "/client/theme/images/default_group.png"));
-            return (Util.GetFullUrl() + "/client/theme/images/default_group.png");
+            DBMedia.set(id, Util.GetFullUrl() + "/client/theme/images/default_group.png");
+            return Util.GetFullUrl() + "/client/theme/images/default_group.png";
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace dravaza.sdk.win.Manager
                 {
                     Hashtable error = new Hashtable();
                     error.Add("data", iq);
-                    error.Add("type", ((Element)iq).FirstChild.TagName);
+                    error.Add("type", iq.FirstChild.TagName);
                     IMEventArgs IMArgs = new IMEventArgs(error, "error");
                     Instance.OnGroupEvent(this, IMArgs);
                 }
@@ -327,14 +327,14 @@ namespace dravaza.sdk.win.Manager
             {
 
                 GroupBean group = new GroupBean();
-                if (((Element)iq).FirstChild != null && ((Element)iq).FirstChild.TagName.Equals("groupinfo"))
+                if (iq.FirstChild != null && iq.FirstChild.TagName.Equals("groupinfo"))
                 {
-                    Element item = ((Element)iq).FirstChild.SelectSingleElement("item");
+                    Element item = iq.FirstChild.SelectSingleElement("item");
                     this.Refresh(item.GetAttribute("groupid"), null);
                 }
                 if (func == null)
                 {
-                    IMEventArgs IMArgs = new IMEventArgs(group, ((Element)iq).FirstChild != null ? ((Element)iq).FirstChild.TagName : ((Element)iq).TagName);
+                    IMEventArgs IMArgs = new IMEventArgs(group, iq.FirstChild != null ? iq.FirstChild.TagName : iq.TagName);
                     Instance.OnGroupEvent(this, IMArgs);
                 }
                 else
@@ -726,7 +726,7 @@ namespace dravaza.sdk.win.Manager
                     Instance.Cache.update("group_member_" + groupid_1 + "_list", string.Join(",", list.ToArray()));
                 if (func == null)
                 {
-                    IMEventArgs IMArgs = new IMEventArgs(beans, ((Element)iq).FirstChild.TagName);
+                    IMEventArgs IMArgs = new IMEventArgs(beans, iq.FirstChild.TagName);
                     Instance.OnGroupEvent(this, IMArgs);
                 }
                 else
@@ -786,7 +786,7 @@ namespace dravaza.sdk.win.Manager
 
                 if (func == null)
                 {
-                    IMEventArgs IMArgs = new IMEventArgs(beans, ((Element)iq).FirstChild.TagName);
+                    IMEventArgs IMArgs = new IMEventArgs(beans, iq.FirstChild.TagName);
                     Instance.OnGroupEvent(this, IMArgs);
                 }
                 else

@@ -61,7 +61,7 @@ namespace dravaza.sdk.win.Manager
             if (info["returncode"].Equals(IMConst.RESULT_OK))
             {
                 IMApplication application = IMApplication.Instance();
-                string str3 = ((JObject)(info["data"] as JObject))["keys"].ToString();
+                string str3 = (info["data"] as JObject)["keys"].ToString();
                 application.Cache.update("keywords", str3);
                 application.OnKeywordChangeEvent(this, str3);
                 return str3;
@@ -72,7 +72,7 @@ namespace dravaza.sdk.win.Manager
         private void remove(MessageBean msgdata)
         {
             IMApplication application = IMApplication.Instance();
-            string s = ((JObject)(msgdata.GetBean()["content"] as Hashtable)["data"] as JObject)["words"].ToString();
+            string s = ((JObject)(msgdata.GetBean()["content"] as Hashtable)["data"])["words"].ToString();
             string str = application.Cache.get("keywords");
             if (!string.IsNullOrEmpty(str) && !string.IsNullOrEmpty(s))
             {

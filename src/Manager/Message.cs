@@ -207,7 +207,7 @@ namespace dravaza.sdk.win.Manager
             {
                 formdata += "&groupid=" + to;
             }
-            string resultdata = (new Web()).GetHttpResult(Util.GetFullUrl() + ServiceInterface.RevokeMessage, Encoding.UTF8, true, formdata);
+            string resultdata = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.RevokeMessage, Encoding.UTF8, true, formdata);
 
             Hashtable obj2 = (Hashtable)JsonConvert.DeserializeObject(resultdata, typeof(Hashtable));
             if (obj2["returncode"].ToString() == IMConst.RESULT_OK)
@@ -556,10 +556,10 @@ namespace dravaza.sdk.win.Manager
         {
             string msg = content;
             Hashtable data = (Hashtable)JsonConvert.DeserializeObject(content, typeof(Hashtable));
-            string picUrl = ((data["data"] as JObject)["url"]).ToString();
+            string picUrl = (data["data"] as JObject)["url"].ToString();
             if (picUrl != null && picUrl != "")
             {
-                string fileName = ((data["data"] as JObject)["name"]).ToString() + "." + ((data["data"] as JObject)["file_ext"]).ToString();
+                string fileName = (data["data"] as JObject)["name"].ToString() + "." + (data["data"] as JObject)["file_ext"].ToString();
                 msg = "<img class='pic'" + "name='" + System.Net.WebUtility.HtmlEncode(fileName) + "' src='" + System.Net.WebUtility.HtmlEncode(Util.ParseRequestUrl(picUrl)) + "' />";
             }
             return msg;
@@ -568,26 +568,26 @@ namespace dravaza.sdk.win.Manager
         private string ContainsByVoice(string content)
         {
             Hashtable data = (Hashtable)JsonConvert.DeserializeObject(content, typeof(Hashtable));
-            Newtonsoft.Json.Linq.JObject jdata = (data["data"] as Newtonsoft.Json.Linq.JObject);
-            string voiceUrl = ((jdata)["url"]).ToString();
+            Newtonsoft.Json.Linq.JObject jdata = data["data"] as Newtonsoft.Json.Linq.JObject;
+            string voiceUrl = jdata["url"].ToString();
 
             if (voiceUrl == null || voiceUrl == "")
                 return content;
-            string path = voiceUrl.StartsWith("http") ? IMSession.Instance().FileDir + "\\" + ((jdata)["name"]).ToString() + "." + ((jdata)["file_ext"]).ToString() : voiceUrl;
+            string path = voiceUrl.StartsWith("http") ? IMSession.Instance().FileDir + "\\" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() : voiceUrl;
             //{(voice)}(voicesec:3)
             string msg = "";
             if (voiceUrl.StartsWith("http"))
             {
-                msg = "{(" + ((jdata)["name"]).ToString() + "." + ((jdata)["file_ext"]).ToString() + ")}(voicesec:" + ((jdata)["duration"]).ToString() + ")";
+                msg = "{(" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() + ")}(voicesec:" + jdata["duration"].ToString() + ")";
             }
             else
             {
-                msg = "{(" + new System.IO.FileInfo(voiceUrl).Name + ")}(voicesec:" + ((jdata)["duration"]).ToString() + ")";
+                msg = "{(" + new System.IO.FileInfo(voiceUrl).Name + ")}(voicesec:" + jdata["duration"].ToString() + ")";
             }
             Hashtable ht = new Hashtable();
             ht.Add("code", "message_voice");
             ht.Add("guid", msg);
-            ht.Add("voicesec", ((jdata)["duration"]).ToString());
+            ht.Add("voicesec", jdata["duration"].ToString());
             ht.Add("summary", "语音");
             if (!File.Exists(path))
             {
@@ -600,16 +600,16 @@ namespace dravaza.sdk.win.Manager
         private string ContainsByVideo(string content)
         {
             Hashtable data = (Hashtable)JsonConvert.DeserializeObject(content, typeof(Hashtable));
-            Newtonsoft.Json.Linq.JObject jdata = (data["data"] as Newtonsoft.Json.Linq.JObject);
-            string voiceUrl = ((jdata)["url"]).ToString();
+            Newtonsoft.Json.Linq.JObject jdata = data["data"] as Newtonsoft.Json.Linq.JObject;
+            string voiceUrl = jdata["url"].ToString();
 
             if (voiceUrl == null || voiceUrl == "")
                 return content;
-            string path = voiceUrl.StartsWith("http") ? IMSession.Instance().FileDir + "\\" + ((jdata)["name"]).ToString() + "." + ((jdata)["file_ext"]).ToString() : voiceUrl;
+            string path = voiceUrl.StartsWith("http") ? IMSession.Instance().FileDir + "\\" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() : voiceUrl;
             string msg = "";
             if (voiceUrl.StartsWith("http"))
             {
-                msg = "{[" + ((jdata)["name"]).ToString() + "." + ((jdata)["file_ext"]).ToString() + "]}";
+                msg = "{[" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() + "]}";
             }
             else
             {
@@ -618,8 +618,8 @@ namespace dravaza.sdk.win.Manager
             Hashtable ht = new Hashtable();
             ht.Add("code", "message_voideo");
             ht.Add("guid", msg);
-            ht.Add("thumb_url", Util.ParseRequestUrl(Util.ObjectToString((jdata)["thumb_url"])));
-            ht.Add("voicesec", ((jdata)["duration"]).ToString());
+            ht.Add("thumb_url", Util.ParseRequestUrl(Util.ObjectToString(jdata["thumb_url"])));
+            ht.Add("voicesec", jdata["duration"].ToString());
             ht.Add("summary", "视频");
             if (File.Exists(path))
             {
@@ -627,7 +627,7 @@ namespace dravaza.sdk.win.Manager
             }
             else
             {
-                ht.Add("url", Util.ParseRequestUrl(Util.ObjectToString((jdata)["url"])));
+                ht.Add("url", Util.ParseRequestUrl(Util.ObjectToString(jdata["url"])));
             }
 
             return JsonConvert.SerializeObject(ht);
@@ -643,11 +643,11 @@ namespace dravaza.sdk.win.Manager
             string msg = content;
             Hashtable showval = new Hashtable();
             Hashtable vdata = (Hashtable)JsonConvert.DeserializeObject(content.Replace("\\", "\\\\"), typeof(Hashtable));
-            JObject data = (vdata["data"] as JObject);
+            JObject data = vdata["data"] as JObject;
             string fname = Util.ObjectToString(vdata["summary"]);
             if (fname.Equals("[文件]"))
             {
-                fname = ((data)["name"]).ToString() + "." + Util.ObjectToString((data)["file_ext"]);
+                fname = data["name"].ToString() + "." + Util.ObjectToString(data["file_ext"]);
             }
             else
             {
@@ -668,7 +668,7 @@ namespace dravaza.sdk.win.Manager
             string guid = string.IsNullOrEmpty(vguid) ? Util.GetMd5Hash(f.FullName) : vguid;
             string ic = IMApplication.Instance().BaseDir + "\\receive\\";
             String[] ls = fname.Split('.');
-            var file_ext = Util.ObjectToString((data)["file_ext"]);
+            var file_ext = Util.ObjectToString(data["file_ext"]);
             ic = ic + (!string.IsNullOrEmpty(file_ext) ? file_ext : (ls.Length > 1 ? ls[ls.Length - 1] : "txt")) + ".png";
             if (!System.IO.File.Exists(ic))
             {
@@ -685,7 +685,7 @@ namespace dravaza.sdk.win.Manager
                 }
             }
             showval.Add("summary", "文件:" + fname);
-            var flength = long.Parse(Util.ObjectToString((data)["length"]));
+            var flength = long.Parse(Util.ObjectToString(data["length"]));
             showval.Add("Size", (f.Exists ? new IMFile().SizeTransferChar(f.Length) : new IMFile().SizeTransferChar(flength)));
             showval.Add("FileName", fname);
             showval.Add("FileIcon", ic);

@@ -235,7 +235,7 @@ namespace dravaza.sdk.win.Manager
                         Hashtable staffInfo = staff.GetInfo(jid);
                         if (staffInfo["returncode"].ToString().Equals(IMConst.RESULT_OK))
                         {
-                            StaffBean staffData = (staffInfo["data"] as StaffBean);
+                            StaffBean staffData = staffInfo["data"] as StaffBean;
 
                             string sendName = staffData.Name;
 

@@ -89,7 +89,7 @@ namespace dravaza.sdk.win.Manager
             }
 
             string param = "{\"clienttype\":\"pc\"}";
-            string result = new Web().GetHttpResult((Util.GetFullUrl() + ServiceInterface.pushAppList + param).ToString(), Encoding.UTF8, true, "");
+            string result = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.pushAppList + param, Encoding.UTF8, true, "");
 
 
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
@@ -100,9 +100,8 @@ namespace dravaza.sdk.win.Manager
                 {
                     string[] objids = new string[listob.Count];
                     int i = 0;
-                    foreach (JObject jo1 in listob)
+                    foreach (JObject j in listob)
                     {
-                        JObject j = (JObject)jo1;
                         objids[i++] = j["appid"].ToString();
                         string key = K_CACHE_PRE + j["appid"];
                         string value1 = JsonConvert.SerializeObject(j);
@@ -208,7 +207,7 @@ namespace dravaza.sdk.win.Manager
             }
 
             Web web = new Web();
-            string result = web.GetHttpResult((Util.GetFullUrl() + ServiceInterface.microAppAttend).ToString(), Encoding.UTF8, true, "");
+            string result = web.GetHttpResult(Util.GetFullUrl() + ServiceInterface.microAppAttend, Encoding.UTF8, true, "");
 
 
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
@@ -219,9 +218,8 @@ namespace dravaza.sdk.win.Manager
                 {
                     string[] objids = new string[listob.Count];
                     int i = 0;
-                    foreach (JObject jo1 in listob)
+                    foreach (JObject j in listob)
                     {
-                        JObject j = (JObject)jo1;
                         objids[i++] = j["jid"].ToString();
                         string key = K_CACHE_PRE + j["jid"];
                         string value1 = JsonConvert.SerializeObject(j);
@@ -247,7 +245,7 @@ namespace dravaza.sdk.win.Manager
         public void QuereyMessage(string search, string serviceno, string pagenumber, ResultCallback func)
         {
             Web web = new Web();
-            string result = web.GetHttpResult((Util.GetFullUrl() + ServiceInterface.queryMsgMicroApp).ToString(), Encoding.UTF8, true, "microaccount=" + serviceno + "&pageindex=" + pagenumber + "&search=" + search);
+            string result = web.GetHttpResult(Util.GetFullUrl() + ServiceInterface.queryMsgMicroApp, Encoding.UTF8, true, "microaccount=" + serviceno + "&pageindex=" + pagenumber + "&search=" + search);
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
             if (func == null)
             {
@@ -443,7 +441,7 @@ namespace dravaza.sdk.win.Manager
             string value = app.Cache.get("appaccount_" + appid);
             if (string.IsNullOrEmpty(value))
             {
-                string result = new Web().GetHttpResult((Util.GetFullUrl() + ServiceInterface.pushAppInfo).ToString(), Encoding.UTF8, true, "params={\"pushappid\":\""+appid+"\"}");
+                string result = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.pushAppInfo, Encoding.UTF8, true, "params={\"pushappid\":\""+appid+"\"}");
                 Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
                 if (ret["returncode"].Equals(IMConst.RESULT_OK))
                 {
@@ -512,7 +510,7 @@ namespace dravaza.sdk.win.Manager
 
             //重新拉取公众号列表
             Web web = new Web();
-            string result = web.GetHttpResult((Util.GetFullUrl() + ServiceInterface.microAppAttend).ToString(), Encoding.UTF8, true, "");
+            string result = web.GetHttpResult(Util.GetFullUrl() + ServiceInterface.microAppAttend, Encoding.UTF8, true, "");
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
             if (ret["returncode"].Equals(IMConst.RESULT_OK))
             {

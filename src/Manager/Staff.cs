@@ -279,7 +279,7 @@ namespace dravaza.sdk.win.Manager
                 }
                 if (func == null)
                 {
-                    IMEventArgs args = new IMEventArgs((object)retlist, "query");
+                    IMEventArgs args = new IMEventArgs(retlist, "query");
                     IMApplication.Instance().OnStaffEvent(this, args);
                 }
                 else
@@ -318,16 +318,16 @@ namespace dravaza.sdk.win.Manager
                         bean.DeptId = item.DeptId;
                         bean.Jid = item.LoginName;
                         bean.Name = item.EmployeeName;
-                        bean.Photo = Util.ObjectToString(((Element)item).GetAttribute("photo"));
-                        bean.Desc = Util.ObjectToString(((Element)item).GetAttribute("p_desc"));
-                        bean.Spell = Util.ObjectToString(((Element)item).GetAttribute("spell"));
+                        bean.Photo = Util.ObjectToString(item.GetAttribute("photo"));
+                        bean.Desc = Util.ObjectToString(item.GetAttribute("p_desc"));
+                        bean.Spell = Util.ObjectToString(item.GetAttribute("spell"));
                         retlist.Add(bean);
                         photocache.set(bean.Jid, bean.Photo);
                         staffDB.update(bean);
                     }
                     if (func == null)
                     {
-                        IMEventArgs args = new IMEventArgs((object)retlist, iq.FirstChild.TagName);
+                        IMEventArgs args = new IMEventArgs(retlist, iq.FirstChild.TagName);
                         imapp.OnStaffEvent(this, args);
                     }
                     else
@@ -339,7 +339,7 @@ namespace dravaza.sdk.win.Manager
                 {
                     if (func == null)
                     {
-                        IMEventArgs args = new IMEventArgs((object)iq, "error");
+                        IMEventArgs args = new IMEventArgs(iq, "error");
                         imapp.OnStaffEvent(this, args);
                     }
                     else
@@ -482,7 +482,7 @@ namespace dravaza.sdk.win.Manager
             }
             else if (mobileshow.Equals("2"))
             { //标识为主管才显示，我与指定人
-                string ismanagement = this.getExtendInfo((IMSession.Instance().IMUser), STAFF_EXTEND_ATTR_MANAGEMENT);
+                string ismanagement = this.getExtendInfo(IMSession.Instance().IMUser, STAFF_EXTEND_ATTR_MANAGEMENT);
                 if (!ismanagement.Equals("1"))
                     bean.Mobile = "******";
             }
@@ -563,7 +563,7 @@ namespace dravaza.sdk.win.Manager
 
             agsXMPP.protocol.iq.state.SubscribeIq iq = new agsXMPP.protocol.iq.state.SubscribeIq(agsXMPP.protocol.client.IqType.set);
             iq.Subscribe = sub;
-            this.XmppCon.IqGrabber.SendIq(iq, (agsXMPP.IqCB)null, "");
+            this.XmppCon.IqGrabber.SendIq(iq, null, "");
         }
         /// <summary>
         /// 收到了新的员工事件
@@ -572,7 +572,7 @@ namespace dravaza.sdk.win.Manager
         /// <param name="msgdata"></param>
         private void newstaff(string code, MessageBean msgdata)
         {
-            IMEventArgs args = new IMEventArgs((object)msgdata);
+            IMEventArgs args = new IMEventArgs(msgdata);
             Hashtable ht = msgdata.GetBean()["content"] as Hashtable;
             ArrayList datalist = ht["data"] as ArrayList;
             foreach (JObject staffjson in datalist)
@@ -592,7 +592,7 @@ namespace dravaza.sdk.win.Manager
         /// <param name="msgdata"></param>
         private void removestaff(string code, MessageBean msgdata)
         {
-            IMEventArgs args = new IMEventArgs((object)msgdata);
+            IMEventArgs args = new IMEventArgs(msgdata);
             imapp.OnStaffEvent_RemoveStaff(this, args);
         }
         /// <summary>
@@ -628,7 +628,7 @@ namespace dravaza.sdk.win.Manager
                 }
             }
 
-            IMEventArgs args = new IMEventArgs((object)msgdata);
+            IMEventArgs args = new IMEventArgs(msgdata);
             imapp.OnStaffEvent_ModifyStaff(this, args);
         }
         /// <summary>
@@ -638,7 +638,7 @@ namespace dravaza.sdk.win.Manager
         /// <param name="msgdata"></param>
         private void changepassword(string code, MessageBean msgdata)
         {
-            IMEventArgs args = new IMEventArgs((object)msgdata);
+            IMEventArgs args = new IMEventArgs(msgdata);
             imapp.OnStaffEvent_ChangePassword(this, args);
         }
 
@@ -649,7 +649,7 @@ namespace dravaza.sdk.win.Manager
         /// <param name="msgdata"></param>
         private void disabledstaff(string code, MessageBean msgdata)
         {
-            IMEventArgs args = new IMEventArgs((object)msgdata);
+            IMEventArgs args = new IMEventArgs(msgdata);
             imapp.OnStaffEvent_DisabledStaff(this, args);
         }
 
@@ -668,7 +668,7 @@ namespace dravaza.sdk.win.Manager
             StaffBean bean = new StaffBean();
             bean.Jid = jid;
             new StaffMode().delete(bean);
-            IMEventArgs args = new IMEventArgs((object)msgdata);
+            IMEventArgs args = new IMEventArgs(msgdata);
             imapp.OnStaffEvent_ChangeDept(this, args);
         }
     }

@@ -141,7 +141,7 @@ namespace dravaza.sdk.win.Push
             {
                 Hashtable htText = new Hashtable();
                 htText.Add("code", this.BusinessCode);
-                htText.Add("data", this.BusinessData == null ? (object)"" : this.BusinessData);
+                htText.Add("data", this.BusinessData == null ? "" : this.BusinessData);
                 if (this.Notice != null)
                 {
                     htText.Add("noticeinfo", this.Notice.Attrs());

@@ -142,7 +142,7 @@ namespace dravaza.sdk.win.Push
                 {
                     return ResultWrap.WrapErrorObject("消息发送者帐号无效");
                 }
-                JObject me = ((JObject)agenUser["staff_full"]);
+                JObject me = (JObject)agenUser["staff_full"];
                 if (Sendername.Equals(""))
                 {
                     Sendername = me["nick_name"].ToString();

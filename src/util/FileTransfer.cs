@@ -136,7 +136,7 @@ namespace dravaza.sdk.win.util
                     LogWrite log = new LogWrite("Debug", "info", "发送（接收）文件获取服务器地址失败", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n" + "请求文件传输代理服务器地址：" + server);
                     if (OnFailed != null)
                     {
-                        OnFailed((new object[] { "请求服务器失败", null, null }), null);
+                        OnFailed(new object[] { "请求服务器失败", null, null }, null);
                     }
                 }
             }
@@ -304,7 +304,7 @@ namespace dravaza.sdk.win.util
                 SI si = iq.SelectSingleElement(typeof(SI)) as SI;
                 if (si != null)
                 {
-                    agsXMPP.protocol.extensions.filetransfer.File f = (si as SI).File;
+                    agsXMPP.protocol.extensions.filetransfer.File f = si.File;
                     if (f != null && f.Range != null)
                     {
                         StartSend = f.Range.Offset;
@@ -1104,7 +1104,7 @@ namespace dravaza.sdk.win.util
             //如果不是当前文件的会话事件重铸，直接返回
             if (!(iq != null && iq.From != null && JidTo != null) || iq.From.Bare != JidTo.Bare) return;
 
-            if (iq.Query != null && (iq.Query).GetType() == typeof(ByteStream))
+            if (iq.Query != null && iq.Query.GetType() == typeof(ByteStream))
             {
                 //文件接收方收到文件发送方的streamHosts
                 ByteStream bs = iq.Query as ByteStream;
