@@ -46,8 +46,7 @@ namespace dravaza.sdk.win
             string outstr = System.Text.Encoding.Default.GetString(ret);
             if (!outstr.Substring(0, 1).Equals("{")) //判断是不是服务器出现异常
                 return new ReturnResult().ReturnResultError("服务器错误！");
-            Hashtable HsFile = (Hashtable)JsonConvert.DeserializeObject(outstr, typeof(Hashtable));
-            return HsFile;
+            return (Hashtable)JsonConvert.DeserializeObject(outstr, typeof(Hashtable));
         }
     #endregion
         public void UploadFile(string path)

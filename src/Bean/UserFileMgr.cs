@@ -219,7 +219,7 @@ namespace dravaza.sdk.win.Bean
                             JObject jsondata = JObject.Parse(rdata);
                             if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
-                                LogWrite log = new LogWrite("Debug", "info", "图片（文件）发送失败",
+                                new LogWrite("Debug", "info", "图片（文件）发送失败",
                               "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n图片（文件）名称：" + filename + "\r\n错误信息:\r\n");
 
                                 instance.FileMananger.OnSendFail(userFile, jsondata);
@@ -370,7 +370,7 @@ namespace dravaza.sdk.win.Bean
                             JObject jsondata = JObject.Parse(rdata);
                             if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
-                                LogWrite log = new LogWrite("Debug", "info", "图片（文件）发送失败",
+                                new LogWrite("Debug", "info", "图片（文件）发送失败",
                               "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n图片（文件）名称：" + filename + "\r\n错误信息:\r\n");
 
                                 instance.FileMananger.OnSendFail(userFile, jsondata);
@@ -397,7 +397,7 @@ namespace dravaza.sdk.win.Bean
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(userFile.FileName);
                                     msgbody["code"] = "message_voice";
                                     msgbody["summary"] = "[语音]";
-                                    msgdata["duration"] = userFile.PlayTime; ;
+                                    msgdata["duration"] = userFile.PlayTime;
                                     msgdata["length"] = fileInfo.Length;
                                 }
                                 else if ("mp4".Equals(t))
@@ -405,7 +405,7 @@ namespace dravaza.sdk.win.Bean
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(userFile.FileName);
                                     msgbody["code"] = "message_video";
                                     msgbody["summary"] = "[视频]";
-                                    msgdata["duration"] = 0; ;
+                                    msgdata["duration"] = 0;
                                     msgdata["length"] = fileInfo.Length;
                                 }
                                 else

@@ -162,7 +162,7 @@ namespace dravaza.sdk.win.Client
                     s.IMPassword = Util.ObjectToString(m["des"]);
                     s.VersionCheckUrl = Util.ObjectToString(m["imupdateserver"]);
                     //初始化本地缓存数据库
-                    DbManager dm = DbManager.getInstance(s.IMUser);
+                    DbManager.getInstance(s.IMUser);
                     IMApplication.Instance().MDM = new MessageMode();
                     IMApplication.Instance().Cache = new ConfigMode();
 

@@ -84,8 +84,7 @@ namespace dravaza.sdk.win.Client {
             if (!String.IsNullOrEmpty(VersionCheckUrl) && !String.IsNullOrEmpty(clientVersion)) {
                 String url = VersionCheckUrl + "?type=0&ver=" + clientVersion;
                 String result = new Web().GetHttpResult(url);
-                Hashtable rtn = (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(result, typeof(Hashtable));
-                return rtn;
+                return (Hashtable)Newtonsoft.Json.JsonConvert.DeserializeObject(result, typeof(Hashtable));
             } else {
                 return new ReturnResult().ReturnResultOK();
             }
@@ -177,7 +176,7 @@ namespace dravaza.sdk.win.Client {
                     XmppConn.Send(m);
                     if (IMApplication.Debug) {
                         Console.WriteLine("发送消息:" + msg);
-                        LogWrite debug = new LogWrite("Debug", "AppErr", "发送消息", msg);
+                        new LogWrite("Debug", "AppErr", "发送消息", msg);
                     }
                 }
                 UserFileMgr.sendfile();
@@ -186,7 +185,7 @@ namespace dravaza.sdk.win.Client {
                     callback(arg);
                 }
             } catch (Exception e) {
-                LogWrite debug = new LogWrite("Debug", "AppErr", e.Message, e.StackTrace);
+                new LogWrite("Debug", "AppErr", e.Message, e.StackTrace);
                 IMApplication.Instance().OnErrorEvent(this, new ReturnResult().ReturnResultError(e.Message));
                 return "";
             }

@@ -197,7 +197,7 @@ namespace dravaza.sdk.win.Manager
             }
             catch (Exception ex)
             {
-                Log.LogWrite sdklw = new Log.LogWrite("Debug", "SDKERR", ex.Message, ex.StackTrace);
+                new Log.LogWrite("Debug", "SDKERR", ex.Message, ex.StackTrace);
                 IMApplication.Instance().OnErrorEvent(this, new Bean.ReturnResult().ReturnResultError(ex.Message));
             }
         }

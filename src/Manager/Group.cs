@@ -83,19 +83,16 @@ namespace dravaza.sdk.win.Manager
         {
             IMApplication api = IMApplication.Instance();
             String info = api.Cache.get("group_" + groupid);
-            Hashtable ret = null;
             if (!string.IsNullOrEmpty(info))
             {
                 GroupBean groupitem = (GroupBean)JsonConvert.DeserializeObject(info, typeof(GroupBean));
                 if (groupitem.Creator != null)
                 {
                     groupitem.GroupRole = groupitem.Creator.Equals(IMSession.Instance().IMUser) ? "owner" : "";
-                    ret = new ReturnResult().ReturnResultOK(groupitem);
-                    return ret;
+                    return new ReturnResult().ReturnResultOK(groupitem);
                 }
             }
-            ret = this.Refresh(groupid, null);
-            return ret;
+            return this.Refresh(groupid, null);
         }
 
         /// <summary>

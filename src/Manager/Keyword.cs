@@ -19,12 +19,11 @@ namespace dravaza.sdk.win.Manager
 
         public void Action(string actioncode, MessageBean msgdata)
         {
-            string str = actioncode;
-            if (str != null)
+            if (actioncode != null)
             {
-                if (!(str == "filterkey-remove"))
+                if (!(actioncode == "filterkey-remove"))
                 {
-                    if (!(str == "filterkey-refresh"))
+                    if (!(actioncode == "filterkey-refresh"))
                     {
                         return;
                     }
@@ -41,30 +40,30 @@ namespace dravaza.sdk.win.Manager
         public string Get()
         {
             IMApplication application = IMApplication.Instance();
-            string str = application.Cache.get("keywords");
-            if (string.IsNullOrEmpty(str))
+            string keywords = application.Cache.get("keywords");
+            if (string.IsNullOrEmpty(keywords))
             {
                 return this.Refresh();
             }
-            application.OnKeywordChangeEvent(this, str);
-            return str;
+            application.OnKeywordChangeEvent(this, keywords);
+            return keywords;
         }
 
         public string Refresh()
         {
-            Hashtable javaScriptObject = new Hashtable();
-            javaScriptObject.Add("ver", "");
+            Hashtable param = new Hashtable();
+            param.Add("ver", "");
             Web web = new Web();
-            string s = Util.GetFullUrl() + ServiceInterface.getKeywrods + JsonConvert.SerializeObject(javaScriptObject);
-            string data = web.GetHttpResult(s, Encoding.UTF8, true, "");
+            string url = Util.GetFullUrl() + ServiceInterface.getKeywrods + JsonConvert.SerializeObject(param);
+            string data = web.GetHttpResult(url, Encoding.UTF8, true, "");
             Hashtable info = (Hashtable)JsonConvert.DeserializeObject(data, typeof(Hashtable));
             if (info["returncode"].Equals(IMConst.RESULT_OK))
             {
                 IMApplication application = IMApplication.Instance();
-                string str3 = (info["data"] as JObject)["keys"].ToString();
-                application.Cache.update("keywords", str3);
-                application.OnKeywordChangeEvent(this, str3);
-                return str3;
+                string keywords = (info["data"] as JObject)["keys"].ToString();
+                application.Cache.update("keywords", keywords);
+                application.OnKeywordChangeEvent(this, keywords);
+                return keywords;
             }
             return "";
         }
@@ -72,18 +71,18 @@ namespace dravaza.sdk.win.Manager
         private void remove(MessageBean msgdata)
         {
             IMApplication application = IMApplication.Instance();
-            string s = ((JObject)(msgdata.GetBean()["content"] as Hashtable)["data"])["words"].ToString();
-            string str = application.Cache.get("keywords");
-            if (!string.IsNullOrEmpty(str) && !string.IsNullOrEmpty(s))
+            string words = ((JObject)(msgdata.GetBean()["content"] as Hashtable)["data"])["words"].ToString();
+            string keywords = application.Cache.get("keywords");
+            if (!string.IsNullOrEmpty(keywords) && !string.IsNullOrEmpty(words))
             {
-                str = "," + str + ",";
-                string str2 = "," + s + ",";
-                if (str.IndexOf(str2) > -1)
+                keywords = "," + keywords + ",";
+                string target = "," + words + ",";
+                if (keywords.IndexOf(target) > -1)
                 {
-                    str = str.Replace(str2, ",").Trim(new char[] { ',' });
-                    application.Cache.update("keywords", str);
+                    keywords = keywords.Replace(target, ",").Trim(new char[] { ',' });
+                    application.Cache.update("keywords", keywords);
                 }
-                application.OnKeywordChangeEvent(this, str);
+                application.OnKeywordChangeEvent(this, keywords);
             }
         }
 

@@ -581,7 +581,7 @@ namespace dravaza.sdk.win.Manager
             }
             catch (Exception ex)
             {
-                Log.LogWrite wLog = new Log.LogWrite("Debug", "AppErr", ex.Message, ex.StackTrace);
+                new Log.LogWrite("Debug", "AppErr", ex.Message, ex.StackTrace);
                 
                 IMApplication.Instance().OnErrorEvent(this, new ReturnResult().ReturnResultError(ex.Message));
          
@@ -720,8 +720,7 @@ namespace dravaza.sdk.win.Manager
         {
             if (iq.Type == IqType.result)
             {
-                QueryFriendGroup query = null;
-                query = (QueryFriendGroup)iq.SelectSingleElement(typeof(QueryFriendGroup));
+                QueryFriendGroup query = (QueryFriendGroup)iq.SelectSingleElement(typeof(QueryFriendGroup));
                 FriendGroupItem[] rt = query.GetFriendGroup();
                 List<Hashtable> tableList = new List<Hashtable>(rt.Length);
                 for (int i = 0; i < rt.Length; i++)

@@ -104,8 +104,7 @@ namespace dravaza.sdk.win.Manager
                     {
                         objids[i++] = j["appid"].ToString();
                         string key = K_CACHE_PRE + j["appid"];
-                        string value1 = JsonConvert.SerializeObject(j);
-                        _imapp.Cache.update(key, value1);
+                        _imapp.Cache.update(key, JsonConvert.SerializeObject(j));
                     }
                     _imapp.Cache.update(K_CACHE_KEY, string.Join(",", objids));
                 }
@@ -222,8 +221,7 @@ namespace dravaza.sdk.win.Manager
                     {
                         objids[i++] = j["jid"].ToString();
                         string key = K_CACHE_PRE + j["jid"];
-                        string value1 = JsonConvert.SerializeObject(j);
-                        _imapp.Cache.update(key, value1);
+                        _imapp.Cache.update(key, JsonConvert.SerializeObject(j));
                     }
                     _imapp.Cache.update(K_CACHE_KEY, string.Join(",", objids));
                 }
@@ -524,8 +522,7 @@ namespace dravaza.sdk.win.Manager
                         JObject j = (JObject)jo1;
                         jids[i++] = j["jid"].ToString();
                         string key = "serviceaccount_" + j["jid"];
-                        string value1 = JsonConvert.SerializeObject(j);
-                        _imapp.Cache.update(key, value1);
+                        _imapp.Cache.update(key, JsonConvert.SerializeObject(j));
                     }
                     _imapp.Cache.update(K_CACHE_KEY, string.Join(",", jids));
                 }

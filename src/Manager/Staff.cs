@@ -154,8 +154,7 @@ namespace dravaza.sdk.win.Manager
             }
             else
             {
-                string Xmppjid = staffid;
-                string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getUsereExtentinfo + Xmppjid, Encoding.UTF8, true, "");
+                string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getUsereExtentinfo + staffid, Encoding.UTF8, true, "");
                 Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
                 string returncode = Util.ObjectToString(htret["returncode"]);
                 if (!returncode.Equals(IMConst.RESULT_OK))
@@ -350,7 +349,7 @@ namespace dravaza.sdk.win.Manager
             }
             catch (System.Exception Exp)
             {
-                LogWrite Write = new LogWrite("Debug", "AppErr", Exp.Message, Exp.StackTrace);
+                new LogWrite("Debug", "AppErr", Exp.Message, Exp.StackTrace);
                 imapp.OnErrorEvent(this, new ReturnResult().ReturnResultError(Exp.Message));
             }
         }
@@ -428,9 +427,7 @@ namespace dravaza.sdk.win.Manager
             }
             else
             {
-                string jid = staffid;
-
-                string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getStaff + jid, Encoding.UTF8, true, "");
+                string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.getStaff + staffid, Encoding.UTF8, true, "");
                 Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
                 string returncode = Util.ObjectToString(htret["returncode"]);
                 if (!returncode.Equals(IMConst.RESULT_OK))
@@ -439,7 +436,7 @@ namespace dravaza.sdk.win.Manager
                 staff = (Hashtable)JsonConvert.DeserializeObject(userjson,
                     typeof(Hashtable));
                 imapp.Cache.update("staff_" + staffid, userjson);
-                if (jid.Equals(IMSession.Instance().IMUser))
+                if (staffid.Equals(IMSession.Instance().IMUser))
                 { IMSession.Instance().UserInfo = staff; }
             }
 

@@ -139,7 +139,7 @@ namespace dravaza.sdk.win.Push
                 NameValueCollection nvc = new NameValueCollection { 
                                { "filename", fileName },
                                 { "openid", User.Current_User_ID }
-                    }; ;
+                    };
                 String uri = App.Server + ServiceInterface.picUpload;
                 byte[] responseData = new Web().UploadFiles(uri, files, nvc);
                 string response = Encoding.Default.GetString(responseData);
@@ -209,7 +209,7 @@ namespace dravaza.sdk.win.Push
                 NameValueCollection nvc = new NameValueCollection { 
                                { "filename", fileName },
                                 { "staff", staffid }
-                    }; ;
+                    };
                 String uri = App.Server + ServiceInterface.staff_photoChange;
                 byte[] responseData = new Web().UploadFiles(uri, files, nvc);
                 string response = Encoding.Default.GetString(responseData);
@@ -269,7 +269,7 @@ namespace dravaza.sdk.win.Push
                 NameValueCollection nvc = new NameValueCollection { 
                                { "filename", fileName },
                                 { "openid", User.Current_User_ID } 
-                    }; ;
+                    };
                 String uri = App.Server + ServiceInterface.SendFile;
                 byte[] responseData = new Web().UploadFiles(uri, files, nvc);
                 string response = Encoding.Default.GetString(responseData);

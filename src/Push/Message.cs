@@ -508,8 +508,7 @@ namespace dravaza.sdk.win.Push
                 post.Append("&onlyonline=1");
             }
 
-            string result = new Web().GetHttpResult(url, Encoding.UTF8, true, post.ToString());
-            return result;
+            return new Web().GetHttpResult(url, Encoding.UTF8, true, post.ToString());
 
         }
         /// <summary>

@@ -64,8 +64,7 @@ namespace dravaza.sdk.win.Push
             get { return msgobj; }
 
             set { msgobj = value;
-            string ns = msgobj.GetType().Name;
-            this.MessageType = ns;
+            this.MessageType = msgobj.GetType().Name;
             }
         }
 

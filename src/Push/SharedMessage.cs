@@ -208,8 +208,7 @@ namespace dravaza.sdk.win.Push
             strData.Append(type);
             Web web = new Web();
             string result = web.GetHttpResult(url, System.Text.Encoding.UTF8, true, strData.ToString());
-            Hashtable table = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
-            return table;
+            return (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
         }
        
     }

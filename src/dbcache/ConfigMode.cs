@@ -84,7 +84,7 @@ namespace dravaza.sdk.win.dbcache
         {
             // 内存
             string select = "select ckey from locationconfig";
-            DataTable dt = msgDB.GetData("t", select).Tables[0]; ;
+            DataTable dt = msgDB.GetData("t", select).Tables[0];
             foreach (DataRow dr in dt.Rows)
             {
                 string key = dr["ckey"].ToString();

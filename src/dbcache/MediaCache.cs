@@ -58,9 +58,7 @@ namespace dravaza.sdk.win.DBCache
         /// <param name="key"></param>
         public string get(string key)
         {
-            string s = dbcache.get(cacheDir + "." + key + "." + format);
-
-            return s;
+            return dbcache.get(cacheDir + "." + key + "." + format);
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace dravaza.sdk.win.dbcache
         public int setSnap(string msgid)
         {
             string sql = "update msg_ids set snap=1,snaptime=null where msgid='" + parseSQL(msgid) + "'";
-            return msgDB.ExecSQL(sql); ;
+            return msgDB.ExecSQL(sql);
         }
 
         public bool HasSnapMessage()
@@ -219,7 +219,6 @@ namespace dravaza.sdk.win.dbcache
             DateTime nowdate = DateTime.Parse(beaninfo["sendtime"].ToString());
             string sendedate = nowdate.Date.ToString("yyyy-MM-dd");
             string sendertime = nowdate.TimeOfDay.ToString();
-            string id = Guid.NewGuid().ToString();
             string cont = beaninfo["content"].ToString();
             if (!beaninfo["content"].GetType().Name.Equals("String"))
             {
@@ -273,7 +272,7 @@ namespace dravaza.sdk.win.dbcache
 
         public void clearRepeat(string msgid, bool issend, string typecode)
         {
-            string sql = "insert into msg_ids(id,msgid,msgdirection,msgtype,msgstate,receipt)values(null,'" + parseSQL(msgid) + "','" + (issend ? "0" : "1") + "','" + parseSQL(typecode) + "','0',0)"; ;
+            string sql = "insert into msg_ids(id,msgid,msgdirection,msgtype,msgstate,receipt)values(null,'" + parseSQL(msgid) + "','" + (issend ? "0" : "1") + "','" + parseSQL(typecode) + "','0',0)";
             msgDB.ExecSQL(sql);
 
         }
@@ -651,9 +650,7 @@ namespace dravaza.sdk.win.dbcache
         }
         private string parseSQL(string value)
         {
-            string tmp;
-            tmp = (value == null ? "" : value.Replace("'", "''"));
-            return tmp;
+            return value == null ? "" : value.Replace("'", "''");
         }
 
         public bool IsSearch

@@ -47,7 +47,7 @@ namespace dravaza.sdk.win.dbcache
             if (IMApplication.Debug)
             {
                 Console.Write(" 保存人员:" + m.Name + "\r\n");
-               LogWrite log = new LogWrite("Debug","setReceipt","保存人员：\r\n",(m.Name));
+               new LogWrite("Debug","setReceipt","保存人员：\r\n",m.Name);
             }
             {
                 string sql = "insert into user_staff(jid,deptid,deptname,nickname,mobile,spell,account,photo,sex)values('" + parseSQL(m.Jid) + "','" + parseSQL(m.DeptId) + "','" + parseSQL(m.DeptName) + "','" + parseSQL(m.Name) + "','" + parseSQL(m.Mobile) + "','" + parseSQL(m.Spell) + "','" + parseSQL(m.LoginAccount) + "','" + parseSQL(m.Photo) + "','" + parseSQL(Convert.ToString(m.Sex)) + "')";
@@ -80,8 +80,7 @@ namespace dravaza.sdk.win.dbcache
         //清除人员表
         public void Clear()
         {
-            string sql = "";
-            sql = "delete from user_staff ";
+            string sql = "delete from user_staff ";
             msgDB.ExecSQL(sql);
 
         }
@@ -144,9 +143,7 @@ namespace dravaza.sdk.win.dbcache
 
         private string parseSQL(string value)
         {
-            string tmp;
-            tmp = (value == null ? "" : value.Replace("'", "''"));
-            return tmp;
+            return value == null ? "" : value.Replace("'", "''");
         }
          
     }

@@ -20,9 +20,7 @@ namespace dravaza.sdk.win.util
             Web web = new Web();
             string html = web.GetHttpResult(url, System.Text.Encoding.UTF8, true, parameter); 
            
-            Hashtable ht = (Hashtable)JsonConvert.DeserializeObject(html, typeof(Hashtable));
-
-            return ht;
+            return (Hashtable)JsonConvert.DeserializeObject(html, typeof(Hashtable));
         }
 
         public static void  Upgrade(string version, string down_url, string content)

@@ -133,7 +133,7 @@ namespace dravaza.sdk.win.util
                 else
                 {
                     isGetServerAddres = false;
-                    LogWrite log = new LogWrite("Debug", "info", "发送（接收）文件获取服务器地址失败", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n" + "请求文件传输代理服务器地址：" + server);
+                    new LogWrite("Debug", "info", "发送（接收）文件获取服务器地址失败", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n" + "请求文件传输代理服务器地址：" + server);
                     if (OnFailed != null)
                     {
                         OnFailed(new object[] { "请求服务器失败", null, null }, null);
@@ -312,7 +312,7 @@ namespace dravaza.sdk.win.util
                     FeatureNeg fn = si.FeatureNeg;
                     if (SelectedByteStream(fn))
                     {
-                        LogWrite log = new LogWrite("Debug", "info", "发送方收到接收方发来的文件接收指令", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName);
+                        new LogWrite("Debug", "info", "发送方收到接收方发来的文件接收指令", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName);
                         Offer_SendStreamHosts();
                     }
                 }
@@ -390,7 +390,7 @@ namespace dravaza.sdk.win.util
             }
             catch(Exception e)
             {
-                LogWrite log = new LogWrite(e);
+                new LogWrite(e);
             }
         }
 
@@ -434,7 +434,7 @@ namespace dravaza.sdk.win.util
                     }
                     else if (used != null && used.Equals(XmppConn.MyJID, new agsXMPP.Collections.FullJidComparer()))
                     {
-                        LogWrite log = new LogWrite("Debug", "info", "发送方使用tcp直接传输文件", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "tcp服务器地址：" + bs.StreamHostUsed.GetAttribute("host") + "tcp服务器端口:" + bs.StreamHostUsed.GetAttributeInt("port") + "文件名称：" + this.FileName);
+                        new LogWrite("Debug", "info", "发送方使用tcp直接传输文件", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "tcp服务器地址：" + bs.StreamHostUsed.GetAttribute("host") + "tcp服务器端口:" + bs.StreamHostUsed.GetAttributeInt("port") + "文件名称：" + this.FileName);
                         //如果对方选择的是本机直连方式,直接开始发送文件
                         a = "开始传输文件";
                         Offer_SendFile(null);
@@ -450,11 +450,11 @@ namespace dravaza.sdk.win.util
                         jep65sOffer.Initiator = XmppConn.MyJID;
                         jep65sOffer.SID = SID;
                         jep65sOffer.SyncConnect();
-                        LogWrite log = new LogWrite("Debug", "info", "发送方tcp代理传输文件", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "tcp代理服务器地址：" + PROXY + "tcp代理服务器端口:" + PROXY_PORT + "文件名称：" + this.FileName);
+                        new LogWrite("Debug", "info", "发送方tcp代理传输文件", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "tcp代理服务器地址：" + PROXY + "tcp代理服务器端口:" + PROXY_PORT + "文件名称：" + this.FileName);
                         if (jep65sOffer.Connected) ActivateBytestream(new Jid(PROXY));
                     }
 
-                    LogWrite logt = new LogWrite("Debug", "info", "文件收发双方已建立文件传输连接", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    new LogWrite("Debug", "info", "文件收发双方已建立文件传输连接", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     if (OnOffer_GetStreamHostUsed != null) OnOffer_GetStreamHostUsed(a, null);
                 }
             }
@@ -560,7 +560,7 @@ namespace dravaza.sdk.win.util
                 if (OnFailed != null) OnFailed(new object[] { "用户取消接收文件" + fileName, e , null}, null);
 
 
-                LogWrite log = new LogWrite("Debug", "info", "用户取消文件发送【udp传输】", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName);
+                new LogWrite("Debug", "info", "用户取消文件发送【udp传输】", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName);
 
                 if (fs != null)
                 {
@@ -625,7 +625,7 @@ namespace dravaza.sdk.win.util
                             fs.Dispose();
 
                         }
-                        LogWrite log = new LogWrite("Debug", "info", "文件发送失败", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName + "\r\n" + e.Message + "\r\n" + e.StackTrace);
+                        new LogWrite("Debug", "info", "文件发送失败", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName + "\r\n" + e.Message + "\r\n" + e.StackTrace);
                         throw e;
                     }
 
@@ -810,7 +810,7 @@ namespace dravaza.sdk.win.util
             
             XmppConn.Send(bsIq);
 
-            LogWrite log = new LogWrite("Debug", "info", "文件接收方发送StreamResponse给文件发送方【已准备好开始传输】", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            new LogWrite("Debug", "info", "文件接收方发送StreamResponse给文件发送方【已准备好开始传输】", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             if (OnRecv_SendStreamHostUsed != null) OnRecv_SendStreamHostUsed(a, null);
 
@@ -932,7 +932,7 @@ namespace dravaza.sdk.win.util
                 }
             }
 
-            LogWrite log = new LogWrite("Debug", "info", "接收文件：" + this.FileName + "出错", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n" + ex.Message + ex.StackTrace);
+            new LogWrite("Debug", "info", "接收文件：" + this.FileName + "出错", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff") + "\r\n" + ex.Message + ex.StackTrace);
         }
 
 
@@ -984,7 +984,7 @@ namespace dravaza.sdk.win.util
             }
             catch(Exception ex)
             {
-                LogWrite log = new LogWrite("Debug", "info", "文件接收出错", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + FileName + "\r\n" +ex.Message + "\r\n" + ex.StackTrace);
+                new LogWrite("Debug", "info", "文件接收出错", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + FileName + "\r\n" +ex.Message + "\r\n" + ex.StackTrace);
                 return null;
             }
             data.Data = new byte[0];
@@ -1063,7 +1063,7 @@ namespace dravaza.sdk.win.util
 
                         XmppConn.Send(siIq);
 
-                        LogWrite log = new LogWrite("Debug", "info", "接收方发送接收文件的指令", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName);
+                        new LogWrite("Debug", "info", "接收方发送接收文件的指令", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "文件名称：" + this.FileName);
                     }
                 }
             }
@@ -1072,7 +1072,6 @@ namespace dravaza.sdk.win.util
 
         void ufsOfflineFileReciver_OnComplete(object sender, EventArgs e)
         {
-            object[] obj = sender as object[];
             if (OnComplete != null) OnComplete(new object[] { "文件:" + FileName + "&nbsp;&nbsp;接收完毕", FileName }, null);
         }
         private void GetFileError()
@@ -1117,7 +1116,7 @@ namespace dravaza.sdk.win.util
                     thr.Name = "LoopStreamHosts";
                     thr.IsBackground = true;
                     thr.Start();
-                    LogWrite log = new LogWrite("Debug", "info", "成功收到文件发送方的StreamHosts", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    new LogWrite("Debug", "info", "成功收到文件发送方的StreamHosts", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
             }
             else if (iq.Type == IqType.error)
@@ -1126,7 +1125,6 @@ namespace dravaza.sdk.win.util
                 {
                     if (iq.Error.Message != null && iq.Error.Message.Split('|')[0] == this.SID)
                     {
-                        string a = "";
                         if (iq.Error.Message.Split('|')[1] == "Cancel")
                         {
                             ErrorInfo = "对方取消了文件发送";

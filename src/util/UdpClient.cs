@@ -451,7 +451,7 @@ namespace dravaza.sdk.win.util
 			}
 			catch(Exception e)
 			{
-				LogWrite lw = new LogWrite("Debug", "AppErr", e.Message, e.StackTrace);
+				new LogWrite("Debug", "AppErr", e.Message, e.StackTrace);
 			}
 			
 

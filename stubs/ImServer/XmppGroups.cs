@@ -186,10 +186,10 @@ namespace ImServer
         GroupMemberInfo TargetMember(Client c, IQ iq, out Group g)
         {
             string gid = iq.FirstChild.GetAttribute("groupid"), jid = new agsXMPP.Jid(iq.FirstChild.GetAttribute("employeeid") ?? "").Bare;
-            var group = g = jid == c.User.Jid ? MemberGroup(c, iq, gid) : OwnGroup(c, iq, gid);
+            g = jid == c.User.Jid ? MemberGroup(c, iq, gid) : OwnGroup(c, iq, gid);
             if (g == null) return null;
             GroupMemberInfo m;
-            lock (Store.Lock) m = group.Members.FirstOrDefault(x => x.Jid == jid);
+            lock (Store.Lock) m = g.Members.FirstOrDefault(x => x.Jid == jid);
             if (m == null) ReplyError(c, iq, 404, "cancel", "item-not-found", "not a member");
             return m;
         }

@@ -25,9 +25,7 @@ namespace dravaza.sdk.win.Push.Util
         public static bool IsConnected()
         {
             int connectionDescription = 0;
-            bool Result = false;
-            Result = IsNetworkAlive(out connectionDescription);
-            NetConnetionLive = Result;
+            NetConnetionLive = IsNetworkAlive(out connectionDescription);
             return NetConnetionLive;
         }
         /// <summary>

@@ -88,10 +88,9 @@ namespace Selvoza.MiChat.Util
             byte[] strBytes = new byte[str.Length / 2];
             for (int i = 0; i < str.Length / 2; i++)
             {
-                int num = Convert.ToInt32(str.Substring(i * 2, 2), 16);
-                strBytes[i] = (Byte)num;
+                strBytes[i] = (Byte)Convert.ToInt32(str.Substring(i * 2, 2), 16);
             }
-            DES.Key = ASCIIEncoding.ASCII.GetBytes(Encryptkey); ;
+            DES.Key = ASCIIEncoding.ASCII.GetBytes(Encryptkey);
             DES.IV = ASCIIEncoding.ASCII.GetBytes(Encryptkey);
             //实例化流对象
             MemoryStream ms = new MemoryStream();

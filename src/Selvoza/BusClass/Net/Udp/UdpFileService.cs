@@ -241,9 +241,7 @@ namespace Selvoza.BusClass.Net.Udp
             string FileName = Path.GetFileName(FilePath);
             try
             {
-                bool isMarginFile = false;
-
-                isMarginFile = true;
+                bool isMarginFile = true;
                 FileStream fsRead = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 if (isMarginFile)
                     fsRead.Seek(0, SeekOrigin.End);
