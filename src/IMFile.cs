@@ -146,23 +146,23 @@ namespace dravaza.sdk.win
 
         public void Remove(string fromjid)
         {
-            bool isex;
+            bool closed;
             do
             {
-                isex = false;
+                closed = false;
                 System.Collections.IEnumerator ie = FileTransferList.Values.GetEnumerator();
                 while(ie.MoveNext())
                 {
-                    isex = false;
+                    closed = false;
                     var fileMgr = ie.Current as OnlineFile;
                     if (fileMgr != null && fileMgr.From.Bare.Equals(fromjid))
                     {
-                        isex = true;
+                        closed = true;
                         fileMgr.Close();
                         break;
                     }
                 }
-            } while (isex);
+            } while (closed);
         }
 
         public void OnSendProgress(object sender,object args)
@@ -274,9 +274,9 @@ namespace dravaza.sdk.win
             try
             {
                 Web web = new Web();
-                string xmlString = web.GetHttpResult(dravaza.sdk.win.util.Util.GetFullUrl() + ServiceInterface.checkChunkNum,
+                string json = web.GetHttpResult(dravaza.sdk.win.util.Util.GetFullUrl() + ServiceInterface.checkChunkNum,
                     System.Text.Encoding.UTF8, true, "filename="+filename);
-                Hashtable hs = (Hashtable)JsonConvert.DeserializeObject(xmlString, typeof(Hashtable));
+                Hashtable hs = (Hashtable)JsonConvert.DeserializeObject(json, typeof(Hashtable));
 
                 return int.Parse(hs["data"].ToString());
             }

@@ -12,12 +12,12 @@ namespace dravaza.sdk.win
     public class Login
     {
         private System.Timers.Timer checkTimer = new System.Timers.Timer();
-        private int Max_TryConnectCount = 0; //重新尝试计数
+        private int tryConnectCount = 0; //重新尝试计数
 
         private IMConn conn = IMConn.Instance();
-        private String _s = "";
-        private String _u = "";
-        private String _p = "";
+        private String _server = "";
+        private String _user = "";
+        private String _pass = "";
 
         public event EventHandler LoginOutEvent;
         public event EventHandler LoginOnEvent;
@@ -42,9 +42,9 @@ namespace dravaza.sdk.win
                 return;
             }
   
-            _s = server;
-            _u = user;
-            _p = pass;
+            _server = server;
+            _user = user;
+            _pass = pass;
 
             conn.XmppCon.OnLogin -= XmppCon_OnLogin;
             conn.XmppCon.OnLogin += new agsXMPP.ObjectHandler(XmppCon_OnLogin);
@@ -69,11 +69,11 @@ namespace dravaza.sdk.win
             conn.CONN_ERROR_TYPE = IMConst.IM_ERR_TYPE.MAUL;
             checkTimer.Stop();
             conn.XmppCon.Close();
-            var ss = IMSession.Instance();
-            ss.Close();
+            var session = IMSession.Instance();
+            session.Close();
             for (int i = 0; i < 10; i++)
             {
-                if (ss.XmppConn != null && ss.XmppConn.XmppConnectionState != agsXMPP.XmppConnectionState.Disconnected)
+                if (session.XmppConn != null && session.XmppConn.XmppConnectionState != agsXMPP.XmppConnectionState.Disconnected)
                     Thread.Sleep(100);
                 else
                     break;
@@ -90,10 +90,10 @@ namespace dravaza.sdk.win
             bool isNetWork = util.NetHelper.IsConnected();
             if (!isNetWork)
             {
-                if (LoginErrorEvent != null && Max_TryConnectCount == 0)
+                if (LoginErrorEvent != null && tryConnectCount == 0)
                 {
                     conn.CONN_ERROR_TYPE = IMConst.IM_ERR_TYPE.NO_INTERNET;
-                    Max_TryConnectCount += 1;
+                    tryConnectCount += 1;
                     conn.XmppCon.Close();
 
                     var result = new ReturnResult();
@@ -127,21 +127,21 @@ namespace dravaza.sdk.win
             {//判断是否认证超时
                 conn.CONN_ERROR_TYPE = IMConst.IM_ERR_TYPE.NONE;
                 conn.XmppCon.Close();
-                conn.Connection(_s, _u, _p);
+                conn.Connection(_server, _user, _pass);
 
             }else if((conn.XmppCon.XmppConnectionState!=agsXMPP.XmppConnectionState.Connecting && conn.CONN_ERROR_TYPE == IMConst.IM_ERR_TYPE.UNKNOW))
                 {
                     conn.CONN_ERROR_TYPE = IMConst.IM_ERR_TYPE.NONE;
-                    conn.Connection(_s, _u, _p);
+                    conn.Connection(_server, _user, _pass);
                 }else if (conn.CONN_ERROR_TYPE == IMConst.IM_ERR_TYPE.SERVER_DOWN)
                 {
-                    Max_TryConnectCount += 1;
-                    if (Max_TryConnectCount % 20 == 0 && conn.XmppCon.XmppConnectionState == agsXMPP.XmppConnectionState.Disconnected)
+                    tryConnectCount += 1;
+                    if (tryConnectCount % 20 == 0 && conn.XmppCon.XmppConnectionState == agsXMPP.XmppConnectionState.Disconnected)
                     {
                         conn.CONN_ERROR_TYPE = IMConst.IM_ERR_TYPE.NONE;
                         conn.XmppCon.Open();
                     }
-                    else if (Max_TryConnectCount % 40 == 0 && conn.XmppCon.XmppConnectionState != agsXMPP.XmppConnectionState.Disconnected)
+                    else if (tryConnectCount % 40 == 0 && conn.XmppCon.XmppConnectionState != agsXMPP.XmppConnectionState.Disconnected)
                     {
                         conn.XmppCon.Close();
                     }
@@ -172,7 +172,7 @@ namespace dravaza.sdk.win
 
 
             conn.CONN_ERROR_TYPE = IMConst.IM_ERR_TYPE.NONE;
-            Max_TryConnectCount = 0;
+            tryConnectCount = 0;
 
             new Thread(() =>
             {

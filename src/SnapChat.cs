@@ -21,7 +21,7 @@ namespace dravaza.sdk.win
         private Hashtable startList = new Hashtable();
         private Hashtable msglist = new Hashtable();
         private string curUserBare = "";
-        private static SnapChat obj = null;
+        private static SnapChat snapChat = null;
         private SnapChat(){
             imapp = IMApplication.Instance();
             startList = new Hashtable();
@@ -35,19 +35,19 @@ namespace dravaza.sdk.win
         }
 
         public static SnapChat instance(){
-            if (obj == null)  obj = new SnapChat();
-			return obj;
+            if (snapChat == null)  snapChat = new SnapChat();
+			return snapChat;
         }
 
         private void startDisposeMonitor(object sender, ElapsedEventArgs e)
         {
-            MessageMode dbmanager = imapp.MDM;
-            if (dbmanager.HasSnapMessage())
+            MessageMode messageMode = imapp.MDM;
+            if (messageMode.HasSnapMessage())
             {
-                List<MessageBean> list = dbmanager.getSnapMessage();
+                List<MessageBean> list = messageMode.getSnapMessage();
                 foreach (MessageBean mb in list)
                 {
-                    dbmanager.delete(mb);
+                    messageMode.delete(mb);
                     imapp.OnDisposeMessageEvent(this, mb);
                 }
             }

@@ -64,17 +64,17 @@ namespace dravaza.sdk.win.Tests
             var r = JObject.Parse((string)bob.Run(a =>
             {
                 var m = new Manager.Message();
-                string alice1 = (string)a[0];
+                string aliceJid = (string)a[0];
                 var res = new Hashtable
                 {
-                    ["all"] = m.GetChatMessageList(alice1), ["search"] = m.Search("chat", alice1, "100%"),
-                    ["before"] = m.GetBeforeChatMessageList("chat", alice1, (string)a[1]), ["unknown"] = m.GetBeforeChatMessageList("chat", alice1, "no-such-id"),
+                    ["all"] = m.GetChatMessageList(aliceJid), ["search"] = m.Search("chat", aliceJid, "100%"),
+                    ["before"] = m.GetBeforeChatMessageList("chat", aliceJid, (string)a[1]), ["unknown"] = m.GetBeforeChatMessageList("chat", aliceJid, "no-such-id"),
                     ["recent"] = new Manager.Roster().GetLocalChatList(), ["byid"] = m.GetMessageListByID((string)a[2])
                 };
                 m.UpdateMessageContent((string)a[2], "one, edited");
                 res["edited"] = m.GetMessageContentByID((string)a[2]);
                 m.DeleteLocalMessage(new MessageBean((string)a[3], "", "", "", "", IMConst.IM_MESSAGE_TYPE.chat, ""));
-                res["left"] = m.GetChatMessageList(alice1).Count;
+                res["left"] = m.GetChatMessageList(aliceJid).Count;
                 return JsonConvert.SerializeObject(res);
             }, Alice, last, one, two));
             Assert.Equal(3, r["all"].Count());

@@ -30,7 +30,7 @@ namespace dravaza.sdk.win.Bean
             else if (msg.FirstChild.TagName.Equals("message_send_sync"))//消息发送的同步指令
             {
                 agsXMPP.Xml.Dom.ElementList ems = msg.FirstChild.SelectElements("item");
-                List<Hashtable> ss = new List<Hashtable>();
+                List<Hashtable> items = new List<Hashtable>();
                 foreach (agsXMPP.Xml.Dom.Element e in ems)
                 {
                     Hashtable h = new Hashtable();
@@ -40,9 +40,9 @@ namespace dravaza.sdk.win.Bean
                     h.Add("sendtime", e.GetAttribute("sendtime"));
                     h.Add("message", e.GetAttribute("text"));
                     h.Add("name", e.GetAttribute("name"));
-                    ss.Add(h);
+                    items.Add(h);
                 }
-                string info = JsonConvert.SerializeObject(ss);
+                string info = JsonConvert.SerializeObject(items);
                 setBean(msg.Id, msg.From.Bare, msg.To.Bare, "", "", IMConst.IM_MESSAGE_TYPE.sync_message.ToString(), info);
             }
             else

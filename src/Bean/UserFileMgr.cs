@@ -214,8 +214,8 @@ namespace dravaza.sdk.win.Bean
                                 file_guid = dravaza.sdk.win.util.Util.GetMd5Hash(userFile.FileName);
                             }
                             instance.FileMananger.OnSendStart(file_guid, null);
-                            byte[] responseString = web.UploadFiles(serviceAddress, files, values);
-                            string rdata = System.Text.Encoding.Default.GetString(responseString);
+                            byte[] responseData = web.UploadFiles(serviceAddress, files, values);
+                            string rdata = System.Text.Encoding.Default.GetString(responseData);
                             JObject jsondata = JObject.Parse(rdata);
                             if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
@@ -236,19 +236,19 @@ namespace dravaza.sdk.win.Bean
                                 msg.From = instance.XmppConn.MyJID;
                                 msg.To = new agsXMPP.Jid(((Newtonsoft.Json.Linq.JValue)jsondata["to"]).ToString());
 
-                                string filename1 = dravaza.sdk.win.util.Util.ObjectToString(jsondata["filename"]);
-                                string[] filename2 = filename1.Split('.');
+                                string remoteFileName = dravaza.sdk.win.util.Util.ObjectToString(jsondata["filename"]);
+                                string[] nameParts = remoteFileName.Split('.');
 
-                                string t = filename2[filename2.Length - 1].ToLower();
+                                string ext = nameParts[nameParts.Length - 1].ToLower();
                                 Hashtable msgbody = new Hashtable();
                                 Hashtable msgdata = new Hashtable();
-                                if ("jpg,png,gif.bmp".IndexOf(t) > -1)
+                                if ("jpg,png,gif.bmp".IndexOf(ext) > -1)
                                 {
                                     msgbody["code"] = "message_pic";
                                     msgbody["summary"] = "[图片]";
 
                                 }
-                                else if ("amr".Equals(t))
+                                else if ("amr".Equals(ext))
                                 {
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(userFile.FileName);
                                     msgbody["code"] = "message_voice";
@@ -256,7 +256,7 @@ namespace dravaza.sdk.win.Bean
                                     msgdata["duration"] = userFile.PlayTime;
                                     msgdata["length"] = fileInfo.Length;
                                 }
-                                else if ("mp4".Equals(t))
+                                else if ("mp4".Equals(ext))
                                 {
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(userFile.FileName);
                                     msgbody["code"] = "message_video";
@@ -274,8 +274,8 @@ namespace dravaza.sdk.win.Bean
 
                                 msgdata["thumb_url"] = dravaza.sdk.win.util.Util.ObjectToString(jsondata["thumb_path"]);
                                 msgdata["url"] = dravaza.sdk.win.util.Util.ObjectToString(jsondata["path"]);
-                                msgdata["file_ext"] = t;
-                                msgdata["name"] = filename2[0];
+                                msgdata["file_ext"] = ext;
+                                msgdata["name"] = nameParts[0];
                                 msgbody["data"] = msgdata;
 
                                 if (userFile.MessageID.Equals(""))
@@ -365,8 +365,8 @@ namespace dravaza.sdk.win.Bean
                             web.UploadCompleted += new System.EventHandler(fileUpload_UploadCompleted);
 
                             instance.FileMananger.OnSendStart(dravaza.sdk.win.util.Util.GetMd5Hash(userFile.FileName), null);
-                            byte[] responseString = web.UploadFiles(serviceAddress, files, values);
-                            string rdata = System.Text.Encoding.Default.GetString(responseString);
+                            byte[] responseData = web.UploadFiles(serviceAddress, files, values);
+                            string rdata = System.Text.Encoding.Default.GetString(responseData);
                             JObject jsondata = JObject.Parse(rdata);
                             if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
@@ -380,19 +380,19 @@ namespace dravaza.sdk.win.Bean
                                 jsondata = (JObject)jsondata["data"];
 
                                 //处理HTTP返回值
-                                string filename1 = dravaza.sdk.win.util.Util.ObjectToString(jsondata["filename"]);
-                                string[] filename2 = filename1.Split('.');
+                                string remoteFileName = dravaza.sdk.win.util.Util.ObjectToString(jsondata["filename"]);
+                                string[] nameParts = remoteFileName.Split('.');
 
-                                string t = filename2[filename2.Length - 1].ToLower();
+                                string ext = nameParts[nameParts.Length - 1].ToLower();
                                 Hashtable msgbody = new Hashtable();
                                 Hashtable msgdata = new Hashtable();
-                                if ("jpg,png,gif.bmp".IndexOf(t) > -1)
+                                if ("jpg,png,gif.bmp".IndexOf(ext) > -1)
                                 {
                                     msgbody["code"] = "message_pic";
                                     msgbody["summary"] = "[图片]";
 
                                 }
-                                else if ("amr".Equals(t))
+                                else if ("amr".Equals(ext))
                                 {
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(userFile.FileName);
                                     msgbody["code"] = "message_voice";
@@ -400,7 +400,7 @@ namespace dravaza.sdk.win.Bean
                                     msgdata["duration"] = userFile.PlayTime;
                                     msgdata["length"] = fileInfo.Length;
                                 }
-                                else if ("mp4".Equals(t))
+                                else if ("mp4".Equals(ext))
                                 {
                                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(userFile.FileName);
                                     msgbody["code"] = "message_video";
@@ -418,7 +418,7 @@ namespace dravaza.sdk.win.Bean
 
                                 msgdata["thumb_url"] = dravaza.sdk.win.util.Util.ObjectToString(jsondata["thumb_path"]);
                                 msgdata["url"] = dravaza.sdk.win.util.Util.ObjectToString(jsondata["path"]);
-                                msgdata["file_ext"] = t;
+                                msgdata["file_ext"] = ext;
                                 msgdata["name"] = dravaza.sdk.win.util.Util.ObjectToString(jsondata["hashvalue"]);
                                 msgdata["userfile"] = userFile;
                               

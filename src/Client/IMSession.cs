@@ -50,7 +50,7 @@ namespace dravaza.sdk.win.Client {
         private Hashtable _userInfo = null;
         public Hashtable OnlineRosters = new Hashtable();
 
-        private static IMSession user = null;
+        private static IMSession session = null;
 
         public delegate void OnSendResult(IMEventArgs arg);
 
@@ -59,12 +59,12 @@ namespace dravaza.sdk.win.Client {
         }
 
         public static IMSession Instance() {
-            if (user == null) {
-                user = new IMSession();
-                user.PersonFolder = IMApplication.Instance().BaseDir;
-                user.FileMananger = new IMFile();
+            if (session == null) {
+                session = new IMSession();
+                session.PersonFolder = IMApplication.Instance().BaseDir;
+                session.FileMananger = new IMFile();
             }
-            return user;
+            return session;
         }
 
         public String PersonFolder { get; set; }
@@ -220,13 +220,13 @@ namespace dravaza.sdk.win.Client {
 
             string emp_nick = "";
             if (m.From != null) {
-                Hashtable hashmy = new Staff().GetInfo(from.Bare);
-                if (!hashmy["returncode"].Equals(IMConst.RESULT_OK)) {
+                Hashtable senderInfo = new Staff().GetInfo(from.Bare);
+                if (!senderInfo["returncode"].Equals(IMConst.RESULT_OK)) {
                     String error = "人员信息获取失败";
                     IMApplication.Instance().OnErrorEvent(this, new ReturnResult().ReturnResultError(error));
                     return "";
                 }
-                emp_nick = (hashmy["data"] as StaffBean).Name;
+                emp_nick = (senderInfo["data"] as StaffBean).Name;
             }
 
             m.Nickname = new agsXMPP.protocol.extensions.nickname.Nickname(emp_nick);
@@ -326,7 +326,7 @@ namespace dravaza.sdk.win.Client {
         public void Close() {
 
             if (XmppConn != null && XmppConn.XmppConnectionState != XmppConnectionState.Disconnected) XmppConn.Close();
-            user = null;
+            session = null;
             OnlineRosters = new Hashtable();
         }
 

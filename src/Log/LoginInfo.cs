@@ -16,19 +16,19 @@ namespace dravaza.sdk.win.Log
         {
         }
 
-        public void WriteInfo(List<string> fg)
+        public void WriteInfo(List<string> lines)
         {
-            Create(fg);
+            Create(lines);
         }
 
-        public void Create(List<string> fg)
+        public void Create(List<string> lines)
         {
             try
             {
                 if (!File.Exists(path))
                 {
                     sw = File.CreateText(path);
-                    foreach (string line in fg)
+                    foreach (string line in lines)
                     {
                         sw.WriteLine(line);
                     }
@@ -37,7 +37,7 @@ namespace dravaza.sdk.win.Log
                 {
                     File.Delete(path);
                     sw = File.CreateText(path);
-                    foreach (string line in fg)
+                    foreach (string line in lines)
                     {
                         sw.WriteLine(line);
                     }

@@ -282,15 +282,15 @@ namespace dravaza.sdk.win.Manager
 
         public Hashtable removeMemeber(String groupid, String jid, ResultCallback func)
         {
-            RemoveGroupMemberIq invite_iq = new RemoveGroupMemberIq(IqType.set);
+            RemoveGroupMemberIq remove_iq = new RemoveGroupMemberIq(IqType.set);
 
             RemoveGroupMember item = new RemoveGroupMember();
             item.GroupId = groupid;
             item.EmployeeId = jid;
 
-            invite_iq.AddChild(item);
+            remove_iq.AddChild(item);
 
-            this.XmppCon.IqGrabber.SendIq(invite_iq, new IqCB(OnGroupIq_Result), func);
+            this.XmppCon.IqGrabber.SendIq(remove_iq, new IqCB(OnGroupIq_Result), func);
 
             return new ReturnResult().ReturnResultOK();
         }
@@ -427,14 +427,14 @@ namespace dravaza.sdk.win.Manager
                 return ret;
             }
             Hashtable info = (Hashtable)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(ret["data"]), typeof(Hashtable));
-            GroupBean beans = new GroupBean();
-            beans.GroupName = Util.ObjectToString(info["groupname"]);
-            beans.GroupId = Util.ObjectToString(info["groupid"]);
-            beans.GroupClass = Util.ObjectToString(info["groupclass"]);
-            beans.Creator = Util.ObjectToString(info["creator"]);
-            beans.GroupDesc = Util.ObjectToString(info["groupdesc"]);
-            beans.GroupPost = Util.ObjectToString(info["grouppost"]);
-            beans.GroupLogo = Util.ObjectToString(info["logo"]);
+            GroupBean bean = new GroupBean();
+            bean.GroupName = Util.ObjectToString(info["groupname"]);
+            bean.GroupId = Util.ObjectToString(info["groupid"]);
+            bean.GroupClass = Util.ObjectToString(info["groupclass"]);
+            bean.Creator = Util.ObjectToString(info["creator"]);
+            bean.GroupDesc = Util.ObjectToString(info["groupdesc"]);
+            bean.GroupPost = Util.ObjectToString(info["grouppost"]);
+            bean.GroupLogo = Util.ObjectToString(info["logo"]);
 
             string[] list = rooms.Split(',');
             if (Array.IndexOf(list, groupid) == -1)
@@ -444,16 +444,16 @@ namespace dravaza.sdk.win.Manager
             }
 
             MediaCache DBMedia = new MediaCache(MediaCache.IMAGE_LOGO);
-            DBMedia.set(groupid, beans.GroupLogo);
+            DBMedia.set(groupid, bean.GroupLogo);
 
-            Inst.Cache.update("group_" + groupid, JsonConvert.SerializeObject(beans));
+            Inst.Cache.update("group_" + groupid, JsonConvert.SerializeObject(bean));
 
             if (func != null)
             {
-                func(new ReturnResult().ReturnResultOK(beans));
+                func(new ReturnResult().ReturnResultOK(bean));
             }
 
-            return new ReturnResult().ReturnResultOK(beans);
+            return new ReturnResult().ReturnResultOK(bean);
 
         }
 
@@ -699,12 +699,12 @@ namespace dravaza.sdk.win.Manager
                 GroupItem[] items = RoomData.GetGroupItems();
                 List<GroupBean> beans = new List<GroupBean>();
                 List<string> list = new List<string>();
-                string groupid_1 = "";
+                string groupid = "";
                 Staff StaffPhoto = new Staff();
                 string ids = "," + new Roster().GetRosterIds() + ",";
                 foreach (GroupItem item in items)
                 {
-                    groupid_1 = item.GroupId;
+                    groupid = item.GroupId;
                     GroupBean bean = new GroupBean(item);
                     try
                     {
@@ -719,8 +719,8 @@ namespace dravaza.sdk.win.Manager
                     beans.Add(bean);
                     list.Add(item.EmployeeId);
                 }
-                if (!"".Equals(groupid_1))
-                    Instance.Cache.update("group_member_" + groupid_1 + "_list", string.Join(",", list.ToArray()));
+                if (!"".Equals(groupid))
+                    Instance.Cache.update("group_member_" + groupid + "_list", string.Join(",", list.ToArray()));
                 if (func == null)
                 {
                     IMEventArgs IMArgs = new IMEventArgs(beans, iq.FirstChild.TagName);
@@ -762,7 +762,7 @@ namespace dravaza.sdk.win.Manager
                 if (RoomData == null) return;
                 GroupItem[] items = RoomData.GetGroupItems();
                 List<GroupBean> beans = new List<GroupBean>();
-                String roomJson = "";
+                String rooms = "";
                 foreach (GroupItem item in items)
                 {
                     GroupBean bean = new GroupBean(item);
@@ -774,12 +774,12 @@ namespace dravaza.sdk.win.Manager
                     }
 
                     beans.Add(bean);
-                    roomJson = roomJson + "," + item.GroupId;
+                    rooms = rooms + "," + item.GroupId;
                     Instance.Cache.update("group_" + item.GroupId, JsonConvert.SerializeObject(bean));
 
                     DBMedia.set(item.GroupId, logourl);
                 }
-                Instance.Cache.update("group_list", roomJson.Length > 1 ? roomJson.Substring(1) : "");
+                Instance.Cache.update("group_list", rooms.Length > 1 ? rooms.Substring(1) : "");
 
                 if (func == null)
                 {
@@ -815,9 +815,9 @@ namespace dravaza.sdk.win.Manager
             IMApplication api = IMApplication.Instance();
 
             Hashtable msgbean = msgdata.GetBean();
-            GroupBean[] sign = ((Hashtable)msgbean["content"])["data"] as GroupBean[];
+            GroupBean[] members = ((Hashtable)msgbean["content"])["data"] as GroupBean[];
 
-            foreach (GroupBean bean in sign)
+            foreach (GroupBean bean in members)
             {
                 string state = Util.ObjectToString(bean.State);
                 string groupid = Util.ObjectToString(bean.GroupId);

@@ -209,15 +209,15 @@ namespace dravaza.sdk.win.Manager
             }
             string resultdata = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.RevokeMessage, Encoding.UTF8, true, formdata);
 
-            Hashtable obj2 = (Hashtable)JsonConvert.DeserializeObject(resultdata, typeof(Hashtable));
-            if (obj2["returncode"].ToString() == IMConst.RESULT_OK)
+            Hashtable result = (Hashtable)JsonConvert.DeserializeObject(resultdata, typeof(Hashtable));
+            if (result["returncode"].ToString() == IMConst.RESULT_OK)
             {
 
                 MessageBean msgbean = new MessageBean(msgid, "", "", "", "", dravaza.sdk.win.Client.IMConst.IM_MESSAGE_TYPE.chat, "");
                 DeleteLocalMessage(msgbean);
             }
             if (func != null)
-                func(obj2);
+                func(result);
         }
 
         /// <summary>
@@ -355,8 +355,8 @@ namespace dravaza.sdk.win.Manager
                 dravaza.sdk.win.Client.IMSession ims = dravaza.sdk.win.Client.IMSession.Instance();
                 List<Hashtable> tables = new List<Hashtable>();
 
-                Staff manager = new Staff();
-                Group manager2 = new Group();
+                Staff staffManager = new Staff();
+                Group groupManager = new Group();
                 GroupBean retGroup = null;
 
 
@@ -449,8 +449,8 @@ namespace dravaza.sdk.win.Manager
                                 }
                                 else if (m.Value.StartsWith("{#"))
                                 {
-                                    var vote = ims.FileDir + "\\" + matchValue.Substring(2, matchValue.Length - 4);
-                                    newmsg += "<img class='video' src='" + vote + "' />";
+                                    var videoPath = ims.FileDir + "\\" + matchValue.Substring(2, matchValue.Length - 4);
+                                    newmsg += "<img class='video' src='" + videoPath + "' />";
                                 }
                                 else
                                 {
@@ -500,8 +500,8 @@ namespace dravaza.sdk.win.Manager
                     table.Add("name", "");
                     if (!hsCache.ContainsKey(from))
                     {
-                        Hashtable tst = manager.GetInfo(from);
-                        staff = tst["data"] as StaffBean;
+                        Hashtable staffInfo = staffManager.GetInfo(from);
+                        staff = staffInfo["data"] as StaffBean;
                         hsCache.Add(from, staff);
                     }
                     else
@@ -516,7 +516,7 @@ namespace dravaza.sdk.win.Manager
                     }
                     else
                     {
-                        table.Add("logo", manager.GetUserPhotoUrl(from.Split('/')[0]));
+                        table.Add("logo", staffManager.GetUserPhotoUrl(from.Split('/')[0]));
                     }
 
                     bool ismulti = msgtype.Equals("groupchat");
@@ -524,13 +524,13 @@ namespace dravaza.sdk.win.Manager
                     {
                         if (retGroup == null)
                         {
-                            Hashtable tst = manager2.GetInfo(to);
-                            if (tst["returncode"].ToString().Equals(IMConst.RESULT_OK))
+                            Hashtable groupInfo = groupManager.GetInfo(to);
+                            if (groupInfo["returncode"].ToString().Equals(IMConst.RESULT_OK))
                             {
-                                retGroup = tst["data"] as GroupBean;
-                                if (retGroup == null && tst["data"] != null)
+                                retGroup = groupInfo["data"] as GroupBean;
+                                if (retGroup == null && groupInfo["data"] != null)
                                 {
-                                    Hashtable tData = tst["data"] as Hashtable;
+                                    Hashtable tData = groupInfo["data"] as Hashtable;
                                     table["name"] = Util.ObjectToString(tData["groupname"]);
                                 }
                             }
@@ -601,19 +601,19 @@ namespace dravaza.sdk.win.Manager
         {
             Hashtable data = (Hashtable)JsonConvert.DeserializeObject(content, typeof(Hashtable));
             Newtonsoft.Json.Linq.JObject jdata = data["data"] as Newtonsoft.Json.Linq.JObject;
-            string voiceUrl = jdata["url"].ToString();
+            string videoUrl = jdata["url"].ToString();
 
-            if (voiceUrl == null || voiceUrl == "")
+            if (videoUrl == null || videoUrl == "")
                 return content;
-            string path = voiceUrl.StartsWith("http") ? IMSession.Instance().FileDir + "\\" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() : voiceUrl;
+            string path = videoUrl.StartsWith("http") ? IMSession.Instance().FileDir + "\\" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() : videoUrl;
             string msg = "";
-            if (voiceUrl.StartsWith("http"))
+            if (videoUrl.StartsWith("http"))
             {
                 msg = "{[" + jdata["name"].ToString() + "." + jdata["file_ext"].ToString() + "]}";
             }
             else
             {
-                msg = "{[" + new System.IO.FileInfo(voiceUrl).Name + "]}";
+                msg = "{[" + new System.IO.FileInfo(videoUrl).Name + "]}";
             }
             Hashtable ht = new Hashtable();
             ht.Add("code", "message_voideo");

@@ -118,16 +118,16 @@ namespace dravaza.sdk.win.Manager
             else
             {
                 Hashtable cacheinfo = (Hashtable)JsonConvert.DeserializeObject(data, typeof(Hashtable));
-                Hashtable cacheinfo1 = (Hashtable)JsonConvert.DeserializeObject(buf["list"].ToString(), typeof(Hashtable));
-                foreach (object key in cacheinfo1.Keys)
+                Hashtable newinfo = (Hashtable)JsonConvert.DeserializeObject(buf["list"].ToString(), typeof(Hashtable));
+                foreach (object key in newinfo.Keys)
                 {
                     if (cacheinfo.ContainsKey(key))
                     {
-                        cacheinfo[key] = cacheinfo1[key];
+                        cacheinfo[key] = newinfo[key];
                     }
                     else
                     {
-                        cacheinfo.Add(key, cacheinfo1[key]);
+                        cacheinfo.Add(key, newinfo[key]);
                     }
                 }
                 imapp.Cache.update(cachekey, JsonConvert.SerializeObject(cacheinfo));
@@ -228,10 +228,10 @@ namespace dravaza.sdk.win.Manager
                     if (imapp == null)
                         imapp = IMApplication.Instance();
                     photocache.set(staffid, photourl);
-                    Hashtable argsx = new Hashtable();
-                    argsx.Add("jid", staffid);
-                    argsx.Add("url", photourl);
-                    imapp.OnMediaChangeEvent(this, argsx);
+                    Hashtable args = new Hashtable();
+                    args.Add("jid", staffid);
+                    args.Add("url", photourl);
+                    imapp.OnMediaChangeEvent(this, args);
 
                     return photourl;
                 }

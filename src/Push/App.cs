@@ -228,8 +228,8 @@ namespace dravaza.sdk.win.Push
             else
             {
                 string url = App.Server + ServiceInterface.staff_photoChange;
-                string Result = new Web().GetHttpResult(url, Encoding.UTF8, true, "staff=" + staffid + "&url=" + _path);
-                 Hashtable result = (Hashtable)JsonConvert.DeserializeObject(Result, typeof(Hashtable));
+                string json = new Web().GetHttpResult(url, Encoding.UTF8, true, "staff=" + staffid + "&url=" + _path);
+                 Hashtable result = (Hashtable)JsonConvert.DeserializeObject(json, typeof(Hashtable));
                 //账号过期或方法token为null
                 if (result.ContainsKey("code") && result["code"].Equals("err0105"))
                 {

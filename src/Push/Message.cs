@@ -471,7 +471,7 @@ namespace dravaza.sdk.win.Push
 
             Staff staff = new Staff();
             Hashtable htFrom = staff.GetInfo(vfrom);
-            string nickname = "";
+            string fromJid = "";
             //获取员工信息
             try
             {
@@ -481,7 +481,7 @@ namespace dravaza.sdk.win.Push
                 }
                 JObject full = htFrom["staff_full"] as JObject;
                 this.NickName = full["nick_name"].ToString();
-                nickname = full["jid"].ToString();
+                fromJid = full["jid"].ToString();
 
             }
             catch

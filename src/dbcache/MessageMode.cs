@@ -216,9 +216,9 @@ namespace dravaza.sdk.win.dbcache
             {
                 Console.Write(" 保存消息:" + beaninfo["id"].ToString() + "\r\n");
             }
-            DateTime nowdate = DateTime.Parse(beaninfo["sendtime"].ToString());
-            string sendedate = nowdate.Date.ToString("yyyy-MM-dd");
-            string sendertime = nowdate.TimeOfDay.ToString();
+            DateTime sendDateTime = DateTime.Parse(beaninfo["sendtime"].ToString());
+            string sendedate = sendDateTime.Date.ToString("yyyy-MM-dd");
+            string sendertime = sendDateTime.TimeOfDay.ToString();
             string cont = beaninfo["content"].ToString();
             if (!beaninfo["content"].GetType().Name.Equals("String"))
             {
@@ -234,27 +234,27 @@ namespace dravaza.sdk.win.dbcache
             msgDB.ExecSQL(sql);
              
             bool isFrom = from.Equals(iMUser); 
-            string id2 = isFrom ? to : from;
-            int iu = isFrom ? 0 : 1;
-            int at = 0;
+            string sessionId = isFrom ? to : from;
+            int unread = isFrom ? 0 : 1;
+            int isAtMe = 0;
             if (type.Equals("groupchat"))
             {
-                id2 = to;
+                sessionId = to;
                 if (!isFrom)
                 {
                     string nick = IMSession.Instance().UserInfo["nick_name"].ToString();
-                    if (content.IndexOf("@" + nick + " ") > -1) at = 1;
+                    if (content.IndexOf("@" + nick + " ") > -1) isAtMe = 1;
                 }
             }
             lock (lockWriteDescKey) {
-            if (msgDB.Get_Num_By_SQL("select 1 from chat_session where sessionid='" + parseSQL(id2) + "'") == 0)
+            if (msgDB.Get_Num_By_SQL("select 1 from chat_session where sessionid='" + parseSQL(sessionId) + "'") == 0)
             {
-                sql = "insert into chat_session(sessionid,account,chatto,msgtype,content,sendedate,sendertime,msgid,unreadcount,isatme)values('" + parseSQL(id2) + "','" + parseSQL(from) + "','" + parseSQL(to) + "','" + parseSQL(type) + "','" + content + "','" + sendedate + "','" + sendertime + "','" + parseSQL(beaninfo["id"].ToString()) + "'," + iu + "," + at + ")";
+                sql = "insert into chat_session(sessionid,account,chatto,msgtype,content,sendedate,sendertime,msgid,unreadcount,isatme)values('" + parseSQL(sessionId) + "','" + parseSQL(from) + "','" + parseSQL(to) + "','" + parseSQL(type) + "','" + content + "','" + sendedate + "','" + sendertime + "','" + parseSQL(beaninfo["id"].ToString()) + "'," + unread + "," + isAtMe + ")";
             }
             else
             {
                 sql = "update chat_session set account='" + parseSQL(from) + "',chatto='" + parseSQL(to) + "',content='" + content + "',sendedate='"
-                    + sendedate + "',sendertime='" + sendertime + "',msgid='" + parseSQL(beaninfo["id"].ToString()) + "',unreadcount=" + (iu == 0 ? "0" : "unreadcount+1") + ",isatme=isatme+" + at + " where sessionid='" + parseSQL(id2) + "'";
+                    + sendedate + "',sendertime='" + sendertime + "',msgid='" + parseSQL(beaninfo["id"].ToString()) + "',unreadcount=" + (unread == 0 ? "0" : "unreadcount+1") + ",isatme=isatme+" + isAtMe + " where sessionid='" + parseSQL(sessionId) + "'";
 
             }
             msgDB.ExecSQL(sql);
@@ -450,10 +450,10 @@ namespace dravaza.sdk.win.dbcache
             else
             {
                 Hashtable beaninfo = msg.GetBean();
-                DateTime nowdate = DateTime.Parse(beaninfo["sendtime"].ToString());
-                if (nowdate < DateTime.Now)
+                DateTime sendDateTime = DateTime.Parse(beaninfo["sendtime"].ToString());
+                if (sendDateTime < DateTime.Now)
                 {
-                    string time = nowdate.ToString("yyyy-MM-dd HH:mm:ss");
+                    string time = sendDateTime.ToString("yyyy-MM-dd HH:mm:ss");
                     sql = "delete from msg where sendedate<='" + time + "'";
                 }
                 else
@@ -551,24 +551,24 @@ namespace dravaza.sdk.win.dbcache
             Hashtable beaninfo = condition.GetBean();
             string id = Util.ObjectToString(condition.Id);
             string sql = "select id from msg where msgid='" + parseSQL(id) + "'";
-            int initPageno = msgDB.Get_Num_By_SQL(sql);
-            if (initPageno <= 0) return null;
+            int beforeId = msgDB.Get_Num_By_SQL(sql);
+            if (beforeId <= 0) return null;
 
-            string condition2 = " 1=1 ";
+            string filter = " 1=1 ";
             string type = condition.GetMessageType();
-            condition2 += " and a.msgtype='" + parseSQL(type) + "'";
+            filter += " and a.msgtype='" + parseSQL(type) + "'";
             string to = parseSQL(condition.To);
             if (type.Equals("chat"))
             {
-                string f = parseSQL(beaninfo["from"].ToString());
-                condition2 += " and ((account like '" + f + "%' and chatto like '" + to + "%') or " +
-                "(account like '" + to + "%' and chatto like '" + f + "%'))";
+                string from = parseSQL(beaninfo["from"].ToString());
+                filter += " and ((account like '" + from + "%' and chatto like '" + to + "%') or " +
+                "(account like '" + to + "%' and chatto like '" + from + "%'))";
             }
             else
             {
-                condition2 += " and chatto='" + to + "'";
+                filter += " and chatto='" + to + "'";
             }
-            sql = "select * from (select a.*,b.snap,b.snaptime,case a.msgtype when 'groupchat' then (select readcount from group_msg_read_record where msg_id=a.msgid) when 'chat' then a.isread else 0 end readcount from msg a left join msg_ids b on a.msgid=b.msgid where a.id <" + initPageno + " and " + condition2 + " order by sendedate desc,sendertime desc limit 0," + pageCount + ") a order by sendedate,sendertime";
+            sql = "select * from (select a.*,b.snap,b.snaptime,case a.msgtype when 'groupchat' then (select readcount from group_msg_read_record where msg_id=a.msgid) when 'chat' then a.isread else 0 end readcount from msg a left join msg_ids b on a.msgid=b.msgid where a.id <" + beforeId + " and " + filter + " order by sendedate desc,sendertime desc limit 0," + pageCount + ") a order by sendedate,sendertime";
             DataTable table = msgDB.GetData("data", sql).Tables[0];
             return table;
 
@@ -681,16 +681,16 @@ namespace dravaza.sdk.win.dbcache
                 DateTime sendtime = DateTime.Parse(beaninfo["sendtime"].ToString());
                 string time = sendtime.ToString("yyyy-MM-dd HH:mm:ss");
 
-                DateTime y = DateTime.Now;
-                y = y.AddDays(-DateTime.Now.Day + 1);
-                string time2 = y.ToString("yyyy-MM-dd");
+                DateTime monthStart = DateTime.Now;
+                monthStart = monthStart.AddDays(-DateTime.Now.Day + 1);
+                string monthStartText = monthStart.ToString("yyyy-MM-dd");
                 if (IsSearch)
                 {
                     sql += " and sendedate=date('" + time + "')";
                 }
                 else
                 { //当月第一天
-                    if (!time.Equals(time2))
+                    if (!time.Equals(monthStartText))
                     {
 
                         if (!time.Equals(DateTime.Today.ToString("yyyy-MM-dd")))

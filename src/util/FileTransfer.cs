@@ -419,7 +419,7 @@ namespace dravaza.sdk.win.util
             if (iq.Type == IqType.result)
             {
                 //判断对方选择的是哪种传输方式
-                string a = "";
+                string msg = "";
                 ByteStream bs = iq.Query as ByteStream;
                 if (bs != null)
                 {
@@ -427,7 +427,7 @@ namespace dravaza.sdk.win.util
                     if (used != null && used.Equals(new Jid(XmppConn.MyJID.User, XmppConn.MyJID.Server, "fafaudp"), new agsXMPP.Collections.FullJidComparer()))//发送两个stremhosts一个是fafaudp，一个是tcp，如果对方选择的fafaudp，使用fafaudp，否则CSP
                     {
                         //如果对方选择的是fafaudp传输方式,通过udp发送文件
-                        a = "开始传输文件";
+                        msg = "开始传输文件";
                         UdpClient.AddProcFunc("10", new ProcFuncHandle(OnProcFunc_10_Offer));
                         //在自己的线程里发送，不阻塞连接的IQ处理
                         new Thread(() => Offer_SendFile_FAFAUdp(bs.StreamHostUsed.GetAttribute("host"), bs.StreamHostUsed.GetAttributeInt("port"))) { IsBackground = true }.Start();
@@ -436,13 +436,13 @@ namespace dravaza.sdk.win.util
                     {
                         new LogWrite("Debug", "info", "发送方使用tcp直接传输文件", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + "tcp服务器地址：" + bs.StreamHostUsed.GetAttribute("host") + "tcp服务器端口:" + bs.StreamHostUsed.GetAttributeInt("port") + "文件名称：" + this.FileName);
                         //如果对方选择的是本机直连方式,直接开始发送文件
-                        a = "开始传输文件";
+                        msg = "开始传输文件";
                         Offer_SendFile(null);
                     }
                     else if (used != null && used.Equals(new Jid(PROXY), new agsXMPP.Collections.FullJidComparer()))
                     {
                         //如果对方选择的是代理方式,连接代理服务器后激活传输
-                        a = "开始传输文件";
+                        msg = "开始传输文件";
                         jep65sOffer = new JEP65Socket();
                         jep65sOffer.Address = PROXY;
                         jep65sOffer.Port = PROXY_PORT;
@@ -455,7 +455,7 @@ namespace dravaza.sdk.win.util
                     }
 
                     new LogWrite("Debug", "info", "文件收发双方已建立文件传输连接", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                    if (OnOffer_GetStreamHostUsed != null) OnOffer_GetStreamHostUsed(a, null);
+                    if (OnOffer_GetStreamHostUsed != null) OnOffer_GetStreamHostUsed(msg, null);
                 }
             }
         }
@@ -778,7 +778,7 @@ namespace dravaza.sdk.win.util
         /// <param name="iq"></param>
         void Recv_SendStreamHostUsedResponse(StreamHost sh, IQ iq)
         {
-            string a = "";
+            string msg = "";
             ByteStreamIq bsIq = new ByteStreamIq(IqType.result, JidTo);
             bsIq.Id = iq.Id;
             bsIq.Query.StreamHostUsed = new StreamHostUsed(sh.Jid);
@@ -800,19 +800,19 @@ namespace dravaza.sdk.win.util
                 bsIq.Query.StreamHostUsed.SetAttribute("host", UdpClient.ExternalIPStr);//接收方通过UDP接收文件，告知发送方本机外网地址和端口
                 bsIq.Query.StreamHostUsed.SetAttribute("port", UdpClient.ExternalPort);
                 bsIq.Query.StreamHostUsed.SetAttribute("mode", "fafaudp");
-                a = "开始传输文件";
+                msg = "开始传输文件";
             }
             else//CSP 代理传输
             {
                 
-                a = "开始传输文件";
+                msg = "开始传输文件";
             }
             
             XmppConn.Send(bsIq);
 
             new LogWrite("Debug", "info", "文件接收方发送StreamResponse给文件发送方【已准备好开始传输】", "时间=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            if (OnRecv_SendStreamHostUsed != null) OnRecv_SendStreamHostUsed(a, null);
+            if (OnRecv_SendStreamHostUsed != null) OnRecv_SendStreamHostUsed(msg, null);
 
         }
 

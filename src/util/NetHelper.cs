@@ -167,11 +167,11 @@ namespace dravaza.sdk.win.util
         /// <returns></returns>
         public static System.Net.IPAddress[] GetIP(string hostname, bool ContainIPV6)
         {
-            System.Net.IPAddress[] addr_type = null;
+            System.Net.IPAddress[] addresses = null;
             System.Net.IPAddress[] addrs = System.Net.Dns.GetHostAddresses(hostname);
             if (ContainIPV6)
             {
-                addr_type = addrs;
+                addresses = addrs;
             }
             else
             {
@@ -179,9 +179,9 @@ namespace dravaza.sdk.win.util
                 foreach (IPAddress addr in addrs)
                     if (addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         v4s.Add(addr);
-                addr_type = v4s.ToArray();
+                addresses = v4s.ToArray();
             }
-            return addr_type;
+            return addresses;
         }
     }
    

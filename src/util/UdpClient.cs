@@ -354,9 +354,9 @@ namespace dravaza.sdk.win.util
 			byte[] sendData = new byte[2];
 			UInt16 MessageType = 1;
 			UInt16 MessageClass = 0;
-			UInt16 parity = (UInt16)(((MessageType & 0x0080) << 2)|((MessageType & 0x0070) << 1)|(MessageType & 0x000F)|((MessageClass & 0x0002) << 7)|((MessageClass & 0x0001)<<4));	//消息类型
-			sendData[0] = Convert.ToByte((parity & 0xff00)>>8);	// 消息类型
-			sendData[1] = Convert.ToByte(parity & 0xff);	// 消息类型
+			UInt16 stunMessageType = (UInt16)(((MessageType & 0x0080) << 2)|((MessageType & 0x0070) << 1)|(MessageType & 0x000F)|((MessageClass & 0x0002) << 7)|((MessageClass & 0x0001)<<4));	//消息类型
+			sendData[0] = Convert.ToByte((stunMessageType & 0xff00)>>8);	// 消息类型
+			sendData[1] = Convert.ToByte(stunMessageType & 0xff);	// 消息类型
 
 
 			const string Software = "test";

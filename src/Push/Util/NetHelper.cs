@@ -77,11 +77,11 @@ namespace dravaza.sdk.win.Push.Util
         /// <returns></returns>
         public static System.Net.IPAddress[] GetIP(string hostname, bool ContainIPV6)
         {
-            System.Net.IPAddress[] addr_type = null;
+            System.Net.IPAddress[] addresses = null;
             System.Net.IPAddress[] addrs = System.Net.Dns.GetHostAddresses(hostname);
             if (ContainIPV6)
             {
-                addr_type = addrs;
+                addresses = addrs;
             }
             else
             {
@@ -89,9 +89,9 @@ namespace dravaza.sdk.win.Push.Util
                 foreach (IPAddress addr in addrs)
                     if (addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         v4s.Add(addr);
-                addr_type = v4s.ToArray();
+                addresses = v4s.ToArray();
             }
-            return addr_type;
+            return addresses;
         }
     }
 }

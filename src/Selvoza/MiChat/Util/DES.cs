@@ -17,7 +17,7 @@ namespace Selvoza.MiChat.Util
             //指定加密的密钥上面已变量方式定义为常量
             DES.Mode = System.Security.Cryptography.CipherMode.CBC;
             DES.Padding = System.Security.Cryptography.PaddingMode.Zeros;
-            byte[] str1 = UTF8Encoding.UTF8.GetBytes(str);
+            byte[] strBytes = UTF8Encoding.UTF8.GetBytes(str);
             DES.Key = ASCIIEncoding.ASCII.GetBytes(Key);
             DES.IV = ASCIIEncoding.ASCII.GetBytes(IV);
             //实例化内存流对象
@@ -25,7 +25,7 @@ namespace Selvoza.MiChat.Util
             MemoryStream ms = new MemoryStream();
             CryptoStream encStream = new CryptoStream(ms, DES.CreateEncryptor(), CryptoStreamMode.Write);
             //向加密流中写入数据
-            encStream.Write(str1, 0, str1.Length);
+            encStream.Write(strBytes, 0, strBytes.Length);
             //刷新加密流
             encStream.FlushFinalBlock();
             //返回加密后的字符串
@@ -46,7 +46,7 @@ namespace Selvoza.MiChat.Util
             //定义字符串转换为字节数组时所用的编码
             DES.Mode = System.Security.Cryptography.CipherMode.CBC;
             DES.Padding = System.Security.Cryptography.PaddingMode.Zeros;
-            byte[] str1 = UTF8Encoding.UTF8.GetBytes(str);
+            byte[] strBytes = UTF8Encoding.UTF8.GetBytes(str);
             DES.Key = ASCIIEncoding.ASCII.GetBytes(Encryptkey);
             DES.IV = ASCIIEncoding.ASCII.GetBytes(Encryptkey);
             //实例化内存流对象
@@ -54,7 +54,7 @@ namespace Selvoza.MiChat.Util
             MemoryStream ms = new MemoryStream();
             CryptoStream encStream = new CryptoStream(ms, DES.CreateEncryptor(), CryptoStreamMode.Write);
             //向加密流中写入数据
-            encStream.Write(str1, 0, str1.Length);
+            encStream.Write(strBytes, 0, strBytes.Length);
             //刷新加密流
             encStream.FlushFinalBlock();
             //返回加密后的字符串

@@ -90,15 +90,15 @@ namespace Selvoza.BusClass.Net.Udp
                     if (isCancel)
                         break;
                     mreWait.Reset();
-                    byte[] utf8 = Encoding.Default.GetBytes(string.Format("{0}|{1}|", md5File, FileOffset));
-                    SendTokenString = Encoding.Default.GetString(utf8).Remove(utf8.Length - 1);
+                    byte[] header = Encoding.Default.GetBytes(string.Format("{0}|{1}|", md5File, FileOffset));
+                    SendTokenString = Encoding.Default.GetString(header).Remove(header.Length - 1);
                     data = new UDPData();
                     data.PkgData = new PackageData();
                     data.PkgData.Command = "31";
                     data.PkgData.IPRemote = IPServer;
-                    data.PkgData.Data = new byte[utf8.Length + rtn];
-                    Buffer.BlockCopy(utf8, 0, data.PkgData.Data, 0, utf8.Length);
-                    Buffer.BlockCopy(buffer, 0, data.PkgData.Data, utf8.Length, rtn);
+                    data.PkgData.Data = new byte[header.Length + rtn];
+                    Buffer.BlockCopy(header, 0, data.PkgData.Data, 0, header.Length);
+                    Buffer.BlockCopy(buffer, 0, data.PkgData.Data, header.Length, rtn);
                     SendUDPData(data);
 
                     if (OnProgress != null)
