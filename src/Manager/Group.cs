@@ -471,22 +471,22 @@ namespace dravaza.sdk.win.Manager
             {
                 List<GroupBean> list = new List<GroupBean>();
                 string[] group_item_list = group_item.Split(',');
-                foreach (String group_item_list_one in group_item_list)
+                foreach (String memberid in group_item_list)
                 {
-                    if ("".Equals(group_item_list_one))
+                    if ("".Equals(memberid))
                     {
                         continue;
                     }
-                    string info = Instance.Cache.get("group_member_" + groupid + "_" + group_item_list_one);
+                    string info = Instance.Cache.get("group_member_" + groupid + "_" + memberid);
                     if (string.IsNullOrEmpty(info))
                     {
-                        Console.WriteLine("Error:群组" + groupid + "成员" + group_item_list_one + "数据不存在");
+                        Console.WriteLine("Error:群组" + groupid + "成员" + memberid + "数据不存在");
                         this.RefreshMembers(groupid, func);
                         return;
                     }
                     GroupBean groupitem = (GroupBean)JsonConvert.DeserializeObject(info, typeof(GroupBean));
-                    groupitem.EmployeeBoth = ids.IndexOf("," + group_item_list_one + ",") == -1 ? 0 : 1;
-                    groupitem.EmployeePhoto = Instance.Cache.get("face." + group_item_list_one + ".jpg");
+                    groupitem.EmployeeBoth = ids.IndexOf("," + memberid + ",") == -1 ? 0 : 1;
+                    groupitem.EmployeePhoto = Instance.Cache.get("face." + memberid + ".jpg");
                     list.Add(groupitem);
                 }
                 if (func == null)

@@ -248,12 +248,12 @@ namespace dravaza.sdk.win.Manager
             IMApplication app = IMApplication.Instance();
             IMSession ims = IMSession.Instance();
             string msgid = "";
-            string chatto = chatjid;
-            string sender = ims.XmppConn.MyJID.User;
-            string content = "";
+            string from = chatjid;
+            string to = ims.XmppConn.MyJID.User;
+            string nickname = "";
             DateTime dt = DateTime.Now;
             dt = dt.AddYears(-1);
-            MessageBean msg = new MessageBean(msgid, chatto, sender, content, dt.ToString("yyyy-MM-dd"), chattype.Equals("chat") ? IMConst.IM_MESSAGE_TYPE.chat : IMConst.IM_MESSAGE_TYPE.groupchat, key);
+            MessageBean msg = new MessageBean(msgid, from, to, nickname, dt.ToString("yyyy-MM-dd"), chattype.Equals("chat") ? IMConst.IM_MESSAGE_TYPE.chat : IMConst.IM_MESSAGE_TYPE.groupchat, key);
 
             DataTable data = app.MDM.getMsg(msg, 1, 100);
 
@@ -289,10 +289,10 @@ namespace dravaza.sdk.win.Manager
             string guid = msgid;
             string from = "";
             string to = ims.XmppConn.MyJID.User;
-            string content = "";
+            string nickname = "";
             DateTime dt = DateTime.Now;
             dt = dt.AddYears(-1);
-            MessageBean msg = new MessageBean(guid, from, to, content, dt.ToString("yyyy-MM-dd"), IMConst.IM_MESSAGE_TYPE.chat, "");
+            MessageBean msg = new MessageBean(guid, from, to, nickname, dt.ToString("yyyy-MM-dd"), IMConst.IM_MESSAGE_TYPE.chat, "");
             DataTable data = app.MDM.getMsg(msg, 1, 10);
 
             if (data.Rows.Count == 0)
@@ -307,10 +307,10 @@ namespace dravaza.sdk.win.Manager
             string guid = msgid;
             string from = "";
             string to = ims.XmppConn.MyJID.User;
-            string content = "";
+            string nickname = "";
             DateTime dt = DateTime.Now;
             dt = dt.AddYears(-1);
-            MessageBean msg = new MessageBean(guid, from, to, content, dt.ToString("yyyy-MM-dd"), dravaza.sdk.win.Client.IMConst.IM_MESSAGE_TYPE.chat, "");
+            MessageBean msg = new MessageBean(guid, from, to, nickname, dt.ToString("yyyy-MM-dd"), dravaza.sdk.win.Client.IMConst.IM_MESSAGE_TYPE.chat, "");
 
             DataTable data = app.MDM.getMsg(msg, 1, 10);
 
@@ -335,10 +335,10 @@ namespace dravaza.sdk.win.Manager
             string guid = "";
             string from = chatjid;
             string to = ims.XmppConn.MyJID.User;
-            string content = "";
+            string nickname = "";
             DateTime dt = DateTime.Now;
             dt = dt.AddYears(-1);
-            MessageBean msg = new MessageBean(guid, from, to, content, dt.ToString("yyyy-MM-dd"), t, "");
+            MessageBean msg = new MessageBean(guid, from, to, nickname, dt.ToString("yyyy-MM-dd"), t, "");
 
             DataTable data = app.MDM.getMsg(msg, 1, 10);
 

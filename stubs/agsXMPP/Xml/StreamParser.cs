@@ -12,8 +12,8 @@ namespace agsXMPP.Xml
      *   var p = new StreamParser(networkStream);
      *   Dictionary<string,string> h = p.ReadHeader(); // attributes of <stream:stream ...> (to, from, id, version...); null at end of input
      *   Element e = p.ReadStanza();  // next complete top-level element, typed by ElementFactory.Create(tag, xmlns):
-     *                                // IQ, Message, Presence, protocol.Error (stream error), stream features, sasl auth...
-     *                                // with typed children; null on </stream:stream> or end of input. Throws on socket/XML errors.
+     *                                // IQ, Message, Presence, protocol.Error (stream error), with typed children (stream features and SASL
+     *                                // elements stay plain); null on </stream:stream> or end of input. Throws on socket/XML errors.
      * After a SASL <success/> both sides restart the stream: build a new StreamParser on the same network stream.
      * Writing is plain text: the header (see StreamHeader), element.ToString() for each stanza, and "</stream:stream>". */
     internal class StreamParser
