@@ -43,8 +43,8 @@ namespace dravaza.sdk.win
 
             Web fileUpload = new Web();
             byte[] ret = fileUpload.UploadFiles(SendFileUrl, files, nvc);
-            string outstr = System.Text.Encoding.Default.GetString(ret);
-            if (!outstr.Substring(0, 1).Equals("{")) //判断是不是服务器出现异常
+            string outstr = System.Text.Encoding.UTF8.GetString(ret);
+            if (!outstr.StartsWith("{")) //判断是不是服务器出现异常
                 return new ReturnResult().ReturnResultError("服务器错误！");
             return (Hashtable)JsonConvert.DeserializeObject(outstr, typeof(Hashtable));
         }

@@ -79,7 +79,7 @@ namespace dravaza.sdk.win.Tests
             var r = (string[])AppServer().Run(a => new[]
             {
                 new Push.Message("alice").sendBusiness(),
-                new Push.Message("alice", "bob").sendBusiness(),
+                new Push.Message("alice", "bob") { BusinessCode = "mm-textmsg" }.sendBusiness(),
                 JsonConvert.SerializeObject(new Push.SharedMessage("alice", "bob", new string('t', 31), "s", "", "", "http://intra.local/x").Send()),
                 new Push.Message("nobody", "bob", Push.MessageType.Chat) { Text = "hi" }.Send()
             });

@@ -215,7 +215,7 @@ namespace dravaza.sdk.win.Bean
                             }
                             instance.FileMananger.OnSendStart(file_guid, null);
                             byte[] responseData = web.UploadFiles(serviceAddress, files, values);
-                            string rdata = System.Text.Encoding.Default.GetString(responseData);
+                            string rdata = System.Text.Encoding.UTF8.GetString(responseData);
                             JObject jsondata = JObject.Parse(rdata);
                             if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {
@@ -366,7 +366,7 @@ namespace dravaza.sdk.win.Bean
 
                             instance.FileMananger.OnSendStart(dravaza.sdk.win.util.Util.GetMd5Hash(userFile.FileName), null);
                             byte[] responseData = web.UploadFiles(serviceAddress, files, values);
-                            string rdata = System.Text.Encoding.Default.GetString(responseData);
+                            string rdata = System.Text.Encoding.UTF8.GetString(responseData);
                             JObject jsondata = JObject.Parse(rdata);
                             if (jsondata == null || ((Newtonsoft.Json.Linq.JValue)jsondata["returncode"]).ToString().Equals(IMConst.RESULT_ERROR))
                             {

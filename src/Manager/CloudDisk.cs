@@ -334,7 +334,7 @@ namespace dravaza.sdk.win.Manager
             web.UploadCompleted += new EventHandler(fileUpload_UploadCompleted); //上传成功后处理
             web.UploadFailed += new EventHandler(fileUpload_UploadFailed);     //上传失败后处理
             byte[] bret = web.UploadFiles(url, up_file, col);
-            string data = System.Text.Encoding.Default.GetString(bret);
+            string data = System.Text.Encoding.UTF8.GetString(bret);
             Console.WriteLine("在线文档更新完成：" + data);
             Newtonsoft.Json.Linq.JObject json_data = Newtonsoft.Json.Linq.JObject.Parse(data);
             return json_data;
@@ -435,7 +435,7 @@ namespace dravaza.sdk.win.Manager
                 web.UploadFailed += new EventHandler(fileUpload_UploadFailed);     //上传失败后处理
                 
                 byte[] bret = web.UploadFiles(url, up_file, col);
-                string data = System.Text.Encoding.Default.GetString(bret);
+                string data = System.Text.Encoding.UTF8.GetString(bret);
                 Console.WriteLine("在线文档上传完成：" + data);
                 Newtonsoft.Json.Linq.JObject json_data = Newtonsoft.Json.Linq.JObject.Parse(data);
                 retlist.Add(json_data);

@@ -187,7 +187,7 @@ namespace dravaza.sdk.win.Manager
             string wsurl = Util.GetFullUrl() + ServiceInterface.UpdateUserPhoto;
             byte[] bc = new Web().UploadFiles(wsurl, files, nvc);
 
-            string ret = Encoding.Default.GetString(bc);
+            string ret = Encoding.UTF8.GetString(bc);
 
             try
             {

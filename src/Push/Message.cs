@@ -160,7 +160,7 @@ namespace dravaza.sdk.win.Push
         string objectToString(object o)
         {
             if (o == null) return "";
-            return JObject.FromObject((Hashtable)o).ToString().Replace("\n", "").Replace("\r", "").Trim();
+            return JObject.FromObject(o).ToString().Replace("\n", "").Replace("\r", "").Trim();
         }
 
 
@@ -276,7 +276,7 @@ namespace dravaza.sdk.win.Push
             }
             String url = App.Server + ServiceInterface.sendBusiness;
 
-            if (this.BusinessCode == null)
+            if (String.IsNullOrEmpty(this.BusinessCode))
             {
                 return ResultWrap.WrapError("业务代码不能为空");
 
@@ -305,6 +305,10 @@ namespace dravaza.sdk.win.Push
                     {
                         this.msgNotice.Nickname = info["appname"].ToString();
                     }
+                }
+                if (string.IsNullOrEmpty(this.msgNotice.Nickname))
+                {
+                    return ResultWrap.WrapError("消息发送者姓名不能为空");
                 }
                 if (string.IsNullOrEmpty(this.msgNotice.Icon))
                 {

@@ -58,6 +58,7 @@ namespace dravaza.sdk.win.net
             }
             catch (WebException e)
             {
+                if (e.Response != null) e.Response.Close();
                 return Error(e.Message);
             }
         }
@@ -84,6 +85,7 @@ namespace dravaza.sdk.win.net
                     Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + key + "\"\r\n\r\n" + values[key] + "\r\n");
                 List<UploadFile> list = new List<UploadFile>(files);
                 TotalBytes = 0;
+                Bytes = 0;
                 foreach (UploadFile f in list) TotalBytes += f.Stream.Length;
                 foreach (UploadFile f in list)
                 {
@@ -116,8 +118,14 @@ namespace dravaza.sdk.win.net
             }
             catch (Exception e)
             {
+                WebException we = e as WebException;
+                if (we != null && we.Response != null) we.Response.Close();
                 if (UploadFailed != null) UploadFailed(this, EventArgs.Empty);
-                return Encoding.Default.GetBytes(Error(e.Message));
+                return Encoding.UTF8.GetBytes(Error(e.Message));
+            }
+            finally
+            {
+                foreach (UploadFile f in files) f.Stream.Close();
             }
         }
 

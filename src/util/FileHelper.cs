@@ -52,8 +52,8 @@ namespace dravaza.sdk.win.util
 
         public static Icon GetFileIcon(string path, IconSize size, bool linkOverlay)
         {
-            Icon icon = File.Exists(path) ? Icon.ExtractAssociatedIcon(path) : SystemIcons.WinLogo;
-            return Sized(icon, size);
+            if (!File.Exists(path)) return Sized(SystemIcons.WinLogo, size);
+            using (Icon icon = Icon.ExtractAssociatedIcon(path)) return Sized(icon, size);
         }
 
         public static Icon GetFolderIcon(IconSize size, FolderType folderType)

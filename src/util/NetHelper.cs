@@ -76,7 +76,7 @@ namespace dravaza.sdk.win.util
                         }
                         else
                             ip = IPAddress.Parse(server);
-                        serverMappingIP.Add(server, ip);
+                        lock (serverMappingIP.SyncRoot) serverMappingIP[server] = ip;
                     }
                     else
                     {
@@ -130,13 +130,12 @@ namespace dravaza.sdk.win.util
             _httpRequest.ContentType = "application/x-www-form-urlencoded";
             _httpRequest.ContentLength = 0;
             _httpRequest.CookieContainer = new CookieContainer();
-            _httpRequest.GetRequestStream().Write(new byte[] { }, 0, 0);
-            HttpWebResponse _httpResponse = (HttpWebResponse)_httpRequest.GetResponse();
-            StreamReader _streamReader = new StreamReader(_httpResponse.GetResponseStream(), Encoding.GetEncoding("GB18030"));
-            string returnHtml = _streamReader.ReadToEnd();
-            _streamReader.Close();
+            using (Stream requestStream = _httpRequest.GetRequestStream()) requestStream.Write(new byte[] { }, 0, 0);
+            string returnHtml;
+            using (HttpWebResponse _httpResponse = (HttpWebResponse)_httpRequest.GetResponse())
+            using (StreamReader _streamReader = new StreamReader(_httpResponse.GetResponseStream(), Encoding.GetEncoding("GB18030")))
+                returnHtml = _streamReader.ReadToEnd();
             _httpRequest.Abort();
-            _httpResponse.Close(); 
             Regex regex = new Regex(@"(>)((([1-9]|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5])))\.)((\d|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5])))\.){2}([1-9]|([1-9]\d)|(1\d\d)|(2([0-4]\d|5[0-5]))))(<)");
             Match m = regex.Match(returnHtml);
             if (m.Success)

@@ -184,7 +184,10 @@ namespace dravaza.sdk.win.util
 					{
 						if(udpData.PkgData.Command != null && htProcFunc.Contains(udpData.PkgData.Command))
 						{
-							ArrayList al = htProcFunc[udpData.PkgData.Command] as ArrayList;
+							ArrayList al;
+							lock(htProcFunc.SyncRoot) {
+								al = (htProcFunc[udpData.PkgData.Command] as ArrayList).Clone() as ArrayList;
+							}
 							foreach(ProcFuncHandle pfh in al) {
 								PackageData pkgData = pfh(null, udpData.PkgData);
 								if (pkgData != null)
@@ -278,16 +281,18 @@ namespace dravaza.sdk.win.util
 		/// </summary>
 		public static void AddProcFunc(string cmd, ProcFuncHandle pfh)
 		{
-			ArrayList al =null;
-			if(!htProcFunc.Contains(cmd))
-			{
-				al = new ArrayList();
-				htProcFunc.Add(cmd, al);
-			}
-			else
-				al = htProcFunc[cmd] as ArrayList;
+			lock(htProcFunc.SyncRoot) {
+				ArrayList al =null;
+				if(!htProcFunc.Contains(cmd))
+				{
+					al = new ArrayList();
+					htProcFunc.Add(cmd, al);
+				}
+				else
+					al = htProcFunc[cmd] as ArrayList;
 
-			al.Add(pfh);
+				al.Add(pfh);
+			}
 		}
 		
 
@@ -300,7 +305,9 @@ namespace dravaza.sdk.win.util
 				return;
 			
 			ArrayList al = htProcFunc[cmd] as ArrayList;
-			al.Remove(pfh);
+			lock(htProcFunc.SyncRoot) {
+				al.Remove(pfh);
+			}
 		}
 
 
@@ -349,7 +356,6 @@ namespace dravaza.sdk.win.util
 		{
 			mreSTUN.Reset();
 			externalQueryServer = null;
-			InvaildPackge += new ProcFuncHandle(UdpClient_InvaildPackge_STUN);
 			
 			byte[] sendData = new byte[2];
 			UInt16 MessageType = 1;
@@ -392,6 +398,7 @@ namespace dravaza.sdk.win.util
 			externalQueryServer = ud.PkgData.IPRemote;
 			ExternalPort = ListenPort;
 			ExternalIP = NetHelper.GetIP(Dns.GetHostName(), false)[0];			
+			InvaildPackge += new ProcFuncHandle(UdpClient_InvaildPackge_STUN);
 			Send(ud);
 
 
@@ -511,13 +518,13 @@ namespace dravaza.sdk.win.util
 		{
 			isUdpClientConnected = false;
 			mreTestUdpClientConnected.Reset();
-			AddProcFunc("11", OnProcFunc_11_Receiver);
 		
 			UDPData ud = new UDPData();
 			ud.PkgData = new PackageData();
 			ud.PkgData.IPRemote = new IPEndPoint(System.Net.Dns.GetHostAddresses(host)[0], port);
 			ud.PkgData.Command = "11";
 			ud.PkgData.Data = Encoding.Default.GetBytes(String.Format("0|{0}", TestConnectedData));
+			AddProcFunc("11", OnProcFunc_11_Receiver);
 			UdpClient.Send(ud);			
 							
 			mreTestUdpClientConnected.WaitOne(1000, false);
