@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
+using System.Runtime.CompilerServices;
 using System.Collections;
 using dravaza.sdk.win.dbcache;
 using dravaza.sdk.win.Bean;
@@ -39,6 +40,8 @@ namespace dravaza.sdk.win
 			return snapChat;
         }
 
+        //与AddMsg互斥：定时器只在没有新标记的消息时停止
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void startDisposeMonitor(object sender, ElapsedEventArgs e)
         {
             MessageMode messageMode = imapp.MDM;
@@ -66,6 +69,7 @@ namespace dravaza.sdk.win
             imapp.MDM.updateSnapTime(msgid, DisposeTimeLong);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddMsg(agsXMPP.protocol.client.Message msg)
         {
             if (!monitor.Enabled)
@@ -76,6 +80,7 @@ namespace dravaza.sdk.win
             else imapp.MDM.setSnap(msg.Id);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddMsg(string msgid,string from)
         {
             if (!monitor.Enabled)

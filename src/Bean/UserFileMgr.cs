@@ -23,7 +23,7 @@ namespace dravaza.sdk.win.Bean
 
         public static void AddReceive(JObject fileinfo)
         {
-            UserFileMgr.receiveList.Add(fileinfo);
+            lock (typeof(UserFileMgr)) UserFileMgr.receiveList.Add(fileinfo);
         }
 
         public static void ReceiveFile()
@@ -37,15 +37,18 @@ namespace dravaza.sdk.win.Bean
             System.Threading.Thread thread = new System.Threading.Thread(delegate()
             {
                 List<JObject> list = new List<JObject>();
-                foreach (JObject o in UserFileMgr.receiveList)
+                lock (typeof(UserFileMgr))
                 {
-                    list.Add(o);
+                    foreach (JObject o in UserFileMgr.receiveList)
+                    {
+                        list.Add(o);
+                    }
+                    if (list.Count == 0)
+                    {
+                        return;
+                    }
+                    UserFileMgr.receiveList = new List<JObject>();
                 }
-                if (list.Count == 0)
-                {
-                    return;
-                }
-                UserFileMgr.receiveList = new List<JObject>();
 
                 string remoteUrl = "";
                 foreach (JObject jsondata in list)
@@ -101,9 +104,9 @@ namespace dravaza.sdk.win.Bean
                         oWc.guid = file_guid;
                         try
                         {
-                            oWc.DownloadFileAsync();
                             oWc.DownloadFileCompleted += new AsyncCompletedEventHandler(oWc_DownloadFileCompleted);
                             oWc.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(oWc_DownloadProgressChanged);
+                            oWc.DownloadFileAsync();
                         }
                         catch 
                         {
@@ -154,15 +157,18 @@ namespace dravaza.sdk.win.Bean
                 for (int i = 0; i < 1; i++)
                 {
                     List<UserFileInfo> list = new List<UserFileInfo>();
-                    foreach (UserFileInfo o in UserFileMgr.sendList)
+                    lock (typeof(UserFileMgr))
                     {
-                        list.Add(o);
+                        foreach (UserFileInfo o in UserFileMgr.sendList)
+                        {
+                            list.Add(o);
+                        }
+                        if (list.Count == 0)
+                        {
+                            return;
+                        }
+                        UserFileMgr.sendList = new List<UserFileInfo>();
                     }
-                    if (list.Count == 0)
-                    {
-                        return;
-                    }
-                    UserFileMgr.sendList = new List<UserFileInfo>();
                     foreach (UserFileInfo userFile in list)
                     {
                         try
@@ -179,6 +185,7 @@ namespace dravaza.sdk.win.Bean
                                 }};
                             if (files[0].Stream.Length == 0)
                             {
+                                files[0].Stream.Close();
                                 instance.FileMananger.OnSendFail(userFile, new ReturnResult().ReturnResultError("不能发送内容为空的文件！"));
                                 continue;
                             }
@@ -327,15 +334,18 @@ namespace dravaza.sdk.win.Bean
                 for (int i = 0; i < 1; i++)
                 {
                     List<UserFileInfo> list = new List<UserFileInfo>();
-                    foreach (UserFileInfo o in UserFileMgr.sendListGroup)
+                    lock (typeof(UserFileMgr))
                     {
-                        list.Add(o);
+                        foreach (UserFileInfo o in UserFileMgr.sendListGroup)
+                        {
+                            list.Add(o);
+                        }
+                        if (list.Count == 0)
+                        {
+                            return;
+                        }
+                        UserFileMgr.sendListGroup = new List<UserFileInfo>();
                     }
-                    if (list.Count == 0)
-                    {
-                        return;
-                    }
-                    UserFileMgr.sendListGroup = new List<UserFileInfo>();
                     foreach (UserFileInfo userFile in list)
                     {
                         try
@@ -488,12 +498,12 @@ namespace dravaza.sdk.win.Bean
         }
         public static void AddGroupFile(string user, UserFileInfo fileInfo)
         {
-            UserFileMgr.sendListGroup.Add(fileInfo);
+            lock (typeof(UserFileMgr)) UserFileMgr.sendListGroup.Add(fileInfo);
         }
 
         public static void AddHttp(string user, UserFileInfo fileInfo)
         {
-            UserFileMgr.sendList.Add(fileInfo);
+            lock (typeof(UserFileMgr)) UserFileMgr.sendList.Add(fileInfo);
         }
 
         public static void Add(string user, UserFileInfo fileInfo)

@@ -481,9 +481,9 @@ namespace dravaza.sdk.win.Manager
             string html_url = fileid.StartsWith("ftp_") ? Util.GetFullUrl() + "/upload/clouddisk/" + fileinfo.Owner + "/" + fileinfo.Dir + "/" + fileid : Util.GetFullUrl() + ServiceInterface.getStaffImg + fileid;
             DownloadWebFile dwf = new DownloadWebFile(Util.ParseRequestUrl(html_url), string.IsNullOrEmpty(destPath) ? IMSession.Instance().FileDir + "\\" + filename : destPath);
             
-            dwf.DownloadFileAsync();
             dwf.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(oWc_DownloadFileCompleted);
             dwf.DownloadProgressChanged += new DownloadProgressChangedEventHandler(oWc_DownloadProgressChanged);
+            dwf.DownloadFileAsync();
         }
 
         private void oWc_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)

@@ -327,7 +327,7 @@ namespace dravaza.sdk.win.Manager
                 if (iq.FirstChild != null && iq.FirstChild.TagName.Equals("groupinfo"))
                 {
                     Element item = iq.FirstChild.SelectSingleElement("item");
-                    this.Refresh(item.GetAttribute("groupid"), null);
+                    group = this.Refresh(item.GetAttribute("groupid"), null)["data"] as GroupBean ?? group;
                 }
                 if (func == null)
                 {
@@ -607,9 +607,9 @@ namespace dravaza.sdk.win.Manager
             string path = fileid.StartsWith("ftp_") ? Util.GetFullUrl() + "/upload/" + fileid : Util.GetFullUrl() + ServiceInterface.getStaffImg + fileid;
             path = Util.ParseRequestUrl(path);
             DownloadWebFile wc = new DownloadWebFile(path, string.IsNullOrEmpty(destPath) ? IMSession.Instance().FileDir + "\\" + filename : destPath);
-            wc.DownloadFileAsync();
             wc.DownloadFileCompleted += new AsyncCompletedEventHandler(oWc_DownloadFileCompleted);
             wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(oWc_DownloadProgressChanged);
+            wc.DownloadFileAsync();
         }
 
         void oWc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)

@@ -460,7 +460,7 @@ namespace dravaza.sdk.win.Manager
                             }
                             msg = newmsg;
                         }
-                        else if (msg.Substring(0, 1).Equals("{"))
+                        else if (msg.StartsWith("{"))
                         {
                             rg = new Regex(@"\{file://.*?.[\w]{1,5}\}", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                             mts = rg.Matches(msg);
@@ -535,7 +535,7 @@ namespace dravaza.sdk.win.Manager
                                 }
                             }
                         }
-                        else
+                        if (retGroup != null)
                             table["name"] = retGroup.GroupName;
                     }
 

@@ -84,10 +84,10 @@ namespace dravaza.sdk.win.Manager
                     ftOnlineFileSender.OnComplete += new EventHandler(ftOnlineFileSender_OnComplete);
                     ftOnlineFileSender.OnFailed += new EventHandler(ftOnlineFileSender_OnFailed);
                     ftOnlineFileSender.SendFile(filePath, to);
+                    session.FileMananger.Add(this);
 
                 }
             }
-            session.FileMananger.Add(this);
 
         }
         public OnlineFile(Jid to, string folderpath, bool isFolder)

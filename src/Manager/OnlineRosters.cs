@@ -90,7 +90,7 @@ namespace dravaza.sdk.win.Manager
             List<StatusBean> datalist = new List<StatusBean>();
             foreach (DictionaryEntry o in OnlineList)
             {
-                if (o.Key.ToString().StartsWith(jid))
+                if ((o.Key + "/").StartsWith(jid + "/"))
                 {
                     datalist.Add((StatusBean)o.Value);
                 }

@@ -243,7 +243,7 @@ namespace dravaza.sdk.win.Manager
         public void QuereyMessage(string search, string serviceno, string pagenumber, ResultCallback func)
         {
             Web web = new Web();
-            string result = web.GetHttpResult(Util.GetFullUrl() + ServiceInterface.queryMsgMicroApp, Encoding.UTF8, true, "microaccount=" + serviceno + "&pageindex=" + pagenumber + "&search=" + search);
+            string result = web.GetHttpResult(Util.GetFullUrl() + ServiceInterface.queryMsgMicroApp, Encoding.UTF8, true, "microaccount=" + serviceno + "&pageindex=" + pagenumber + "&search=" + Uri.EscapeDataString(search ?? ""));
             Hashtable ret = (Hashtable)JsonConvert.DeserializeObject(result, typeof(Hashtable));
             if (func == null)
             {

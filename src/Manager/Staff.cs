@@ -236,7 +236,7 @@ namespace dravaza.sdk.win.Manager
                     return photourl;
                 }
             }
-            photocache.set(staffid, Util.GetFullUrl() + "/client/theme/images/user-photo.png");
+            photocache.set(staffid, "images/user-photo.png");
             return "images/user-photo.png";
         }
 
@@ -307,7 +307,7 @@ namespace dravaza.sdk.win.Manager
                 {
                     photocache = new MediaCache(MediaCache.IMAGE_PHOTO);
                     EmployeeItem[] items = (iq.Query as EmployeeQuery).GetEmployeeItems();
-                    if (items == null) return;
+                    if (items == null) items = new EmployeeItem[0];
                     staffDB = new StaffMode();
 
                     List<StaffBean> retlist = new List<StaffBean>();
@@ -359,7 +359,7 @@ namespace dravaza.sdk.win.Manager
             List<StaffBean> blist = new List<StaffBean>();
             staffDB = new StaffMode();
 
-            String parment = "deptid=" + deptid + "&search=" + key + "&limit=13&page_num=" + lastid;
+            String parment = "deptid=" + deptid + "&search=" + Uri.EscapeDataString(key ?? "") + "&limit=13&page_num=" + lastid;
 
             string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.DeptSaffQuery, Encoding.UTF8, true, parment);
             Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));
@@ -404,7 +404,7 @@ namespace dravaza.sdk.win.Manager
 
         public Hashtable Count(String deptid, String key, ResultCallback func)
         {
-            String parment = "deptid=" + deptid + "&search=" + key;
+            String parment = "deptid=" + deptid + "&search=" + Uri.EscapeDataString(key ?? "");
 
             string ret = new Web().GetHttpResult(Util.GetFullUrl() + ServiceInterface.DeptSaffCountQuery, Encoding.UTF8, true, parment);
             Hashtable htret = (Hashtable)JsonConvert.DeserializeObject(ret, typeof(Hashtable));

@@ -66,7 +66,7 @@ namespace dravaza.sdk.win.dbcache
         {
 
             // 内存
-            string select = "select ckey from locationconfig where ckey like '" + Escape(keypart) + "%' ";
+            string select = "select ckey from locationconfig where instr(ckey,'" + Escape(keypart) + "')=1 ";
             DataTable dt = msgDB.GetData("t", select).Tables[0];
             foreach (DataRow dr in dt.Rows)
             {
@@ -75,7 +75,7 @@ namespace dravaza.sdk.win.dbcache
             }
 
             //  db
-            string strSql = "delete from locationconfig where ckey like '" + Escape(keypart) + "%' ";
+            string strSql = "delete from locationconfig where instr(ckey,'" + Escape(keypart) + "')=1 ";
             msgDB.ExecSQL( strSql);
 
         }
@@ -129,7 +129,7 @@ namespace dravaza.sdk.win.dbcache
         /// <returns></returns>
         public Hashtable getStartWith(String key)
         {
-            string sql = "select ckey,cvalue from locationconfig where ckey like '" + Escape(key) + "%'";    
+            string sql = "select ckey,cvalue from locationconfig where instr(ckey,'" + Escape(key) + "')=1";    
             DataTable dt = msgDB.GetData("table", sql).Tables[0];
 
             Hashtable ht = new Hashtable();

@@ -182,9 +182,7 @@ namespace dravaza.sdk.win.dbcache
         {
             lock (lockWriteMsgKey)
             {
-                Thread t = new Thread(new ParameterizedThreadStart(insert));
-                t.Start(m);
-                t.Join(10);
+                insert(m);
             }
         }
 
@@ -690,10 +688,10 @@ namespace dravaza.sdk.win.dbcache
                 }
                 else
                 { //当月第一天
-                    if (!time.Equals(monthStartText))
+                    if (!sendtime.ToString("yyyy-MM-dd").Equals(monthStartText))
                     {
 
-                        if (!time.Equals(DateTime.Today.ToString("yyyy-MM-dd")))
+                        if (!sendtime.ToString("yyyy-MM-dd").Equals(DateTime.Today.ToString("yyyy-MM-dd")))
                             sql += " and sendedate>=date('" + time + "')";
                         else
                             sql += " and datetime(sendedate||' '||sendertime)>=datetime('" + time + "')";

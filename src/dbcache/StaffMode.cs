@@ -67,6 +67,7 @@ namespace dravaza.sdk.win.dbcache
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    throw;
                 }
             }
             else
